@@ -64,7 +64,7 @@ namespace ValdeVik.Client.Services.AgentIntegration
 
         // 原子写入：先写到同目录的临时文件，再替换目标文件。
         // 失败（磁盘满、权限不足、被占用）返回 false，由上层提示用户，绝不把半截文件留下。
-        private static bool WriteTextAtomic(string path, string json)
+        internal static bool WriteTextAtomic(string path, string json)
         {
             string error;
             return WriteTextAtomic(path, json, out error);
