@@ -5,7 +5,7 @@ using Xunit;
 namespace ValdeVik.Tests
 {
     /// <summary>
-    /// Tests that write under the home folder (test.runsettings points HOME at a temp folder) or change
+    /// Tests that write under the home folder (test.runsettings points HOME at a temp folder), use the stand-in or change
     /// static client state run one at a time in this collection.
     /// </summary>
     [CollectionDefinition("Home", DisableParallelization = true)]
