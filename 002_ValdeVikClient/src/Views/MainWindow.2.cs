@@ -157,7 +157,7 @@ namespace ValdeVik.Client.Views
         private void BuildChartSeries()
         {
             _series.Add(new ChartSeries { Key = "inputTokens", Name = "输入Token", Axis = "token", Brush = LineBrush(InputLineColor), Value = d => d.InputTokens });
-            _series.Add(new ChartSeries { Key = "cacheHits", Name = "缓存Token", Axis = "token", Brush = LineBrush(CacheLineColor), Value = d => d.CacheHitTokens });
+            _series.Add(new ChartSeries { Key = "cacheHits", Name = "缓存Token", Axis = "token", Brush = LineBrush(CacheLineColor), Value = d => d.CacheHits });
             _series.Add(new ChartSeries { Key = "outputTokens", Name = "输出Token", Axis = "token", Dash = "3 1.5", Brush = LineBrush(OutputLineColor), Value = d => d.OutputTokens });
         }
 

@@ -609,7 +609,7 @@ public partial class MainWindow : Window, IComponentConnector {
       }
     }
 
-    private Dictionary<string, AgentIntegration.ModelPreference> _modelPreferences {
+    private Dictionary<string, Services.AgentIntegration.ModelPreference> _modelPreferences {
       get {
         return _activeSlot.DraftPreferences;
       }
@@ -621,7 +621,7 @@ public partial class MainWindow : Window, IComponentConnector {
       }
     }
 
-    private Dictionary<string, AgentIntegration.ModelPreference> _savedModelPreferences {
+    private Dictionary<string, Services.AgentIntegration.ModelPreference> _savedModelPreferences {
       get {
         return _activeSlot.SavedPreferences;
       }

@@ -87,7 +87,7 @@ namespace ValdeVik.Client.Views
       // The 10-second cooldown disables the button. The IsEnabled check above drops clicks made
       // during that time.
       StartButtonCooldown(BtnModelRefresh, BtnModelRefreshText, 10, "s", null);
-      await LoadModelCatalogAsync(refresh: true);
+      await LoadModelCatalogAsync(announce: true);
     }
 
     private static string Pad2(int value)

@@ -610,7 +610,7 @@ namespace ValdeVik.Client.Views
                 Notify(ToastKind.Error, "网络异常，请检查网络后重试");
                 return;
             }
-            if (response.ErrorCode == "UNAUTHENTICATED")
+            if (response.ErrorCode == "AUTH_UNAUTHENTICATED")
             {
                 Notify(ToastKind.Error, "登录状态已失效，请重新登录");
                 return;

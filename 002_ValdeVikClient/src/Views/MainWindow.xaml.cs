@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Threading;
-using ValdeVik.Client.Native;
 using ValdeVik.Client.Services;
 using ValdeVik.Client.Services.AgentIntegration;
 
