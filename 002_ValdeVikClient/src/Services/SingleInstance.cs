@@ -126,8 +126,9 @@ namespace ValdeVik.Client.Services
             var app = Application.Current;
             var window = app == null ? null : app.MainWindow;
             // The window may not exist or be shown yet, for example just after startup; retries
-            // every 400 ms, up to 12 times (about 4.8 s), then gives up and resets the count.
-            if (window == null || !window.IsVisible)
+            // every 400 ms, up to 12 times (about 4.8 s), then gives up and resets the count. A
+            // window hidden to the tray is not visible but stays loaded, and is brought back below.
+            if (window == null || (!window.IsVisible && !window.IsLoaded))
             {
                 if (_activateRetries >= MaxActivateRetries)
                 {
