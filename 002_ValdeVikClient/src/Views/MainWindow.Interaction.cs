@@ -399,6 +399,12 @@ namespace ValdeVik.Client.Views
 
             if (e.Key == Key.Escape)
             {
+                // Esc on the unsaved-draft dialog cancels the leave; a leave left pending would
+                // block every later one in ResolveModelDraftBeforeLeave.
+                if (modal == DraftModal)
+                {
+                    _pendingLeaveAction = null;
+                }
                 CloseActiveModal();
                 e.Handled = true;
                 return;
