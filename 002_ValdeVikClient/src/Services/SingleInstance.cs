@@ -126,8 +126,9 @@ namespace ValdeVik.Client.Services
             var app = Application.Current;
             var window = app == null ? null : app.MainWindow;
             // The window may not exist or be shown yet, for example just after startup; retries
-            // every 400 ms, up to 12 times (about 4.8 s), then gives up and resets the count.
-            if (window == null || !window.IsVisible)
+            // every 400 ms, up to 12 times (about 4.8 s), then gives up and resets the count. The
+            // main window hidden in the tray is not visible either, and is restored at once.
+            if (window == null || (!window.IsVisible && !(window is MainWindow)))
             {
                 if (_activateRetries >= MaxActivateRetries)
                 {
