@@ -303,7 +303,8 @@ namespace ValdeVik.Client.Services
                 Mandatory = mandatory,
                 HasUpdate = Compare(latest, current) > 0,
                 SignatureStatus = SignatureStatus.Verified,
-                RequiresUpdate = mandatory || Compare(current, minimum) < 0
+                // A mandatory release binds only clients older than it; below the minimum always does.
+                RequiresUpdate = (mandatory && Compare(latest, current) > 0) || Compare(current, minimum) < 0
             };
             return true;
         }

@@ -184,7 +184,7 @@ namespace ValdeVik.Client.Services
         /// A missing or unparseable expiry gives DateTime.MaxValue, so the session never counts as
         /// expired; a local or unspecified time is converted to UTC.
         /// </summary>
-        private static DateTime ParseUtc(string raw)
+        internal static DateTime ParseUtc(string raw)
         {
             DateTime value;
             if (!string.IsNullOrEmpty(raw) && DateTime.TryParse(raw, null,
