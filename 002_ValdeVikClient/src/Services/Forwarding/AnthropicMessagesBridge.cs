@@ -203,9 +203,9 @@ namespace ValdeVik.Client.Services.Forwarding
 
         private static void FlushToolCalls(List<object> messages, List<Dictionary<string, object>> pendingCalls, List<string> pendingReasoning, string assistantContent)
         {
-            // With no pending calls, nothing is emitted and any collected reasoning is kept.
+            // With no pending calls, nothing is emitted and any collected reasoning is dropped.
             // Reasoning from an assistant message without tool calls is not sent.
-            if (pendingCalls.Count == 0) return;
+            if (pendingCalls.Count == 0) { pendingReasoning.Clear(); return; }
             var message = new Dictionary<string, object>();
             message["role"] = "assistant";
             if (!string.IsNullOrEmpty(assistantContent)) message["content"] = assistantContent;

@@ -226,6 +226,8 @@ namespace ValdeVik.Client.Services.Forwarding
                 else
                 {
                     FlushToolCalls(messages, pendingCalls, pendingReasoning, null);
+                    // A new user/system message ends the turn: reasoning no tool call took is dropped.
+                    if (!string.Equals(role, "assistant", StringComparison.Ordinal)) pendingReasoning.Clear();
                     messages.Add(ChatMessage(role, content ?? ""));
                 }
             }
