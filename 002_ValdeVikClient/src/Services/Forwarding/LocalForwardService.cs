@@ -107,6 +107,13 @@ namespace ValdeVik.Client.Services.Forwarding
                 {
                     return true;
                 }
+                // A server whose loop died may still hold the port, so it is disposed before a
+                // new one binds.
+                if (_server != null)
+                {
+                    try { _server.Dispose(); } catch (Exception) { }
+                    _server = null;
+                }
                 // The server receives delegates rather than values, so every request picks up the
                 // current map, key and route switches without restarting.
                 LocalForwardServer candidate = new LocalForwardServer(
