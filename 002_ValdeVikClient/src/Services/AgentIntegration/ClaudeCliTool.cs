@@ -159,8 +159,8 @@ namespace ValdeVik.Client.Services.AgentIntegration
             }
             if (isOneM)
             {
-                // The disable-1M flag is removed only for 1M and is not in ManagedKeys, so it is
-                // neither backed up nor removed on revert.
+                // The disable-1M flag is removed only for 1M. It is in ManagedKeys, so the user's
+                // value is backed up before this and restored on revert.
                 env.Remove(Disable1MContextKey);
             }
             string reasoning = string.IsNullOrEmpty(chosen.DefaultReasoning) ? null : chosen.DefaultReasoning.Trim();
@@ -196,8 +196,7 @@ namespace ValdeVik.Client.Services.AgentIntegration
             {
                 return AgentApplyResult.Failure("写入 settings.json 失败：" + error);
             }
-            // The chosen ID is reported in RemovedIds, so the coordinator drops it from ownership
-            // after recording it.
+            // The chosen ID is reported as written; nothing is reported removed.
             return AgentApplyResult.Success(new List<string> { chosen.Id });
         }
 
@@ -335,6 +334,7 @@ namespace ValdeVik.Client.Services.AgentIntegration
                 BaseUrlKey,
                 AuthTokenKey,
                 MaxContextKey,
+                Disable1MContextKey,
                 EffortKey,
                 ThinkingBudgetKey
             };

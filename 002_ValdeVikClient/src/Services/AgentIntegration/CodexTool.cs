@@ -235,6 +235,9 @@ internal sealed class CodexTool : IAgentTool
             {
                 string line = lines[i];
 
+                // The blank line Apply put before the provider table goes with the table.
+                if (i == scan.ProviderHeaderIndex && rebuilt.Count > 0 && rebuilt[rebuilt.Count - 1].Trim().Length == 0)
+                    rebuilt.RemoveAt(rebuilt.Count - 1);
                 if (scan.ProviderHeaderIndex >= 0 && i >= scan.ProviderHeaderIndex && i < scan.ProviderEndExclusive)
                     continue;
 
@@ -264,6 +267,9 @@ internal sealed class CodexTool : IAgentTool
                 }
                 if (rootBackup.Count > 0)
                 {
+                    // Root keys go back above the blank lines before the first header; below them,
+                    // each apply and removal would leave one more blank line above the keys.
+                    while (rootInsertAt > 0 && rebuilt[rootInsertAt - 1].Trim().Length == 0) rootInsertAt--;
                     if (rootInsertAt >= 0)
                         rebuilt.InsertRange(rootInsertAt, rootBackup);
                     else
@@ -464,6 +470,8 @@ internal sealed class CodexTool : IAgentTool
     {
         int start = FindSectionHeaderLine(lines, name);
         if (start < 0) return;
+        // The blank line Apply put before a section it created goes with the section.
+        if (start > 0 && lines[start - 1].Trim().Length == 0) start--;
         int end = lines.Count;
         for (int i = start + 1; i < lines.Count; i++)
         {

@@ -23,7 +23,7 @@ namespace ValdeVik.Client.Services.AgentIntegration
     /// 平台限制：需要 Windows 上的对应 app 已安装并实现了配置导入页；拉起失败（URL scheme 未注册 /
     /// app 拦截）不修改任何配置、仅回报失败。
     /// </summary>
-    internal abstract class DeepLinkToolBase : IAgentTool
+    internal abstract class DeepLinkToolBase : ILaunchOnlyTool
     {
         public abstract string Key { get; }
         public abstract string DisplayName { get; }
@@ -146,37 +146,13 @@ namespace ValdeVik.Client.Services.AgentIntegration
 
         private static bool UninstallEntryExists(string displayName)
         {
-            string[] uninstallPaths =
+            // The installed-programs scan is shared with InstalledAppProbe.
+            foreach (var app in InstalledAppProbe.UninstallEntries())
             {
-                "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall",
-                "Software\\WOW6432Node\\Microsoft\\Windows\\CurrentVersion\\Uninstall"
-            };
-            // Per-user and machine-wide hives, both native and 32-bit views, are scanned; this
-            // covers four locations in total.
-            foreach (var hive in new[] { Registry.CurrentUser, Registry.LocalMachine })
-            {
-                foreach (var path in uninstallPaths)
-                {
-                    try
-                    {
-                        using (var root = hive.OpenSubKey(path))
-                        {
-                            if (root == null) continue;
-                            foreach (var sub in root.GetSubKeyNames())
-                            {
-                                using (var k = root.OpenSubKey(sub))
-                                {
-                                    // DisplayName is matched case-insensitively as a substring, so
-                                    // "Chatbox" also matches a longer product name containing it.
-                                    string name = k == null ? null : Convert.ToString(k.GetValue("DisplayName"));
-                                    if (!string.IsNullOrEmpty(name) && name.IndexOf(displayName, StringComparison.OrdinalIgnoreCase) >= 0)
-                                        return true;
-                                }
-                            }
-                        }
-                    }
-                    catch (Exception) { }
-                }
+                // DisplayName is matched case-insensitively as a substring, so "Chatbox" also
+                // matches a longer product name containing it.
+                if (app.DisplayName.IndexOf(displayName, StringComparison.OrdinalIgnoreCase) >= 0)
+                    return true;
             }
             return false;
         }

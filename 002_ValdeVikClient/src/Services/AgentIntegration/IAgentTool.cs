@@ -1,5 +1,33 @@
+using System.Collections.Generic;
+
 namespace ValdeVik.Client.Services.AgentIntegration
 {
+    /// <summary>
+    /// One supported agent tool: finds its installation and writes, reverts or purges the local
+    /// forwarder's entries in the tool's own config.
+    /// </summary>
+    internal interface IAgentTool
+    {
+        /// <summary>Stable key; the state store and the views look tools up by it.</summary>
+        string Key { get; }
+        string DisplayName { get; }
+        /// <summary>Null when the tool is not installed.</summary>
+        AgentInstallInfo Detect();
+        /// <summary>Writes the entries; ownedIds are the ids an earlier Apply recorded as ours.</summary>
+        AgentApplyResult Apply(AgentInstallInfo install, IReadOnlyList<AgentModelEntry> entries, IReadOnlyCollection<string> ownedIds);
+        AgentApplyResult Revert(AgentInstallInfo install, IReadOnlyCollection<string> ownedIds);
+        /// <summary>Removes every entry of ours, whatever the recorded state says.</summary>
+        AgentApplyResult PurgeAll(AgentInstallInfo install);
+    }
+
+    /// <summary>
+    /// A tool that is only launched to import the models itself (deep link): it keeps no enabled
+    /// state, so start-up sync and refresh skip it.
+    /// </summary>
+    internal interface ILaunchOnlyTool : IAgentTool
+    {
+    }
+
     /// <summary>
     /// Describes one installation found on the machine. Each tool's <see cref="IAgentTool.Detect"/>
     /// fills in the fields it knows; unknown ones stay null and the card simply doesn't draw them.

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Text;
 using System.Web.Script.Serialization;
 
 namespace ValdeVik.Client.Services.AgentIntegration
@@ -26,20 +24,10 @@ namespace ValdeVik.Client.Services.AgentIntegration
         {
             lock (Sync)
             {
-                Dictionary<string, IntegrationRecord> states = null;
-                try
-                {
-                    if (File.Exists(AppPaths.IntegrationState))
-                    {
-                        states = new JavaScriptSerializer().Deserialize<Dictionary<string, IntegrationRecord>>(
-                            File.ReadAllText(AppPaths.IntegrationState, Encoding.UTF8));
-                    }
-                }
-                catch (Exception)
-                {
-                    // A damaged file reads as no state at all.
-                }
-                states = states ?? new Dictionary<string, IntegrationRecord>();
+                // A damaged file reads as no state at all.
+                Dictionary<string, IntegrationRecord> states =
+                    ModelsJsonDocument.ReadJsonFile<Dictionary<string, IntegrationRecord>>(AppPaths.IntegrationState)
+                    ?? new Dictionary<string, IntegrationRecord>();
                 foreach (IntegrationRecord record in states.Values)
                 {
                     if (record != null && record.OwnedIds == null) record.OwnedIds = new List<string>();

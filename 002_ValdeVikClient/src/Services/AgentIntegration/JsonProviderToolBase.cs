@@ -484,6 +484,19 @@ namespace ValdeVik.Client.Services.AgentIntegration
             };
         }
 
+        // 命令行工具的探测：给定的可执行文件候选 → 以 Key 命名的 npm 垫片与 WinGet 链接 → DetectCore 的其余步骤。
+        protected AgentInstallInfo DetectCommandTool(string configPath, params string[] binaryCandidates)
+        {
+            string local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            string appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            List<string> binaries = new List<string>(binaryCandidates)
+            {
+                Path.Combine(appData, "npm", Key + ".cmd"),
+                Path.Combine(local, "Microsoft", "WinGet", "Links", Key + ".exe"),
+            };
+            return DetectCore(binaries.ToArray(), new string[0], configPath);
+        }
+
         // 在 PATH 中查找命令名，失败返回 null。
         protected static string FindOnPath(string fileName)
         {

@@ -62,6 +62,24 @@ namespace ValdeVik.Client.Services.AgentIntegration
             return WriteTextAtomic(path, SerializePretty(entries));
         }
 
+        /// <summary>
+        /// Reads a whole JSON file as T (a state file of this client). A missing, unreadable or
+        /// damaged file gives null, which callers read as no saved state.
+        /// </summary>
+        internal static T ReadJsonFile<T>(string path) where T : class
+        {
+            try
+            {
+                return File.Exists(path)
+                    ? new JavaScriptSerializer().Deserialize<T>(File.ReadAllText(path, Encoding.UTF8))
+                    : null;
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+
         // 原子写入：先写到同目录的临时文件，再替换目标文件。
         // 失败（磁盘满、权限不足、被占用）返回 false，由上层提示用户，绝不把半截文件留下。
         internal static bool WriteTextAtomic(string path, string json)
