@@ -121,6 +121,22 @@ namespace ValdeVik.Tests
         }
 
         [Fact]
+        public void Reasonix_OnThenOff_RestoresTheUsersRootKeys()
+        {
+            HomeCollection.Reset();
+            string config = Write("{\"apiKey\":\"sk-user\",\"baseUrl\":\"https://api.deepseek.com\",\"lang\":\"zh\"}", ".reasonix", "config.json");
+
+            // The second Enable must not record our own values as the user's.
+            Assert.True(Enable("reasonix", "m1").Ok);
+            Assert.True(Enable("reasonix", "m1").Ok);
+            Assert.Equal(Forwarder, Json(config)["baseUrl"]);
+            Assert.Equal("tss-local", Json(config)["apiKey"]);
+
+            Assert.True(AgentIntegrationCoordinator.Disable(AgentToolRegistry.Find("reasonix")).Ok);
+            Assert.Equal(new Dictionary<string, object> { ["apiKey"] = "sk-user", ["baseUrl"] = "https://api.deepseek.com", ["lang"] = "zh" }, Json(config));
+        }
+
+        [Fact]
         public async Task StartupPurgeAndExitRevert_ClearOurEntriesFromEveryDetectedTool()
         {
             HomeCollection.Reset();
