@@ -99,6 +99,7 @@ namespace ValdeVik.Client.Services.AgentIntegration
             if (string.IsNullOrWhiteSpace(displayIcon)) return null;
             string path = displayIcon.Trim();
             int comma = path.LastIndexOf(',');
+            // A comma before ".exe" belongs to a folder name and is kept.
             if (comma > 0 && path.IndexOf(".exe", StringComparison.OrdinalIgnoreCase) < comma) path = path.Substring(0, comma);
             path = path.Trim().Trim('"');
             return path.Length == 0 ? null : path;
