@@ -1,6 +1,10 @@
 using System.Collections.Generic;
+using System.Net;
+using System.Net.Http;
+using System.Text;
 using System.Threading.Tasks;
 using ValdeVik.Client.Services;
+using ValdeVik.Client.Services.Forwarding;
 using Xunit;
 
 namespace ValdeVik.Tests
@@ -47,7 +51,7 @@ namespace ValdeVik.Tests
         }
 
         [Fact]
-        public async Task FetchApiKey_SetsTheKey_OrTheErrorWhenSignedOut()
+        public async Task FetchApiKey_SetsTheKeyTheForwarderServesWith_OrTheErrorWhenSignedOut()
         {
             await AccountClient.FetchApiKeyAsync();
             Assert.NotNull(AccountSession.ApiKeyError);
@@ -58,6 +62,27 @@ namespace ValdeVik.Tests
             Assert.Equal(StandIn.Server.BaseUrl, AccountSession.NewApiBaseUrl);
             Assert.Equal(StandIn.Server.State.ApiKey, AccountSession.ApiKey);
             Assert.Null(AccountSession.ApiKeyError);
+
+            // The key the start fetched is what the local forwarder then serves with.
+            Assert.True(LocalForwardService.Start());
+            try
+            {
+                var request = new HttpRequestMessage(HttpMethod.Post, "http://127.0.0.1:9317/v1/chat/completions")
+                {
+                    Content = new StringContent("{\"model\":\"m\",\"messages\":[{\"role\":\"user\",\"content\":\"ping from start\"}]}", Encoding.UTF8, "application/json")
+                };
+                request.Headers.TryAddWithoutValidation("Authorization", "Bearer tss-local");
+                using (var http = new HttpClient(new HttpClientHandler { UseProxy = false }))
+                {
+                    HttpResponseMessage reply = await http.SendAsync(request);
+                    Assert.Equal(HttpStatusCode.OK, reply.StatusCode);
+                    Assert.Contains("ping from start", await reply.Content.ReadAsStringAsync());
+                }
+            }
+            finally
+            {
+                LocalForwardService.Stop();
+            }
         }
 
         [Fact]

@@ -1,10 +1,10 @@
 namespace ValdeVik.Client.Services
 {
     /// <summary>
-    /// 客户端内存态账号会话：仅当前进程生命周期有效、绝不落盘。
+    /// 客户端内存态账号会话：本类只在当前进程内存里持有会话。
     ///
-    /// AccessToken 只驻留本进程内存：不持久化、不进日志、不进诊断包；
-    /// 退出客户端即失效，下次启动必须重新登录。
+    /// AccessToken 不进日志、不进诊断包；登录成功时由 SessionStore 以当前 Windows 用户加密落盘，
+    /// 下次启动据此恢复会话（过期则重新登录）。
     /// </summary>
     internal static class AccountSession
     {
