@@ -74,9 +74,11 @@ namespace ValdeVik.Client
             {
                 return false;
             }
-            if (result.Status == ClientUpdateStatus.MandatoryUpdate)
+            // A mandatory update that failed to download or start keeps the gate closed too.
+            if (result.Status == ClientUpdateStatus.MandatoryUpdate
+                || (result.Status == ClientUpdateStatus.UpdateFailed && result.Manifest != null && result.Manifest.RequiresUpdate))
             {
-                MessageBox.Show(result.Message, "Token超充站", MessageBoxButton.OK, MessageBoxImage.Warning);
+                MessageBox.Show("当前版本必须更新后才能使用。\n" + result.Message, "Token超充站", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return false;
             }
             return true;
