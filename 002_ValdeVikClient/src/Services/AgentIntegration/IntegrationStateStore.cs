@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Web.Script.Serialization;
 
 namespace ValdeVik.Client.Services.AgentIntegration
 {
@@ -60,15 +59,7 @@ namespace ValdeVik.Client.Services.AgentIntegration
         {
             lock (Sync)
             {
-                Dictionary<string, IntegrationRecord> states = Load();
-                IntegrationRecord record;
-                if (!states.TryGetValue(key, out record) || record == null)
-                {
-                    record = new IntegrationRecord();
-                    states[key] = record;
-                }
-                change(record);
-                ModelsJsonDocument.WriteTextAtomic(AppPaths.IntegrationState, new JavaScriptSerializer().Serialize(states));
+                ModelsJsonDocument.UpdateRecord(AppPaths.IntegrationState, key, change);
             }
         }
     }

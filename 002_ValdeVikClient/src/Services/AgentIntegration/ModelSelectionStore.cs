@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Web.Script.Serialization;
 
 namespace ValdeVik.Client.Services.AgentIntegration
 {
@@ -89,15 +88,7 @@ namespace ValdeVik.Client.Services.AgentIntegration
         {
             lock (Sync)
             {
-                Dictionary<string, Record> records = Load();
-                Record record;
-                if (!records.TryGetValue(key, out record) || record == null)
-                {
-                    record = new Record();
-                    records[key] = record;
-                }
-                change(record);
-                ModelsJsonDocument.WriteTextAtomic(AppPaths.ModelSelection, new JavaScriptSerializer().Serialize(records));
+                ModelsJsonDocument.UpdateRecord(AppPaths.ModelSelection, key, change);
             }
         }
     }

@@ -80,6 +80,23 @@ namespace ValdeVik.Client.Services.AgentIntegration
             }
         }
 
+        /// <summary>
+        /// Changes one keyed record of a state file (a JSON object of records), creating the record
+        /// when missing, and writes the file back atomically. Callers hold their store's lock.
+        /// </summary>
+        internal static void UpdateRecord<T>(string path, string key, Action<T> change) where T : class, new()
+        {
+            Dictionary<string, T> records = ReadJsonFile<Dictionary<string, T>>(path) ?? new Dictionary<string, T>();
+            T record;
+            if (!records.TryGetValue(key, out record) || record == null)
+            {
+                record = new T();
+                records[key] = record;
+            }
+            change(record);
+            WriteTextAtomic(path, new JavaScriptSerializer().Serialize(records));
+        }
+
         // 原子写入：先写到同目录的临时文件，再替换目标文件。
         // 失败（磁盘满、权限不足、被占用）返回 false，由上层提示用户，绝不把半截文件留下。
         internal static bool WriteTextAtomic(string path, string json)
