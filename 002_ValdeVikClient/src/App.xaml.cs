@@ -38,13 +38,16 @@ namespace ValdeVik.Client
                 return;
             }
 
-            if (!AccountClient.RestoreSession() && new LoginWindow().ShowDialog() != true)
+            // A saved session that the middleware refuses is cleared by the key fetch: sign in as on a first start.
+            if (!(AccountClient.RestoreSession() && await AccountClient.FetchApiKeyAsync()))
             {
-                Quit();
-                return;
+                if (new LoginWindow().ShowDialog() != true)
+                {
+                    Quit();
+                    return;
+                }
+                await AccountClient.FetchApiKeyAsync();
             }
-
-            await AccountClient.FetchApiKeyAsync();
 
             var main = new MainWindow(AccountSession.Username);
             MainWindow = main;

@@ -51,6 +51,17 @@ namespace ValdeVik.Tests
         }
 
         [Fact]
+        public async Task FetchApiKey_ASavedSessionTheMiddlewareRefuses_IsClearedAndNotRestoredAgain()
+        {
+            // A token the stand-in never issued, as after the server forgot it or a password change elsewhere.
+            SessionStore.Save(new StoredSession { AccessToken = "tok-refused", Username = StandIn.Username, ExpiresAtUtc = System.DateTime.UtcNow.AddDays(1) });
+            Assert.True(AccountClient.RestoreSession());
+            Assert.False(await AccountClient.FetchApiKeyAsync());
+            Assert.False(AccountSession.IsAuthenticated);
+            Assert.False(AccountClient.RestoreSession());
+        }
+
+        [Fact]
         public async Task FetchApiKey_SetsTheKeyTheForwarderServesWith_OrTheErrorWhenSignedOut()
         {
             await AccountClient.FetchApiKeyAsync();

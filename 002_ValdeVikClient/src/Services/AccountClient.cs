@@ -59,8 +59,12 @@ namespace ValdeVik.Client.Services
             return true;
         }
 
-        /// <summary>GET /api/v1/me/api-key: the upstream base URL and key for the forwarder.</summary>
-        public static async Task FetchApiKeyAsync()
+        /// <summary>
+        /// GET /api/v1/me/api-key: the upstream base URL and key for the forwarder. False when the
+        /// middleware refused the session (AUTH_UNAUTHENTICATED): the saved session and AccountSession
+        /// are then cleared, so the next start signs in again.
+        /// </summary>
+        public static async Task<bool> FetchApiKeyAsync()
         {
             ApiResponse response = await ApiClient.GetAsync("/api/v1/me/api-key", AccountSession.AccessToken).ConfigureAwait(false);
             string baseUrl = ApiResponse.Text(response.Data, "base_url");
@@ -68,11 +72,18 @@ namespace ValdeVik.Client.Services
             if (response.Ok && !string.IsNullOrEmpty(baseUrl) && !string.IsNullOrEmpty(apiKey))
             {
                 AccountSession.SetApiKey(baseUrl, apiKey);
-                return;
+                return true;
+            }
+            bool refused = response.ErrorCode == "AUTH_UNAUTHENTICATED";
+            if (refused)
+            {
+                SessionStore.Clear();
+                AccountSession.Clear();
             }
             AccountSession.SetApiKeyError(response.IsUnreachable ? "无法连接服务器，API Key 未能获取。"
                 : !response.Ok ? response.ErrorMessage ?? "API Key 获取失败（HTTP " + response.StatusCode + "）。"
                 : "API Key 下发内容不完整。");
+            return !refused;
         }
 
         /// <summary>GET /api/v1/me/balance; data.points is the balance in points.</summary>

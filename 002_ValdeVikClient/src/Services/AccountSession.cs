@@ -4,7 +4,7 @@ namespace ValdeVik.Client.Services
     /// 客户端内存态账号会话：本类只在当前进程内存里持有会话。
     ///
     /// AccessToken 不进日志、不进诊断包；登录成功时由 SessionStore 以当前 Windows 用户加密落盘，
-    /// 下次启动据此恢复会话（过期则重新登录）。
+    /// 下次启动据此恢复会话（过期或被中间件拒绝则重新登录）。
     /// </summary>
     internal static class AccountSession
     {

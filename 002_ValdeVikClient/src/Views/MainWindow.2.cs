@@ -7,6 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
+using ValdeVik.Client.Services;
 using WpfCursors = System.Windows.Input.Cursors;
 using WpfColor = System.Windows.Media.Color;
 using WpfColors = System.Windows.Media.Colors;
@@ -101,9 +102,17 @@ namespace ValdeVik.Client.Views
             InitializeAgentCards();
 
             // Balance polls every 30 seconds; the first fetch is forced from Loaded, and
-            // activation may refresh again through RefreshBalanceOnActivation.
+            // activation may refresh again through RefreshBalanceOnActivation. The same tick
+            // fetches the forwarder's API key again until it has arrived.
             _balanceTimer.Interval = TimeSpan.FromSeconds(30);
-            _balanceTimer.Tick += (s, e) => RefreshBalance(false);
+            _balanceTimer.Tick += (s, e) =>
+            {
+                RefreshBalance(false);
+                if (!AccountSession.HasApiKey)
+                {
+                    AccountClient.FetchApiKeyAsync();
+                }
+            };
             _balanceTimer.Start();
 
             // 用量数据较重、变化不如余额频繁，3 分钟静默刷新一次。
