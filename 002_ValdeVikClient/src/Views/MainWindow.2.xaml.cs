@@ -219,9 +219,11 @@ namespace ValdeVik.Client.Views
             ModelSelectionSlot slot = _activeSlot;
             slot.DraftUnchecked = new HashSet<string>(slot.SavedUnchecked, StringComparer.Ordinal);
             slot.DraftPreferences = ClonePreferences(slot.SavedPreferences);
+            slot.DraftSelected = slot.SavedSelected;
             slot.Dirty = false;
             ApplyPreferencesToModels();
             RenderModels();
+            SyncForwardRouteMap();
         }
 
         /// <summary>
