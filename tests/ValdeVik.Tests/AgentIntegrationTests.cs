@@ -236,7 +236,7 @@ namespace ValdeVik.Tests
         }
 
         [Fact]
-        public void Codex_EachStartupSync_LeavesConfigTomlAsItWas()
+        public void Codex_ReapplyAndEachStartupSync_LeaveConfigTomlAsItWas()
         {
             HomeCollection.Reset();
             const string original = "model = \"gpt-5\"\n\n[features]\nweb_search = true\n";
@@ -245,7 +245,11 @@ namespace ValdeVik.Tests
             for (int i = 0; i < 2; i++)
             {
                 Assert.True(Enable("codex", "m1").Ok);
-                Assert.Contains("model_provider = \"tss-local\"", File.ReadAllText(config));
+                string once = File.ReadAllText(config);
+                Assert.Contains("model_provider = \"tss-local\"", once);
+                // Applying again while on (a save or switch-on) leaves the file as applying once did.
+                Assert.True(Enable("codex", "m1").Ok);
+                Assert.Equal(once, File.ReadAllText(config));
                 AgentIntegrationCoordinator.PurgeStaleOnStartup();
             }
 

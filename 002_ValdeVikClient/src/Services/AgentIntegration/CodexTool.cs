@@ -120,8 +120,11 @@ internal sealed class CodexTool : IAgentTool
             {
                 string line = lines[i];
 
-                // The whole old tss-local table is skipped and rewritten at the end; only its
-                // foreign lines are set aside to append again.
+                // The whole old tss-local table, with the blank line an earlier apply put before
+                // it, is skipped and rewritten at the end; only its foreign lines are set aside to
+                // append again.
+                if (i == scan.ProviderHeaderIndex && rebuilt.Count > 0 && rebuilt[rebuilt.Count - 1].Trim().Length == 0)
+                    rebuilt.RemoveAt(rebuilt.Count - 1);
                 if (scan.ProviderHeaderIndex >= 0 && i >= scan.ProviderHeaderIndex && i < scan.ProviderEndExclusive)
                 {
                     if (scan.ForeignProviderLines.Contains(i))
