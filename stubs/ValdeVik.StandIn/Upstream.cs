@@ -51,7 +51,9 @@ namespace ValdeVik.StandIn
                 input += Words(texts[i]);
             }
             int output = Words(answer);
-            _state.Record(model, input, cache, output);
+            // The ledger keeps the non-cached input apart from the cache; the wire usage below reports
+            // the whole prompt with the cached part inside it, as OpenAI-style usage does.
+            _state.Record(model, input - cache, cache, output);
             string id = (chat ? "chatcmpl-" : "resp_") + System.Threading.Interlocked.Increment(ref _serial);
             bool stream = request.TryGetValue("stream", out object s) && s is bool && (bool)s;
             if (chat && stream) ChatStream(context.Response, request, id, model, answer, input, cache, output);

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -112,7 +114,16 @@ namespace ValdeVik.Tests
             string token = await SignIn();
             string model = "usage-" + Guid.NewGuid().ToString("N");
             StandIn.Server.State.Record(model, 1000, 200, 300);
-            StandIn.Server.State.Record(model, 500, 0, 100);
+            // A served call whose two earlier messages (5 words) are the cached prefix: 4 words of new input, 6 of output.
+            await AccountClient.FetchApiKeyAsync();
+            using (var http = new HttpClient(new HttpClientHandler { UseProxy = false }))
+            {
+                http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", AccountSession.ApiKey);
+                string body = "{\"model\":\"" + model + "\",\"messages\":[{\"role\":\"user\",\"content\":\"a b c\"},"
+                    + "{\"role\":\"assistant\",\"content\":\"d e\"},{\"role\":\"user\",\"content\":\"f g h i\"}]}";
+                var reply = await http.PostAsync(AccountSession.NewApiBaseUrl + "/v1/chat/completions", new StringContent(body, Encoding.UTF8, "application/json"));
+                Assert.Equal(HttpStatusCode.OK, reply.StatusCode);
+            }
             foreach (var period in new[] { Tuple.Create("today", 24), Tuple.Create("7", 7), Tuple.Create("30", 30) })
             {
                 DateTime now = DateTime.UtcNow;
@@ -121,7 +132,7 @@ namespace ValdeVik.Tests
                 Assert.Equal(period.Item2, slots.Count);
                 UsagePeriodSlot used = Assert.Single(slots, s => s.HasData);
                 UsageRow row = Assert.Single(used.Rows);
-                Assert.Equal(new long[] { 1500, 200, 400, 2 }, new long[] { row.InputTokens, row.CacheTokens, row.OutputTokens, row.RequestCount });
+                Assert.Equal(new long[] { 1004, 205, 306, 2 }, new long[] { row.InputTokens, row.CacheTokens, row.OutputTokens, row.RequestCount });
                 Assert.Equal("0.01", UsageClient.FormatPoints(row.QuotaConsumed, data.QuotaPerPoint));
             }
         }
