@@ -20,6 +20,7 @@ using System.Windows.Resources;
 using Microsoft.Win32;
 using System.Text.RegularExpressions;
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using ValdeVik.Client;
 using ValdeVik.Client.Services;
 
@@ -723,8 +724,13 @@ namespace ValdeVik.Client.Services
                 {
                     return false;
                 }
-                // Only the embedded signer certificate's thumbprint is compared. An unsigned file
-                // throws here, and the method returns false.
+                // Windows checks the file's Authenticode signature and chain first; then the signer
+                // certificate's thumbprint is compared. An unsigned file throws here, and the method
+                // returns false.
+                if (!AuthenticodeSignatureIsValid(path))
+                {
+                    return false;
+                }
                 using (var certificate = new X509Certificate2(X509Certificate.CreateFromSignedFile(path)))
                 {
                     foreach (var thumbprint in UpdaterCertificateThumbprints)
@@ -742,6 +748,56 @@ namespace ValdeVik.Client.Services
             {
                 return false;
             }
+        }
+
+        private static bool AuthenticodeSignatureIsValid(string path)
+        {
+            var file = new WinTrustFileInfo { cbStruct = Marshal.SizeOf(typeof(WinTrustFileInfo)), pcwszFilePath = path };
+            IntPtr filePtr = Marshal.AllocHGlobal(file.cbStruct);
+            try
+            {
+                Marshal.StructureToPtr(file, filePtr, false);
+                // No UI, no revocation check, a file subject, state action ignore.
+                var data = new WinTrustData { cbStruct = Marshal.SizeOf(typeof(WinTrustData)), dwUIChoice = 2, dwUnionChoice = 1, pFile = filePtr };
+                return WinVerifyTrust(IntPtr.Zero, WinTrustActionGenericVerifyV2, ref data) == 0;
+            }
+            finally
+            {
+                Marshal.DestroyStructure(filePtr, typeof(WinTrustFileInfo));
+                Marshal.FreeHGlobal(filePtr);
+            }
+        }
+
+        private static readonly Guid WinTrustActionGenericVerifyV2 = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+
+        [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+        private static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid action, ref WinTrustData data);
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct WinTrustFileInfo
+        {
+            public int cbStruct;
+            public string pcwszFilePath;
+            public IntPtr hFile;
+            public IntPtr pgKnownSubject;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct WinTrustData
+        {
+            public int cbStruct;
+            public IntPtr pPolicyCallbackData;
+            public IntPtr pSIPClientData;
+            public int dwUIChoice;
+            public int fdwRevocationChecks;
+            public int dwUnionChoice;
+            public IntPtr pFile;
+            public int dwStateAction;
+            public IntPtr hWVTStateData;
+            public IntPtr pwszURLReference;
+            public int dwProvFlags;
+            public int dwUIContext;
+            public IntPtr pSignatureSettings;
         }
 
         private static readonly string[] UpdaterCertificateThumbprints = new[]
