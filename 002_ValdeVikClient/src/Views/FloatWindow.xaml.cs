@@ -74,6 +74,9 @@ namespace ValdeVik.Client.Views
             Height = dipHeight;
             MinHeight = dipHeight;
             MaxHeight = dipHeight;
+            // The grid's fixed sizes are physical pixels too, so it shrinks by the same scale and
+            // fits the window.
+            LayoutGrid.LayoutTransform = new ScaleTransform(1.0 / scaleX, 1.0 / scaleY);
         }
 
         internal static Point TargetPosition(Size size)
