@@ -441,7 +441,7 @@ public partial class MainWindow : Window, IComponentConnector {
         : time.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
       grid.Children.Add(MakeCell(timeText, 0, 11, _mutedBrush, TextAlignment.Left, FontWeights.Normal));
       grid.Children.Add(MakeCell(ChannelLabel(order.Channel), 2, 11, _mutedBrush, TextAlignment.Left, FontWeights.Normal));
-      grid.Children.Add(MakeCell("+" + FormatCredit(order.TotalPoints), 4, ChartTop, _textBrush, TextAlignment.Right, FontWeights.SemiBold));
+      grid.Children.Add(MakeCell("+" + FormatCredit(order.TotalPoints), 4, 12, _textBrush, TextAlignment.Right, FontWeights.SemiBold));
       // A zero-fen order, such as a new-user gift, shows ¥0 whatever amount text the server sent.
       var price = order.AmountCNYFen == 0 ? "¥0" : ("¥" + order.AmountCNY);
       grid.Children.Add(MakeCell(price, 6, 11, _mutedBrush, TextAlignment.Right, FontWeights.Normal));

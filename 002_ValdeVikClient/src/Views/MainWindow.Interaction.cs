@@ -279,7 +279,7 @@ namespace ValdeVik.Client.Views
             labelPanel.Children.Add(new TextBlock
             {
                 Text = label,
-                FontSize = ChartTop,
+                FontSize = 12,
                 Foreground = summary ? _tooltipSummaryLabelBrush : _tooltipLabelBrush,
                 FontWeight = summary ? FontWeights.SemiBold : FontWeights.Normal,
                 Margin = new Thickness(markerColor != null ? 6 : 0, 0d, 0d, 0d),
