@@ -185,8 +185,9 @@ namespace ValdeVik.Client.Views
             var ui = FindByToggle(toggle);
             if (ui == null) return;
 
-            // With no installed target, the toggle is dropped and nothing is written or removed.
-            if (InstalledTargets(ui).Count == 0)
+            // With no installed target, turning on is dropped and nothing is written; turning off
+            // still cleans up what was written before the tool was uninstalled.
+            if (toggle.IsChecked == true && InstalledTargets(ui).Count == 0)
             {
                 SetToggleQuietly(ui, false);
                 Notify(ToastKind.Warning, "本机未检测到 " + ui.Label + "，无法开启路由。");
