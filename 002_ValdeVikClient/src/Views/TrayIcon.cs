@@ -184,6 +184,8 @@ namespace ValdeVik.Client.Views
             // Hidden before disposing so the tray does not keep a stale icon until the mouse
             // passes over it.
             _notifyIcon.Visible = false;
+            // NotifyIcon does not dispose the menu it is handed, so its handle and items go here.
+            _notifyIcon.ContextMenuStrip.Dispose();
             _notifyIcon.Dispose();
             // SystemIcons.Application is a process-wide shared instance; disposing it would break
             // every other user.
