@@ -239,7 +239,8 @@ namespace ValdeVik.Tests
         public void Codex_ReapplyAndEachStartupSync_LeaveConfigTomlAsItWas()
         {
             HomeCollection.Reset();
-            const string original = "model = \"gpt-5\"\n\n[features]\nweb_search = true\n";
+            // The [features] header carries a trailing space.
+            const string original = "model = \"gpt-5\"\n\n[features] \nweb_search = true\n";
             string config = Write(original, ".codex", "config.toml");
 
             for (int i = 0; i < 2; i++)
@@ -247,6 +248,8 @@ namespace ValdeVik.Tests
                 Assert.True(Enable("codex", "m1").Ok);
                 string once = File.ReadAllText(config);
                 Assert.Contains("model_provider = \"tss-local\"", once);
+                Assert.Contains("[features] \napi_key_model_discovery = true\nweb_search = true\n", once);
+                Assert.Single(once.Split('\n'), line => line.StartsWith("[features]", StringComparison.Ordinal));
                 // Applying again while on (a save or switch-on) leaves the file as applying once did.
                 Assert.True(Enable("codex", "m1").Ok);
                 Assert.Equal(once, File.ReadAllText(config));
@@ -255,5 +258,6 @@ namespace ValdeVik.Tests
 
             Assert.Equal(original, File.ReadAllText(config));
         }
+
     }
 }

@@ -132,7 +132,7 @@ internal sealed class CodexTool : IAgentTool
                     continue;
                 }
 
-                string trimmed = line.TrimStart();
+                string trimmed = line.Trim();
                 bool isSectionHeader = trimmed.StartsWith("[", StringComparison.Ordinal);
                 if (isSectionHeader)
                 {
@@ -219,7 +219,7 @@ internal sealed class CodexTool : IAgentTool
 
         var lines = TryReadLines(install.ConfigPath);
         if (lines == null)
-            return AgentApplyResult.Success(new List<string>());
+            return AgentApplyResult.Failure("Codex 的 config.toml 无法读取，已跳过（未改动文件）。");
 
         var scan = ScanToml(lines);
         // When the root provider is not ours, the file is left untouched and nothing is reported
