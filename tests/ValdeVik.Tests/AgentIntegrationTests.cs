@@ -259,5 +259,18 @@ namespace ValdeVik.Tests
             Assert.Equal(original, File.ReadAllText(config));
         }
 
+        [Fact]
+        public void Cline_CatalogNotAnObject_TheUsersProviderEntryComesBack()
+        {
+            HomeCollection.Reset();
+            string providers = Write("{\"providers\":{\"openai-compatible\":{\"settings\":{\"baseUrl\":\"https://user.example/v1\"}}}}",
+                ".cline", "data", "settings", "providers.json");
+            Write("[]", ".cline", "data", "settings", "models.json");
+
+            // providers.json is already written when the catalog turns out not to be an object.
+            Assert.False(Enable("cline", "m1").Ok);
+            AgentIntegrationCoordinator.PurgeStaleOnStartup();
+            Assert.Equal("https://user.example/v1", At(At(Json(providers)["providers"], "openai-compatible"), "settings")["baseUrl"]);
+        }
     }
 }

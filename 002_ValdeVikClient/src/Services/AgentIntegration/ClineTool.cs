@@ -191,7 +191,8 @@ namespace ValdeVik.Client.Services.AgentIntegration
 
             Dictionary<string, string> backups = IntegrationStateStore.Get(Key).Backup;
             // Backups are copied into a working dictionary so a failed write leaves the stored
-            // backups untouched. They are persisted only after both files have been written.
+            // backups untouched. They are persisted once providers.json has been written, and
+            // again after models.json.
             Dictionary<string, string> workingBackups = new Dictionary<string, string>(StringComparer.Ordinal);
             if (backups != null)
             {
@@ -249,11 +250,13 @@ namespace ValdeVik.Client.Services.AgentIntegration
                 // 缺少 version 时补上 version 与 modes。
                 EnsureFreshSkeleton(pRoot, true);
                 // providers.json is written before models.json is read. A failure on the catalog
-                // therefore returns an error after providers.json has already changed.
+                // therefore returns an error after providers.json has already changed, so the
+                // user's original entry is saved first.
                 if (!ModelsJsonDocument.TryWriteObjectRoot(providersPath, pRoot, out pErr))
                 {
                     return AgentApplyResult.Failure(pErr);
                 }
+                if (backupDirty) IntegrationStateStore.SaveBackup(Key, workingBackups);
 
                 // --- ② models.json（catalog）：providers.openai-compatible.provider + 模型清单 ---
                 List<KeyValuePair<string, object>> mRoot;
@@ -284,8 +287,8 @@ namespace ValdeVik.Client.Services.AgentIntegration
                 }
 
                 // This point is reached only when both writes succeeded. An exception thrown
-                // earlier, including the non-object error from TakeOrCreateMap, returns Failure
-                // before any backup is saved.
+                // before providers.json was written, including the non-object error from
+                // TakeOrCreateMap, returns Failure before any backup is saved.
                 if (backupDirty) IntegrationStateStore.SaveBackup(Key, workingBackups);
             }
             catch (Exception ex)
@@ -323,38 +326,42 @@ namespace ValdeVik.Client.Services.AgentIntegration
             // key and only when the entry in the file is still ours.
             Dictionary<string, string> backup = IntegrationStateStore.Get(Key).Backup;
 
-            StripEntry(ProvidersPath(), "providers", ProviderId, IsOurs, backup, "providers:openai-compatible");
+            bool stripped = StripEntry(ProvidersPath(), "providers", ProviderId, IsOurs, backup, "providers:openai-compatible");
 
-            StripEntry(CatalogPath(), "providers", ProviderId, LooksLikeOurs, backup, "catalog:openai-compatible");
+            stripped &= StripEntry(CatalogPath(), "providers", ProviderId, LooksLikeOurs, backup, "catalog:openai-compatible");
 
             // 清理历史残留：旧 tss-local（指向 /v1）。
-            StripEntry(ProvidersPath(), "providers", LegacyProviderId, IsLegacyOurs, backup, "providers:tss-local");
-            StripEntry(CatalogPath(), "providers", LegacyProviderId, LooksLikeLegacyOurs, backup, "catalog:tss-local");
+            stripped &= StripEntry(ProvidersPath(), "providers", LegacyProviderId, IsLegacyOurs, backup, "providers:tss-local");
+            stripped &= StripEntry(CatalogPath(), "providers", LegacyProviderId, LooksLikeLegacyOurs, backup, "catalog:tss-local");
 
-            // The backup is cleared whenever it held anything, even if a strip failed silently or
-            // found no entry of ours. Later removals then have nothing to restore.
+            // A file that could not be read, parsed or written back keeps the backup, so a later
+            // removal can still restore from it.
+            if (!stripped) return AgentApplyResult.Failure("清理 " + DisplayName + " 配置失败：配置文件无法读取、不是合法的 JSON 对象或无法写回。");
+
+            // The backup is cleared whenever it held anything, even if a strip found no entry of
+            // ours. Later removals then have nothing to restore.
             if (backup != null && backup.Count > 0) IntegrationStateStore.SaveBackup(Key, null);
 
             return AgentApplyResult.Success(new List<string>());
         }
 
         /// <summary>
-        /// This is best effort. Read, parse and write errors are swallowed, and the file is
+        /// Returns false when the file cannot be read, parsed or written back. The file is
         /// rewritten only after one of our entries was removed.
         /// </summary>
-        private static void StripEntry(string path, string mapKey, string entryId,
+        private static bool StripEntry(string path, string mapKey, string entryId,
             Func<object, bool> isOurs, Dictionary<string, string> backup, string backupKey)
         {
             try
             {
                 List<KeyValuePair<string, object>> root;
                 string err;
-                if (!TryReadRoot(path, out root, out err)) return;
+                if (!TryReadRoot(path, out root, out err)) return false;
 
                 Dictionary<string, object> map = FindValue(root, mapKey) as Dictionary<string, object>;
                 // An entry that has been edited to point elsewhere no longer matches isOurs, so it
                 // is left alone and its backup is not restored.
-                if (map == null || !map.ContainsKey(entryId) || !isOurs(map[entryId])) return;
+                if (map == null || !map.ContainsKey(entryId) || !isOurs(map[entryId])) return true;
                 map.Remove(entryId);
 
                 string original;
@@ -374,9 +381,9 @@ namespace ValdeVik.Client.Services.AgentIntegration
                     if (restored != null) map[entryId] = restored;
                 }
 
-                TryWriteObjectRoot(path, root);
+                return TryWriteObjectRoot(path, root);
             }
-            catch (Exception) { }
+            catch (Exception) { return false; }
         }
 
         private static Dictionary<string, object> BuildConnection()
@@ -523,10 +530,10 @@ namespace ValdeVik.Client.Services.AgentIntegration
             return true;
         }
 
-        private static void TryWriteObjectRoot(string path, List<KeyValuePair<string, object>> root)
+        private static bool TryWriteObjectRoot(string path, List<KeyValuePair<string, object>> root)
         {
             string ignored;
-            ModelsJsonDocument.TryWriteObjectRoot(path, root, out ignored);
+            return ModelsJsonDocument.TryWriteObjectRoot(path, root, out ignored);
         }
         // 找到（没有就新建）root 下名为 mapKey 的对象；若存在但不是对象就抛错
         private static Dictionary<string, object> TakeOrCreateMap(List<KeyValuePair<string, object>> root, string mapKey)
