@@ -153,7 +153,7 @@ internal sealed class CodeBuddyTool : IAgentTool
 
         // Runs before Models is replaced because it looks only at OtherKeys, not at the records
         // being merged.
-        SyncAvailableModels(document, entries, ownedIds);
+        SyncAvailableModels(document, entries, ownedIds != null && ownedIds.Count > 0 ? ownedIds : removed);
         document.Models = merged;
 
         if (!ModelsJsonDocument.TryWriteNested(install.ConfigPath, document))
@@ -196,7 +196,7 @@ internal sealed class CodeBuddyTool : IAgentTool
 
         // availableModels is edited in memory here but written only when at least one record was
         // removed.
-        SyncAvailableModels(document, null, ownedIds);
+        SyncAvailableModels(document, null, ownedIds != null && ownedIds.Count > 0 ? ownedIds : removed);
 
         if (removed.Count == 0)
             return AgentApplyResult.Success(removed);
@@ -229,6 +229,8 @@ internal sealed class CodeBuddyTool : IAgentTool
             document.Models.RemoveAt(i);
             if (id != null) purged.Add(id);
         }
+
+        SyncAvailableModels(document, null, purged);
 
         if (purged.Count == 0)
             return AgentApplyResult.Success(new List<string>(), purged);
