@@ -219,7 +219,7 @@ namespace ValdeVik.Client.Services.AgentIntegration
             List<KeyValuePair<string, object>> root = ModelsJsonDocument.TryReadObjectRoot(install.ConfigPath);
             if (root == null)
             {
-                return AgentApplyResult.Success(new List<string>());
+                return AgentApplyResult.Failure("Claude Code 的 settings.json 无法解析，已跳过（未改动文件）。");
             }
             Dictionary<string, object> env;
             if (!TryFindEnv(root, out env))
