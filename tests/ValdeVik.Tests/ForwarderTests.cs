@@ -86,6 +86,33 @@ namespace ValdeVik.Tests
             return new object[] { new Dictionary<string, object> { { "role", "user" }, { "content", text } } };
         }
 
+        /// <summary>Chat deltas as a thinking model streams them: a split close tag, then two parallel tool calls.</summary>
+        private static readonly string[] ChatDeltas =
+        {
+            @"{""content"":""<think>hmm</thi""}", @"{""content"":""nk>Hi""}",
+            @"{""tool_calls"":[{""index"":0,""id"":""a"",""function"":{""name"":""ls"",""arguments"":""{}""}}]}",
+            @"{""tool_calls"":[{""index"":1,""id"":""b"",""function"":{""name"":""pwd"",""arguments"":""{}""}}]}"
+        };
+
+        /// <summary>What a stream converter writes for ChatDeltas, each sent in its own read.</summary>
+        private static string Convert(Func<byte[], int, byte[]> push, Func<byte[]> finish)
+        {
+            var sse = new StringBuilder();
+            foreach (string delta in ChatDeltas)
+            {
+                byte[] chunk = Encoding.UTF8.GetBytes("data: {\"choices\":[{\"delta\":" + delta + "}]}\n\n");
+                sse.Append(Encoding.UTF8.GetString(push(chunk, chunk.Length)));
+            }
+            return sse.Append(Encoding.UTF8.GetString(finish())).ToString();
+        }
+
+        private static string Joined(IEnumerable<Dictionary<string, object>> events, Func<Dictionary<string, object>, object> part)
+        {
+            var text = new StringBuilder();
+            foreach (var e in events) text.Append(part(e));
+            return text.ToString();
+        }
+
         [Fact]
         public void ClaudeCode_Messages_ReachUpstreamAsChatWithRouteModel()
         {
@@ -250,6 +277,27 @@ namespace ValdeVik.Tests
 
             // Reasoning stays with the tool call of its own turn, even past that turn's text.
             Assert.Equal("new", ((Dictionary<string, object>)messages[3])["reasoning_content"]);
+        }
+
+        [Fact]
+        public void AnthropicBridge_Stream_SplitCloseTagAndParallelToolCalls()
+        {
+            var converter = new AnthropicMessagesBridge.ChatSseToMessages();
+            var deltas = Events(Convert(converter.PushBytes, converter.Finish), "content_block_delta");
+
+            string Part(string field) => Joined(deltas, e => ((Dictionary<string, object>)e["delta"]).TryGetValue(field, out object part) ? part : null);
+            Assert.Equal("hmm", Part("thinking"));
+            Assert.Equal("Hi", Part("text"));
+        }
+
+        [Fact]
+        public void ResponsesBridge_Stream_SplitCloseTagAndParallelToolCalls()
+        {
+            var converter = new ResponsesChatBridge.ChatSseToResponses();
+            string sse = Convert(converter.PushBytes, converter.Finish);
+
+            Assert.Equal("hmm", Joined(Events(sse, "response.reasoning_summary_text.delta"), e => e["delta"]));
+            Assert.Equal("Hi", Joined(Events(sse, "response.output_text.delta"), e => e["delta"]));
         }
     }
 }

@@ -522,11 +522,13 @@ namespace ValdeVik.Client.Services.Forwarding
                 if (buffered.StartsWith("<think>", StringComparison.Ordinal)) buffered = buffered.Substring("<think>".Length);
                 int close = buffered.IndexOf("</think>", StringComparison.Ordinal);
                 // No closing tag has been seen yet, so everything buffered is streamed as thinking
-                // at once. A "</think>" split across two deltas is therefore not recognised, and
-                // its first half goes out as thinking text.
+                // at once, except a tail that may begin a "</think>" split across two deltas, such
+                // as "</thi", which stays buffered until the next delta completes or breaks it.
                 if (close < 0)
                 {
-                    if (buffered.Length > 0) { _thinkingText.Append(buffered); PushThinkingDelta(buffered, output); _thinkBuffer.Clear(); }
+                    int hold = Math.Min(buffered.Length, "</think>".Length - 1);
+                    while (hold > 0 && !"</think>".StartsWith(buffered.Substring(buffered.Length - hold), StringComparison.Ordinal)) hold--;
+                    if (buffered.Length > hold) { string ready = buffered.Substring(0, buffered.Length - hold); _thinkingText.Append(ready); PushThinkingDelta(ready, output); _thinkBuffer.Remove(0, _thinkBuffer.Length - hold); }
                     return;
                 }
                 string inner = buffered.Substring(0, close);

@@ -706,18 +706,20 @@ namespace ValdeVik.Client.Services.Forwarding
                 // drain clears the buffer, later chunks carry no tag, so nothing more is stripped.
                 if (buffered.StartsWith(openTag, StringComparison.Ordinal)) buffered = buffered.Substring(openTag.Length);
                 int close = buffered.IndexOf(closeTag, StringComparison.Ordinal);
-                // Without a closing tag, buffered reasoning is streamed at once rather than held.
-                // A "</think>" split across two chunks, for example "</thi" then "nk>", is then
-                // emitted partly as reasoning and is not recognized as the close tag.
+                // Without a closing tag, buffered reasoning is streamed at once rather than held,
+                // except a tail that may begin a "</think>" split across two chunks, for example
+                // "</thi" then "nk>". That tail stays buffered until the next chunk.
                 if (close < 0)
                 {
-                    if (buffered.Length > 0)
+                    int hold = Math.Min(buffered.Length, closeTag.Length - 1);
+                    while (hold > 0 && !closeTag.StartsWith(buffered.Substring(buffered.Length - hold), StringComparison.Ordinal)) hold--;
+                    if (buffered.Length > hold)
                     {
-                        // The buffer is cleared only after something was emitted. An empty
-                        // remainder, such as exactly "<think>", leaves the tag in the buffer, and
-                        // it is stripped on the next drain.
-                        PushReasoningDelta(buffered, output);
-                        _thinkBuffer.Clear();
+                        // The buffer is emptied up to the held tail only after something was
+                        // emitted. An empty remainder, such as exactly "<think>", leaves the tag
+                        // in the buffer, and it is stripped on the next drain.
+                        PushReasoningDelta(buffered.Substring(0, buffered.Length - hold), output);
+                        _thinkBuffer.Remove(0, _thinkBuffer.Length - hold);
                     }
                     return;
                 }
