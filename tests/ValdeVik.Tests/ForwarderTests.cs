@@ -283,11 +283,15 @@ namespace ValdeVik.Tests
         public void AnthropicBridge_Stream_SplitCloseTagAndParallelToolCalls()
         {
             var converter = new AnthropicMessagesBridge.ChatSseToMessages();
-            var deltas = Events(Convert(converter.PushBytes, converter.Finish), "content_block_delta");
+            string sse = Convert(converter.PushBytes, converter.Finish);
 
+            var deltas = Events(sse, "content_block_delta");
             string Part(string field) => Joined(deltas, e => ((Dictionary<string, object>)e["delta"]).TryGetValue(field, out object part) ? part : null);
             Assert.Equal("hmm", Part("thinking"));
             Assert.Equal("Hi", Part("text"));
+            // Thinking, text and each tool call: every block stops ("]") before the next starts ("[").
+            Assert.Equal("[0]0[1]1[2]2[3]3", Joined(Events(sse, null), e => Equals(e["type"], "content_block_start") ? "[" + e["index"]
+                : Equals(e["type"], "content_block_stop") ? "]" + e["index"] : null));
         }
 
         [Fact]
@@ -298,6 +302,9 @@ namespace ValdeVik.Tests
 
             Assert.Equal("hmm", Joined(Events(sse, "response.reasoning_summary_text.delta"), e => e["delta"]));
             Assert.Equal("Hi", Joined(Events(sse, "response.output_text.delta"), e => e["delta"]));
+            // Reasoning, message and each call: every item is done ("-") before the next is added ("+").
+            Assert.Equal("+0-0+1-1+2-2+3-3", Joined(Events(sse, null), e => Equals(e["type"], "response.output_item.added") ? "+" + e["output_index"]
+                : Equals(e["type"], "response.output_item.done") ? "-" + e["output_index"] : null));
         }
     }
 }

@@ -673,6 +673,9 @@ namespace ValdeVik.Client.Services.Forwarding
                 // opens.
                 if (!state.Added && (!string.IsNullOrEmpty(state.CallId) || !string.IsNullOrEmpty(state.Name)))
                 {
+                    // A tool block still open from an earlier parallel call is stopped first, so
+                    // only one block is open at a time.
+                    FinalizeTools(output);
                     state.Added = true;
                     state.Index = _nextIndex++;
                     // When only one of id or name is known, the other is filled with a placeholder

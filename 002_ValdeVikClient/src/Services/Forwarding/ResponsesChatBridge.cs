@@ -925,6 +925,9 @@ namespace ValdeVik.Client.Services.Forwarding
                 // announced.
                 if (!state.Added && (!string.IsNullOrEmpty(state.CallId) || !string.IsNullOrEmpty(state.Name)))
                 {
+                    // A tool item still open from an earlier parallel call is closed first, so
+                    // only one item is in progress at a time.
+                    FinalizeTools(output);
                     state.Added = true;
                     state.OutputIndex = _nextOutputIndex++;
                     // Fallbacks run only at announce time. For example, index 2 with no id gives
