@@ -367,6 +367,8 @@ namespace ValdeVik.Client.Services.Forwarding
 
             public byte[] PushBytes(byte[] bytes, int count)
             {
+                // After an error event, later reads are not translated either.
+                if (_failed) return new byte[0];
                 // The buffer is sized for the worst case, so a single Convert call always has room
                 // for every byte passed in.
                 var chars = new char[Encoding.UTF8.GetMaxCharCount(count)];
@@ -417,12 +419,13 @@ namespace ValdeVik.Client.Services.Forwarding
                 if (dataLines.Count == 0) return;
                 string data = string.Join("\n", dataLines.ToArray());
                 // "[DONE]" completes the message even when no finish_reason was seen. Chunks that
-                // are not valid JSON are skipped without any output.
+                // are not valid JSON are skipped without any output, except an error event, whose
+                // plain text becomes the error message.
                 if (data.Trim() == "[DONE]") { FinalizeInto(output); return; }
 
                 Dictionary<string, object> chunk;
                 try { chunk = _serializer.Deserialize<Dictionary<string, object>>(data); }
-                catch (Exception) { return; }
+                catch (Exception) { if (string.Equals(eventName, "error", StringComparison.Ordinal)) FailedInto(output, data); return; }
                 if (chunk == null) return;
                 // An error is recognised either by the SSE event name or by an "error" field in
                 // the payload. Without an error object, the raw data becomes the message.
@@ -473,8 +476,7 @@ namespace ValdeVik.Client.Services.Forwarding
                     {
                         // Tool-call deltas close any open thinking and text blocks first, because
                         // Anthropic clients expect a block to be stopped before the next index
-                        // starts. Text that arrives after a tool call would therefore open no new
-                        // text block, since _textAdded is already set.
+                        // starts. Text that arrives after a tool call opens a new text block.
                         FlushInlineThinkAtBoundary(output);
                         FinalizeThinking(output);
                         FinalizeText(output);
@@ -604,8 +606,8 @@ namespace ValdeVik.Client.Services.Forwarding
                 {
                     _thinkingAdded = true;
                     // Block indexes are handed out in the order the blocks first appear, starting
-                    // at 0. Each kind of block takes one index at most, except tool calls, which
-                    // take one each.
+                    // at 0. Thinking takes one index at most, text one more each time it resumes
+                    // after a tool call, and tool calls take one each.
                     _thinkingIndex = _nextIndex++;
                     var block = new Dictionary<string, object>();
                     block["type"] = "thinking";
@@ -628,9 +630,12 @@ namespace ValdeVik.Client.Services.Forwarding
 
             private void PushTextDelta(string delta, StringBuilder output)
             {
-                if (!_textAdded)
+                if (!_textAdded || _textDone)
                 {
+                    // Text after a tool call stops the open tool blocks and starts a new text block.
+                    FinalizeTools(output);
                     _textAdded = true;
+                    _textDone = false;
                     _textIndex = _nextIndex++;
                     var block = new Dictionary<string, object>();
                     block["type"] = "text";
