@@ -532,6 +532,8 @@ namespace ValdeVik.Client.Services.Forwarding
 
             public byte[] PushBytes(byte[] bytes, int count)
             {
+                // After response.failed, later chunks are not translated either.
+                if (_failed) return new byte[0];
                 // 用 Decoder 而非 Encoding.UTF8.GetString:被切开的多字节字符不会变成 U+FFFD。
                 char[] chars = new char[Encoding.UTF8.GetMaxCharCount(count)];
                 int bytesUsed, charsUsed;
@@ -592,7 +594,7 @@ namespace ValdeVik.Client.Services.Forwarding
                 if (data.Trim() == "[DONE]") { FinalizeInto(output); return; }
                 Dictionary<string, object> chunk;
                 try { chunk = _serializer.Deserialize<Dictionary<string, object>>(data); }
-                catch (Exception) { return; } // 非 JSON 上游片段:丢弃,而非崩掉
+                catch (Exception) { if (eventName == "error") FailedInto(output, data, null); return; } // 非 JSON 上游片段:丢弃,而非崩掉;error 事件以原文报错
                 if (chunk == null) return;
                 // An error is recognized by either the SSE event name or an "error" key in the
                 // payload. If "error" is not an object, the raw data text becomes the failure
