@@ -367,6 +367,8 @@ namespace ValdeVik.Client.Services.Forwarding
 
             public byte[] PushBytes(byte[] bytes, int count)
             {
+                // After an error event, later reads are not translated either.
+                if (_failed) return new byte[0];
                 // The buffer is sized for the worst case, so a single Convert call always has room
                 // for every byte passed in.
                 var chars = new char[Encoding.UTF8.GetMaxCharCount(count)];
@@ -417,12 +419,13 @@ namespace ValdeVik.Client.Services.Forwarding
                 if (dataLines.Count == 0) return;
                 string data = string.Join("\n", dataLines.ToArray());
                 // "[DONE]" completes the message even when no finish_reason was seen. Chunks that
-                // are not valid JSON are skipped without any output.
+                // are not valid JSON are skipped without any output, except an error event, whose
+                // plain text becomes the error message.
                 if (data.Trim() == "[DONE]") { FinalizeInto(output); return; }
 
                 Dictionary<string, object> chunk;
                 try { chunk = _serializer.Deserialize<Dictionary<string, object>>(data); }
-                catch (Exception) { return; }
+                catch (Exception) { if (string.Equals(eventName, "error", StringComparison.Ordinal)) FailedInto(output, data); return; }
                 if (chunk == null) return;
                 // An error is recognised either by the SSE event name or by an "error" field in
                 // the payload. Without an error object, the raw data becomes the message.
@@ -473,8 +476,7 @@ namespace ValdeVik.Client.Services.Forwarding
                     {
                         // Tool-call deltas close any open thinking and text blocks first, because
                         // Anthropic clients expect a block to be stopped before the next index
-                        // starts. Text that arrives after a tool call would therefore open no new
-                        // text block, since _textAdded is already set.
+                        // starts. Text that arrives after a tool call opens a new text block.
                         FlushInlineThinkAtBoundary(output);
                         FinalizeThinking(output);
                         FinalizeText(output);
@@ -522,11 +524,13 @@ namespace ValdeVik.Client.Services.Forwarding
                 if (buffered.StartsWith("<think>", StringComparison.Ordinal)) buffered = buffered.Substring("<think>".Length);
                 int close = buffered.IndexOf("</think>", StringComparison.Ordinal);
                 // No closing tag has been seen yet, so everything buffered is streamed as thinking
-                // at once. A "</think>" split across two deltas is therefore not recognised, and
-                // its first half goes out as thinking text.
+                // at once, except a tail that may begin a "</think>" split across two deltas, such
+                // as "</thi", which stays buffered until the next delta completes or breaks it.
                 if (close < 0)
                 {
-                    if (buffered.Length > 0) { _thinkingText.Append(buffered); PushThinkingDelta(buffered, output); _thinkBuffer.Clear(); }
+                    int hold = Math.Min(buffered.Length, "</think>".Length - 1);
+                    while (hold > 0 && !"</think>".StartsWith(buffered.Substring(buffered.Length - hold), StringComparison.Ordinal)) hold--;
+                    if (buffered.Length > hold) { string ready = buffered.Substring(0, buffered.Length - hold); _thinkingText.Append(ready); PushThinkingDelta(ready, output); _thinkBuffer.Remove(0, _thinkBuffer.Length - hold); }
                     return;
                 }
                 string inner = buffered.Substring(0, close);
@@ -602,8 +606,8 @@ namespace ValdeVik.Client.Services.Forwarding
                 {
                     _thinkingAdded = true;
                     // Block indexes are handed out in the order the blocks first appear, starting
-                    // at 0. Each kind of block takes one index at most, except tool calls, which
-                    // take one each.
+                    // at 0. Thinking takes one index at most, text one more each time it resumes
+                    // after a tool call, and tool calls take one each.
                     _thinkingIndex = _nextIndex++;
                     var block = new Dictionary<string, object>();
                     block["type"] = "thinking";
@@ -626,9 +630,12 @@ namespace ValdeVik.Client.Services.Forwarding
 
             private void PushTextDelta(string delta, StringBuilder output)
             {
-                if (!_textAdded)
+                if (!_textAdded || _textDone)
                 {
+                    // Text after a tool call stops the open tool blocks and starts a new text block.
+                    FinalizeTools(output);
                     _textAdded = true;
+                    _textDone = false;
                     _textIndex = _nextIndex++;
                     var block = new Dictionary<string, object>();
                     block["type"] = "text";
@@ -671,6 +678,9 @@ namespace ValdeVik.Client.Services.Forwarding
                 // opens.
                 if (!state.Added && (!string.IsNullOrEmpty(state.CallId) || !string.IsNullOrEmpty(state.Name)))
                 {
+                    // A tool block still open from an earlier parallel call is stopped first, so
+                    // only one block is open at a time.
+                    FinalizeTools(output);
                     state.Added = true;
                     state.Index = _nextIndex++;
                     // When only one of id or name is known, the other is filled with a placeholder

@@ -532,6 +532,8 @@ namespace ValdeVik.Client.Services.Forwarding
 
             public byte[] PushBytes(byte[] bytes, int count)
             {
+                // After response.failed, later chunks are not translated either.
+                if (_failed) return new byte[0];
                 // 用 Decoder 而非 Encoding.UTF8.GetString:被切开的多字节字符不会变成 U+FFFD。
                 char[] chars = new char[Encoding.UTF8.GetMaxCharCount(count)];
                 int bytesUsed, charsUsed;
@@ -592,7 +594,7 @@ namespace ValdeVik.Client.Services.Forwarding
                 if (data.Trim() == "[DONE]") { FinalizeInto(output); return; }
                 Dictionary<string, object> chunk;
                 try { chunk = _serializer.Deserialize<Dictionary<string, object>>(data); }
-                catch (Exception) { return; } // 非 JSON 上游片段:丢弃,而非崩掉
+                catch (Exception) { if (eventName == "error") FailedInto(output, data, null); return; } // 非 JSON 上游片段:丢弃,而非崩掉;error 事件以原文报错
                 if (chunk == null) return;
                 // An error is recognized by either the SSE event name or an "error" key in the
                 // payload. If "error" is not an object, the raw data text becomes the failure
@@ -706,18 +708,20 @@ namespace ValdeVik.Client.Services.Forwarding
                 // drain clears the buffer, later chunks carry no tag, so nothing more is stripped.
                 if (buffered.StartsWith(openTag, StringComparison.Ordinal)) buffered = buffered.Substring(openTag.Length);
                 int close = buffered.IndexOf(closeTag, StringComparison.Ordinal);
-                // Without a closing tag, buffered reasoning is streamed at once rather than held.
-                // A "</think>" split across two chunks, for example "</thi" then "nk>", is then
-                // emitted partly as reasoning and is not recognized as the close tag.
+                // Without a closing tag, buffered reasoning is streamed at once rather than held,
+                // except a tail that may begin a "</think>" split across two chunks, for example
+                // "</thi" then "nk>". That tail stays buffered until the next chunk.
                 if (close < 0)
                 {
-                    if (buffered.Length > 0)
+                    int hold = Math.Min(buffered.Length, closeTag.Length - 1);
+                    while (hold > 0 && !closeTag.StartsWith(buffered.Substring(buffered.Length - hold), StringComparison.Ordinal)) hold--;
+                    if (buffered.Length > hold)
                     {
-                        // The buffer is cleared only after something was emitted. An empty
-                        // remainder, such as exactly "<think>", leaves the tag in the buffer, and
-                        // it is stripped on the next drain.
-                        PushReasoningDelta(buffered, output);
-                        _thinkBuffer.Clear();
+                        // The buffer is emptied up to the held tail only after something was
+                        // emitted. An empty remainder, such as exactly "<think>", leaves the tag
+                        // in the buffer, and it is stripped on the next drain.
+                        PushReasoningDelta(buffered.Substring(0, buffered.Length - hold), output);
+                        _thinkBuffer.Remove(0, _thinkBuffer.Length - hold);
                     }
                     return;
                 }
@@ -923,6 +927,9 @@ namespace ValdeVik.Client.Services.Forwarding
                 // announced.
                 if (!state.Added && (!string.IsNullOrEmpty(state.CallId) || !string.IsNullOrEmpty(state.Name)))
                 {
+                    // A tool item still open from an earlier parallel call is closed first, so
+                    // only one item is in progress at a time.
+                    FinalizeTools(output);
                     state.Added = true;
                     state.OutputIndex = _nextOutputIndex++;
                     // Fallbacks run only at announce time. For example, index 2 with no id gives
