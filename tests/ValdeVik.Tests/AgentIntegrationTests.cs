@@ -217,6 +217,31 @@ namespace ValdeVik.Tests
         }
 
         [Fact]
+        public void Dsh_OnThenOff_KeepsTheUsersConfigCredentialsAndDefaultModel()
+        {
+            HomeCollection.Reset();
+            string web = Write("- id: llm-pi-ai\n  config:\n    foo: 1\n- id: agent-default-model\n  config:\n    provider: mine\n",
+                ".dsh", "profiles", "web", "cordis.patch.yml");
+            string desktop = Write("- id: llm-pi-ai\n  config: {}\n", ".dsh", "profiles", "desktop", "cordis.patch.yml");
+            string credentials = Write("MY_KEY: \"abc\"\n", ".dsh", ".credentials.yaml");
+
+            // The desktop patch is refused after web was rewritten; web's originals must still be kept.
+            Assert.False(Enable("dsh", "m1").Ok);
+            // Our providers go under the user's one config key, beside its own children.
+            Assert.StartsWith("- id: llm-pi-ai\n  config:\n    providers:\n      tss-local:\n", File.ReadAllText(web));
+            Assert.Contains("maxTokens: 8000\n    foo: 1\n- id: agent-default-model\n", File.ReadAllText(web));
+
+            File.Delete(desktop);
+            Assert.True(Enable("dsh", "m1").Ok);
+            // A credentials file without a version key keeps its refs flat.
+            Assert.Equal("MY_KEY: \"abc\"\nTSS_LOCAL_API_KEY: \"tss-local\"\n", File.ReadAllText(credentials));
+
+            Assert.True(AgentIntegrationCoordinator.Disable(AgentToolRegistry.Find("dsh")).Ok);
+            Assert.Equal("MY_KEY: \"abc\"\n", File.ReadAllText(credentials));
+            Assert.EndsWith("    foo: 1\n- id: agent-default-model\n  config:\n    provider: mine\n", File.ReadAllText(web));
+        }
+
+        [Fact]
         public void ClaudeCli_OnThenOff_KeepsTheUsersDisable1MContext()
         {
             HomeCollection.Reset();

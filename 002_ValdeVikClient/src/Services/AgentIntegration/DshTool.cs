@@ -177,7 +177,8 @@ namespace ValdeVik.Client.Services.AgentIntegration
             if (entries == null || entries.Count == 0 || string.IsNullOrEmpty(entries[0].Id))
             { return RemoveAll(install); }
 
-            // Work on a copy of the stored backup so it is only persisted once every file was written.
+            // Work on a copy of the stored backup; it is persisted once the writes end, after a
+            // failure too, so the originals of files already rewritten are never dropped.
             Dictionary<string, string> stored = IntegrationStateStore.Get(Key).Backup;
             // Ordinal keys match the exact profile, kind and id strings built by BackupKey.
             Dictionary<string, string> backups = new Dictionary<string, string>(StringComparer.Ordinal);
@@ -196,8 +197,7 @@ namespace ValdeVik.Client.Services.AgentIntegration
                 {
                     string error;
                     // Returning on the first failing profile leaves earlier profiles already
-                    // written, but the backup is not persisted in that case; their originals stay
-                    // captured only if an earlier Apply saved them.
+                    // written; the backup is still persisted below, so their originals stay captured.
                     if (!MergePatchFile(profile, PatchPath(profile), entries, backups, ref backupDirty, out error))
                     { return AgentApplyResult.Failure("写入 " + DisplayName + "（" + profile + "）失败：" + error); }
                 }
@@ -211,7 +211,7 @@ namespace ValdeVik.Client.Services.AgentIntegration
 
             // The backup merges with what is already stored, so a second Apply — which sees the
             // block already replaced — cannot overwrite the original capture.
-            if (backupDirty) { IntegrationStateStore.SaveBackup(Key, backups); }
+            finally { if (backupDirty) { IntegrationStateStore.SaveBackup(Key, backups); } }
             foreach (AgentModelEntry entry in entries)
             { if (entry != null && !string.IsNullOrEmpty(entry.Id)) { changed.Add(entry.Id); } }
             return AgentApplyResult.Success(changed);
@@ -318,8 +318,8 @@ namespace ValdeVik.Client.Services.AgentIntegration
 
         /// <summary>
         /// Adds this tool's declaration under a profile item's existing <c>config</c> mapping: as a
-        /// <c>providers</c> entry when there is one, by appending the whole <c>providers</c> key
-        /// when the mapping is empty, or as a new <c>config</c> mapping when there is none. Other
+        /// <c>providers</c> entry when there is one, by adding the whole <c>providers</c> key
+        /// when the mapping has none, or as a new <c>config</c> mapping when there is none. Other
         /// providers are untouched.
         /// </summary>
         private static bool MergeLlmItem(
@@ -362,7 +362,19 @@ namespace ValdeVik.Client.Services.AgentIntegration
                 // Without a config key the new config block goes right after the item's first
                 // line, ahead of the item's other keys.
                 int insertAt = configLine >= 0 ? configLine + 1 : itemStart + 1;
-                lines.InsertRange(insertAt, BuildProvidersBlock(entries, itemIndent));
+                List<string> block = BuildProvidersBlock(entries, itemIndent);
+                if (configLine >= 0)
+                {
+                    // Under an existing config key only the providers key goes in, at the indent of
+                    // the config's own children, so no second config key is written.
+                    int configIndent = IndentOf(lines[configLine]);
+                    int configChildIndent = FirstChildIndent(lines, configLine + 1,
+                        BlockEnd(lines, configLine, configIndent, itemEnd), configIndent);
+                    block = BuildProvidersBlock(entries,
+                        (configChildIndent < 0 ? configIndent + 2 : configChildIndent) - 2);
+                    block.RemoveAt(0);
+                }
+                lines.InsertRange(insertAt, block);
                 // A null "prov" backup marks the provider as added by this tool, so removal
                 // deletes it instead of restoring text.
                 CaptureBackup(backups, ref backupDirty, BackupKey(profile, "prov", LlmItemId), null);
@@ -543,7 +555,8 @@ namespace ValdeVik.Client.Services.AgentIntegration
             }
             else
             {
-                UpsertFlatRef(lines, valueLine);
+                // Flat refs sit at the top level, so the line goes in without the refs indent.
+                UpsertFlatRef(lines, valueLine.TrimStart());
             }
 
             return TryWriteLines(path, lines, out error);
