@@ -231,13 +231,17 @@ namespace ValdeVik.Client.Services.AgentIntegration
         /// </summary>
         private AgentApplyResult RemoveAll(AgentInstallInfo install)
         {
+            string failure = null, error;
             foreach (string profile in ProfileNames())
             {
-                try { UnmergePatchFile(profile, PatchPath(profile)); }
-                catch (Exception) { /* best effort per file */ }
+                try { if (!UnmergePatchFile(profile, PatchPath(profile), out error)) { failure = failure ?? error; } }
+                catch (Exception ex) { /* best effort per file */ failure = failure ?? ex.Message; }
             }
-            try { UnmergeCredentialsFile(); }
-            catch (Exception) { /* best effort */ }
+            try { if (!UnmergeCredentialsFile(out error)) { failure = failure ?? error; } }
+            catch (Exception ex) { failure = failure ?? ex.Message; }
+            // A file that could not be cleaned keeps the backup, so a later removal can still
+            // restore the user's originals.
+            if (failure != null) { return AgentApplyResult.Failure("清理 " + DisplayName + " 配置失败：" + failure); }
             // The remembered originals are gone with the blocks; a later enable starts from a fresh
             // file and must not work from captures of blocks that no longer exist.
             Dictionary<string, string> backup = IntegrationStateStore.Get(Key).Backup;
@@ -431,11 +435,10 @@ namespace ValdeVik.Client.Services.AgentIntegration
         /// <summary>
         /// Removes (or restores) what <see cref="MergePatchFile"/> wrote for one profile.
         /// </summary>
-        private static void UnmergePatchFile(string profile, string path)
+        private static bool UnmergePatchFile(string profile, string path, out string error)
         {
-            string error;
             List<string> lines;
-            if (!TryReadLines(path, out lines, out error)) { return; }
+            if (!TryReadLines(path, out lines, out error)) { return false; }
 
             // Backups are read from persisted state, so restore uses what the last successful
             // Apply saved, not an in-memory copy.
@@ -500,7 +503,7 @@ namespace ValdeVik.Client.Services.AgentIntegration
                 changed = true;
             }
 
-            if (changed) { TryWriteLines(path, lines, out error); }
+            return !changed || TryWriteLines(path, lines, out error);
         }
 
         // -- Credentials file ------------------------------------------------------------------
@@ -613,16 +616,17 @@ namespace ValdeVik.Client.Services.AgentIntegration
 
         /// <summary>
         /// Puts the remembered original value back, or removes this tool's line when there was no
-        /// original. A missing file, or one that cannot be read, is left alone rather than rewritten.
+        /// original. A missing file, or one that cannot be read, is left alone rather than rewritten;
+        /// a read or write failure returns <c>false</c>.
         /// </summary>
-        private static void UnmergeCredentialsFile()
+        private static bool UnmergeCredentialsFile(out string error)
         {
+            error = null;
             string path = CredentialsPath();
             // A missing file is not recreated just to remove a line.
-            if (!File.Exists(path)) { return; }
-            string error;
+            if (!File.Exists(path)) { return true; }
             List<string> lines;
-            if (!TryReadLines(path, out lines, out error)) { return; }
+            if (!TryReadLines(path, out lines, out error)) { return false; }
 
             string original = RestoreBackupText(
                 IntegrationStateStore.Get("dsh").Backup, "cred:" + CredentialRef);
@@ -632,6 +636,8 @@ namespace ValdeVik.Client.Services.AgentIntegration
             {
                 string key; int indent;
                 if (!IsKeyLine(lines[i], out key, out indent) || key != CredentialRef) { continue; }
+                // A ref holding another value is the user's own, so the file is left unchanged.
+                if (!string.Equals(Unquote(SplitKeyValue(lines[i]).Value), ProviderId, StringComparison.Ordinal)) { break; }
                 if (indent == 0)
                 {
                     // Restoring a null original removes the line; a non-null one is written back
@@ -653,7 +659,7 @@ namespace ValdeVik.Client.Services.AgentIntegration
                 break;
             }
 
-            if (changed) { TryWriteLines(path, lines, out error); }
+            return !changed || TryWriteLines(path, lines, out error);
         }
 
         // -- Declaration builders --------------------------------------------------------------
