@@ -177,7 +177,8 @@ namespace ValdeVik.Client.Services.AgentIntegration
             if (entries == null || entries.Count == 0 || string.IsNullOrEmpty(entries[0].Id))
             { return RemoveAll(install); }
 
-            // Work on a copy of the stored backup so it is only persisted once every file was written.
+            // Work on a copy of the stored backup; it is persisted once the writes end, after a
+            // failure too, so the originals of files already rewritten are never dropped.
             Dictionary<string, string> stored = IntegrationStateStore.Get(Key).Backup;
             // Ordinal keys match the exact profile, kind and id strings built by BackupKey.
             Dictionary<string, string> backups = new Dictionary<string, string>(StringComparer.Ordinal);
@@ -196,8 +197,7 @@ namespace ValdeVik.Client.Services.AgentIntegration
                 {
                     string error;
                     // Returning on the first failing profile leaves earlier profiles already
-                    // written, but the backup is not persisted in that case; their originals stay
-                    // captured only if an earlier Apply saved them.
+                    // written; the backup is still persisted below, so their originals stay captured.
                     if (!MergePatchFile(profile, PatchPath(profile), entries, backups, ref backupDirty, out error))
                     { return AgentApplyResult.Failure("写入 " + DisplayName + "（" + profile + "）失败：" + error); }
                 }
@@ -211,7 +211,7 @@ namespace ValdeVik.Client.Services.AgentIntegration
 
             // The backup merges with what is already stored, so a second Apply — which sees the
             // block already replaced — cannot overwrite the original capture.
-            if (backupDirty) { IntegrationStateStore.SaveBackup(Key, backups); }
+            finally { if (backupDirty) { IntegrationStateStore.SaveBackup(Key, backups); } }
             foreach (AgentModelEntry entry in entries)
             { if (entry != null && !string.IsNullOrEmpty(entry.Id)) { changed.Add(entry.Id); } }
             return AgentApplyResult.Success(changed);
@@ -231,13 +231,17 @@ namespace ValdeVik.Client.Services.AgentIntegration
         /// </summary>
         private AgentApplyResult RemoveAll(AgentInstallInfo install)
         {
+            string failure = null, error;
             foreach (string profile in ProfileNames())
             {
-                try { UnmergePatchFile(profile, PatchPath(profile)); }
-                catch (Exception) { /* best effort per file */ }
+                try { if (!UnmergePatchFile(profile, PatchPath(profile), out error)) { failure = failure ?? error; } }
+                catch (Exception ex) { /* best effort per file */ failure = failure ?? ex.Message; }
             }
-            try { UnmergeCredentialsFile(); }
-            catch (Exception) { /* best effort */ }
+            try { if (!UnmergeCredentialsFile(out error)) { failure = failure ?? error; } }
+            catch (Exception ex) { failure = failure ?? ex.Message; }
+            // A file that could not be cleaned keeps the backup, so a later removal can still
+            // restore the user's originals.
+            if (failure != null) { return AgentApplyResult.Failure("清理 " + DisplayName + " 配置失败：" + failure); }
             // The remembered originals are gone with the blocks; a later enable starts from a fresh
             // file and must not work from captures of blocks that no longer exist.
             Dictionary<string, string> backup = IntegrationStateStore.Get(Key).Backup;
@@ -318,8 +322,8 @@ namespace ValdeVik.Client.Services.AgentIntegration
 
         /// <summary>
         /// Adds this tool's declaration under a profile item's existing <c>config</c> mapping: as a
-        /// <c>providers</c> entry when there is one, by appending the whole <c>providers</c> key
-        /// when the mapping is empty, or as a new <c>config</c> mapping when there is none. Other
+        /// <c>providers</c> entry when there is one, by adding the whole <c>providers</c> key
+        /// when the mapping has none, or as a new <c>config</c> mapping when there is none. Other
         /// providers are untouched.
         /// </summary>
         private static bool MergeLlmItem(
@@ -362,7 +366,19 @@ namespace ValdeVik.Client.Services.AgentIntegration
                 // Without a config key the new config block goes right after the item's first
                 // line, ahead of the item's other keys.
                 int insertAt = configLine >= 0 ? configLine + 1 : itemStart + 1;
-                lines.InsertRange(insertAt, BuildProvidersBlock(entries, itemIndent));
+                List<string> block = BuildProvidersBlock(entries, itemIndent);
+                if (configLine >= 0)
+                {
+                    // Under an existing config key only the providers key goes in, at the indent of
+                    // the config's own children, so no second config key is written.
+                    int configIndent = IndentOf(lines[configLine]);
+                    int configChildIndent = FirstChildIndent(lines, configLine + 1,
+                        BlockEnd(lines, configLine, configIndent, itemEnd), configIndent);
+                    block = BuildProvidersBlock(entries,
+                        (configChildIndent < 0 ? configIndent + 2 : configChildIndent) - 2);
+                    block.RemoveAt(0);
+                }
+                lines.InsertRange(insertAt, block);
                 // A null "prov" backup marks the provider as added by this tool, so removal
                 // deletes it instead of restoring text.
                 CaptureBackup(backups, ref backupDirty, BackupKey(profile, "prov", LlmItemId), null);
@@ -419,11 +435,10 @@ namespace ValdeVik.Client.Services.AgentIntegration
         /// <summary>
         /// Removes (or restores) what <see cref="MergePatchFile"/> wrote for one profile.
         /// </summary>
-        private static void UnmergePatchFile(string profile, string path)
+        private static bool UnmergePatchFile(string profile, string path, out string error)
         {
-            string error;
             List<string> lines;
-            if (!TryReadLines(path, out lines, out error)) { return; }
+            if (!TryReadLines(path, out lines, out error)) { return false; }
 
             // Backups are read from persisted state, so restore uses what the last successful
             // Apply saved, not an in-memory copy.
@@ -488,7 +503,7 @@ namespace ValdeVik.Client.Services.AgentIntegration
                 changed = true;
             }
 
-            if (changed) { TryWriteLines(path, lines, out error); }
+            return !changed || TryWriteLines(path, lines, out error);
         }
 
         // -- Credentials file ------------------------------------------------------------------
@@ -543,7 +558,8 @@ namespace ValdeVik.Client.Services.AgentIntegration
             }
             else
             {
-                UpsertFlatRef(lines, valueLine);
+                // Flat refs sit at the top level, so the line goes in without the refs indent.
+                UpsertFlatRef(lines, valueLine.TrimStart());
             }
 
             return TryWriteLines(path, lines, out error);
@@ -600,16 +616,17 @@ namespace ValdeVik.Client.Services.AgentIntegration
 
         /// <summary>
         /// Puts the remembered original value back, or removes this tool's line when there was no
-        /// original. A missing file, or one that cannot be read, is left alone rather than rewritten.
+        /// original. A missing file, or one that cannot be read, is left alone rather than rewritten;
+        /// a read or write failure returns <c>false</c>.
         /// </summary>
-        private static void UnmergeCredentialsFile()
+        private static bool UnmergeCredentialsFile(out string error)
         {
+            error = null;
             string path = CredentialsPath();
             // A missing file is not recreated just to remove a line.
-            if (!File.Exists(path)) { return; }
-            string error;
+            if (!File.Exists(path)) { return true; }
             List<string> lines;
-            if (!TryReadLines(path, out lines, out error)) { return; }
+            if (!TryReadLines(path, out lines, out error)) { return false; }
 
             string original = RestoreBackupText(
                 IntegrationStateStore.Get("dsh").Backup, "cred:" + CredentialRef);
@@ -619,6 +636,8 @@ namespace ValdeVik.Client.Services.AgentIntegration
             {
                 string key; int indent;
                 if (!IsKeyLine(lines[i], out key, out indent) || key != CredentialRef) { continue; }
+                // A ref holding another value is the user's own, so the file is left unchanged.
+                if (!string.Equals(Unquote(SplitKeyValue(lines[i]).Value), ProviderId, StringComparison.Ordinal)) { break; }
                 if (indent == 0)
                 {
                     // Restoring a null original removes the line; a non-null one is written back
@@ -640,7 +659,7 @@ namespace ValdeVik.Client.Services.AgentIntegration
                 break;
             }
 
-            if (changed) { TryWriteLines(path, lines, out error); }
+            return !changed || TryWriteLines(path, lines, out error);
         }
 
         // -- Declaration builders --------------------------------------------------------------
