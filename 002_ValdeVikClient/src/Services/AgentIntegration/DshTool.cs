@@ -366,7 +366,7 @@ namespace ValdeVik.Client.Services.AgentIntegration
                 // Without a config key the new config block goes right after the item's first
                 // line, ahead of the item's other keys.
                 int insertAt = configLine >= 0 ? configLine + 1 : itemStart + 1;
-                List<string> block = BuildProvidersBlock(entries, itemIndent);
+                List<string> block;
                 if (configLine >= 0)
                 {
                     // Under an existing config key only the providers key goes in, at the indent of
@@ -378,6 +378,7 @@ namespace ValdeVik.Client.Services.AgentIntegration
                         (configChildIndent < 0 ? configIndent + 2 : configChildIndent) - 2);
                     block.RemoveAt(0);
                 }
+                else { block = BuildProvidersBlock(entries, itemIndent); }
                 lines.InsertRange(insertAt, block);
                 // A null "prov" backup marks the provider as added by this tool, so removal
                 // deletes it instead of restoring text.
