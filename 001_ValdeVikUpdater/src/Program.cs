@@ -311,7 +311,7 @@ namespace ValdeVik.Updater
             string name = Path.GetFileNameWithoutExtension(targetExe);
             for (int i = 0; i < MaxAttempts; i++)
             {
-                bool changed = false;
+                bool running = false;
                 foreach (Process process in Process.GetProcessesByName(name))
                 {
                     try
@@ -320,7 +320,7 @@ namespace ValdeVik.Updater
                         // Those processes are skipped, so they never hold up the wait.
                         if (string.Equals(process.MainModule.FileName, targetPath, StringComparison.OrdinalIgnoreCase))
                         {
-                            changed = true;
+                            running = true;
                             // One matching process is enough to sleep and poll again. The break
                             // skips the remaining checks for this round.
                             break;
@@ -337,7 +337,7 @@ namespace ValdeVik.Updater
                         process.Dispose();
                     }
                 }
-                if (!changed)
+                if (!running)
                 {
                     return true;
                 }
