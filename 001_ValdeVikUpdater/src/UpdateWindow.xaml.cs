@@ -1,3 +1,4 @@
+using System;
 using System.ComponentModel;
 using System.Threading;
 using System.Windows;
@@ -107,7 +108,7 @@ namespace ValdeVik.Updater
                 // Complete.
                 outcome = UpdateRunner.Run(_request, Report);
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 UpdaterLog.Write("更新器未处理异常：" + ex);
                 outcome = new UpdateOutcome
@@ -118,7 +119,7 @@ namespace ValdeVik.Updater
                 };
             }
             // Invoke blocks this worker thread until Complete has run on the UI thread.
-            Dispatcher.Invoke(new System.Action(() => Complete(outcome)));
+            Dispatcher.Invoke(() => Complete(outcome));
         }
 
         /// <summary>后台线程回调：把进度与状态文字投递回界面线程。</summary>
@@ -128,14 +129,14 @@ namespace ValdeVik.Updater
             // going if the window is gone.
             try
             {
-                Dispatcher.Invoke(new System.Action(() =>
+                Dispatcher.Invoke(() =>
                 {
                     // Progress that arrives after completion is dropped, so a late update cannot
                     // overwrite the final status.
                     if (_finished) return;
                     SetProgress(percent, false);
                     StatusText.Text = status;
-                }));
+                });
             }
             catch
             {
@@ -173,19 +174,19 @@ namespace ValdeVik.Updater
         {
             // Percent is clamped to 0–100 so the two star widths never go negative. For example,
             // 74 gives a 74* fill column and a 26* empty column.
-            int value = System.Math.Max(0, System.Math.Min(100, percent));
-            ProgressTrack.ColumnDefinitions[0].Width = new System.Windows.GridLength(value, System.Windows.GridUnitType.Star);
-            ProgressTrack.ColumnDefinitions[1].Width = new System.Windows.GridLength(100 - value, System.Windows.GridUnitType.Star);
+            int value = Math.Max(0, Math.Min(100, percent));
+            ProgressTrack.ColumnDefinitions[0].Width = new GridLength(value, GridUnitType.Star);
+            ProgressTrack.ColumnDefinitions[1].Width = new GridLength(100 - value, GridUnitType.Star);
             ProgressFill.Background = failed ? DangerBrush : AccentBrush;
         }
 
         private void StartAutoClose(double seconds)
         {
-            _autoCloseTimer.Interval = System.TimeSpan.FromSeconds(seconds);
+            _autoCloseTimer.Interval = TimeSpan.FromSeconds(seconds);
             _autoCloseTimer.Start();
         }
 
-        private void OnAutoCloseTick(object sender, System.EventArgs e)
+        private void OnAutoCloseTick(object sender, EventArgs e)
         {
             _autoCloseTimer.Stop();
             Exit();
@@ -204,11 +205,11 @@ namespace ValdeVik.Updater
             {
                 // Shutdown ends app.Run with this code. If there is no current Application, the
                 // process exits directly with the same code.
-                System.Windows.Application.Current.Shutdown(ResultCode);
+                Application.Current.Shutdown(ResultCode);
             }
             catch
             {
-                System.Environment.Exit(ResultCode);
+                Environment.Exit(ResultCode);
             }
         }
 
