@@ -55,11 +55,11 @@ namespace ValdeVik.Client.Services.Forwarding
             object thinking;
             if (request.TryGetValue("thinking", out thinking) && thinking != null)
             {
-                var t = ResponsesChatBridge.AsDict(thinking);
+                var thinkingMap = ResponsesChatBridge.AsDict(thinking);
                 // Only type "enabled" turns thinking on. Any other thinking object passes false to
                 // the dialect helper.
-                bool type = t != null && string.Equals(ResponsesChatBridge.AsStr(ResponsesChatBridge.GetOrNull(t, "type")), "enabled", StringComparison.Ordinal);
-                ResponsesChatBridge.ApplyThinkingDialect(chat, routeModel, type, null);
+                bool enabled = thinkingMap != null && string.Equals(ResponsesChatBridge.AsStr(ResponsesChatBridge.GetOrNull(thinkingMap, "type")), "enabled", StringComparison.Ordinal);
+                ResponsesChatBridge.ApplyThinkingDialect(chat, routeModel, enabled, null);
             }
             object tools;
             if (request.TryGetValue("tools", out tools) && tools != null)
