@@ -100,19 +100,19 @@ namespace ValdeVik.Client.Services.Forwarding
             if (role != "user" && role != "assistant") role = "user";
             object content = ResponsesChatBridge.GetOrNull(requestMessage, "content");
             var text = new StringBuilder();
-            var parts = content as string;
-            if (parts != null)
+            var plainText = content as string;
+            if (plainText != null)
             {
                 // When plain-string assistant content follows tool_use blocks from earlier
                 // messages, it is merged into that tool-call message instead of being added as a
                 // separate assistant message.
                 if (role == "assistant" && pendingCalls.Count > 0)
                 {
-                    FlushToolCalls(messages, pendingCalls, pendingReasoning, parts);
+                    FlushToolCalls(messages, pendingCalls, pendingReasoning, plainText);
                     return;
                 }
                 FlushToolCalls(messages, pendingCalls, pendingReasoning, null);
-                if (parts.Length > 0) messages.Add(ChatMessage(role, parts));
+                if (plainText.Length > 0) messages.Add(ChatMessage(role, plainText));
                 return;
             }
             var list = ResponsesChatBridge.AsList(content) ?? new List<object>();
