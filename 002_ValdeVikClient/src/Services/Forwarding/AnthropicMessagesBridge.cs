@@ -283,7 +283,7 @@ namespace ValdeVik.Client.Services.Forwarding
                     { "type", "tool_use" },
                     { "id", ResponsesChatBridge.AsStr(ResponsesChatBridge.GetOrNull(toolCall, "id")) ?? ("toolu_" + messageId) },
                     { "name", ResponsesChatBridge.AsStr(ResponsesChatBridge.GetOrNull(function, "name")) ?? string.Empty },
-                    { "input", ParseJsonObjectOrNull(ResponsesChatBridge.AsStr(ResponsesChatBridge.GetOrNull(function, "arguments"))) }
+                    { "input", ParseJsonObjectOrEmpty(ResponsesChatBridge.AsStr(ResponsesChatBridge.GetOrNull(function, "arguments"))) }
                 });
             }
 
@@ -322,7 +322,7 @@ namespace ValdeVik.Client.Services.Forwarding
             return chatId.StartsWith("msg_", StringComparison.Ordinal) ? chatId : "msg_" + chatId;
         }
 
-        private static Dictionary<string, object> ParseJsonObjectOrNull(string json)
+        private static Dictionary<string, object> ParseJsonObjectOrEmpty(string json)
         {
             if (string.IsNullOrEmpty(json)) return new Dictionary<string, object>();
             try
