@@ -355,7 +355,6 @@ namespace ValdeVik.Client.Services.Forwarding
             private string _finishReason;
             private bool _thinkingAdded, _thinkingDone;
             private int _thinkingIndex = -1;
-            private readonly StringBuilder _thinkingText = new StringBuilder();
             private bool _textAdded, _textDone;
             private int _textIndex = -1;
 
@@ -530,7 +529,7 @@ namespace ValdeVik.Client.Services.Forwarding
                 {
                     int hold = Math.Min(buffered.Length, "</think>".Length - 1);
                     while (hold > 0 && !"</think>".StartsWith(buffered.Substring(buffered.Length - hold), StringComparison.Ordinal)) hold--;
-                    if (buffered.Length > hold) { string ready = buffered.Substring(0, buffered.Length - hold); _thinkingText.Append(ready); PushThinkingDelta(ready, output); _thinkBuffer.Remove(0, _thinkBuffer.Length - hold); }
+                    if (buffered.Length > hold) { string ready = buffered.Substring(0, buffered.Length - hold); PushThinkingDelta(ready, output); _thinkBuffer.Remove(0, _thinkBuffer.Length - hold); }
                     return;
                 }
                 string inner = buffered.Substring(0, close);
@@ -539,7 +538,7 @@ namespace ValdeVik.Client.Services.Forwarding
                 // "</think>" in the same delta opens the text block.
                 _thinkMode = 1;
                 _thinkBuffer.Clear();
-                if (inner.Length > 0) { _thinkingText.Append(inner); PushThinkingDelta(inner, output); }
+                if (inner.Length > 0) PushThinkingDelta(inner, output);
                 FinalizeThinking(output);
                 if (remainder.Length > 0) PushTextDelta(remainder, output);
             }
@@ -565,7 +564,7 @@ namespace ValdeVik.Client.Services.Forwarding
                 _thinkMode = 1;
                 _thinkBuffer.Clear();
                 if (inner.StartsWith("<think>", StringComparison.Ordinal)) inner = inner.Substring("<think>".Length);
-                if (inner.Length > 0) { _thinkingText.Append(inner); PushThinkingDelta(inner, output); }
+                if (inner.Length > 0) PushThinkingDelta(inner, output);
                 FinalizeThinking(output);
             }
 
@@ -614,7 +613,6 @@ namespace ValdeVik.Client.Services.Forwarding
                     block["thinking"] = string.Empty;
                     PushSse(output, "content_block_start", BlockEvent("content_block_start", _thinkingIndex, "content_block", block));
                 }
-                _thinkingText.Append(delta);
                 var payload = new Dictionary<string, object>();
                 payload["type"] = "thinking_delta";
                 payload["thinking"] = delta;
