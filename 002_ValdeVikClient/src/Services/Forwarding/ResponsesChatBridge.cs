@@ -68,8 +68,7 @@ namespace ValdeVik.Client.Services.Forwarding
             if (request == null) return null;
             // This returns a new Chat request. The request passed in is only read.
             Dictionary<string, object> chat = new Dictionary<string, object>();
-            string model = routeModel;
-            chat["model"] = model;
+            chat["model"] = routeModel;
             List<object> messages = new List<object>();
             List<Dictionary<string, object>> pendingCalls = new List<Dictionary<string, object>>();
             List<string> pendingReasoning = new List<string>();
@@ -112,7 +111,7 @@ namespace ValdeVik.Client.Services.Forwarding
             if (request.TryGetValue("max_output_tokens", out maxOutput) && maxOutput != null) chat["max_tokens"] = maxOutput;
             // This is called after the model is set. The dialect is chosen from routeModel, not
             // from the request's own model, which is never copied.
-            ApplyReasoningOptions(chat, request, model);
+            ApplyReasoningOptions(chat, request, routeModel);
             object tools;
             if (request.TryGetValue("tools", out tools) && tools != null)
             {
