@@ -271,27 +271,27 @@ namespace ValdeVik.Client.Services.Forwarding
         // reasoning_effort(low/medium/high,其他取值按 high)。
         internal static void ApplyThinkingDialect(Dictionary<string, object> chat, string model, bool enabled, string effort)
         {
-            string k = (model ?? string.Empty).ToLowerInvariant();
+            string lowerModel = (model ?? string.Empty).ToLowerInvariant();
             // Matching is by substring of the lowercased model name, checked in this order. A name
             // containing both "glm" and "qwen" takes the thinking-object dialect.
-            if (k.Contains("glm") || k.Contains("zhipu") || k.Contains("z.ai") || k.Contains("kimi") || k.Contains("moonshot") || k.Contains("mimo"))
+            if (lowerModel.Contains("glm") || lowerModel.Contains("zhipu") || lowerModel.Contains("z.ai") || lowerModel.Contains("kimi") || lowerModel.Contains("moonshot") || lowerModel.Contains("mimo"))
             {
-                Dictionary<string, object> t = new Dictionary<string, object>();
-                t["type"] = enabled ? "enabled" : "disabled";
-                chat["thinking"] = t;
+                Dictionary<string, object> thinking = new Dictionary<string, object>();
+                thinking["type"] = enabled ? "enabled" : "disabled";
+                chat["thinking"] = thinking;
             }
-            else if (k.Contains("qwen") || k.Contains("dashscope") || k.Contains("bailian"))
+            else if (lowerModel.Contains("qwen") || lowerModel.Contains("dashscope") || lowerModel.Contains("bailian"))
             {
                 chat["enable_thinking"] = enabled;
             }
-            else if (k.Contains("minimax"))
+            else if (lowerModel.Contains("minimax"))
             {
                 chat["reasoning_split"] = enabled;
             }
             else if (enabled)
             {
-                string e = (effort ?? string.Empty).Trim().ToLowerInvariant();
-                chat["reasoning_effort"] = (e == "low" || e == "medium" || e == "high") ? e : "high";
+                string level = (effort ?? string.Empty).Trim().ToLowerInvariant();
+                chat["reasoning_effort"] = (level == "low" || level == "medium" || level == "high") ? level : "high";
             }
         }
 
