@@ -56,9 +56,9 @@ namespace ValdeVik.Client.Services.Forwarding
             {
                 case 400: case 404: case 415: case 422:
                     if (string.IsNullOrEmpty(body)) return false;
-                    string b = body.ToLowerInvariant();
-                    return b.Contains("chat/completions") || b.Contains("not available on this endpoint")
-                        || b.Contains("responses api not supported") || (b.Contains("responses") && b.Contains("not support"));
+                    string lowerBody = body.ToLowerInvariant();
+                    return lowerBody.Contains("chat/completions") || lowerBody.Contains("not available on this endpoint")
+                        || lowerBody.Contains("responses api not supported") || (lowerBody.Contains("responses") && lowerBody.Contains("not support"));
             }
             return false;
         }
