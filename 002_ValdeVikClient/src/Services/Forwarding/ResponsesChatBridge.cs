@@ -127,10 +127,10 @@ namespace ValdeVik.Client.Services.Forwarding
                     CopyIfPresent(tool, fn, "name");
                     CopyIfPresent(tool, fn, "description");
                     CopyIfPresent(tool, fn, "parameters");
-                    Dictionary<string, object> wrap = new Dictionary<string, object>();
-                    wrap["type"] = "function";
-                    wrap["function"] = fn;
-                    converted.Add(wrap);
+                    Dictionary<string, object> chatTool = new Dictionary<string, object>();
+                    chatTool["type"] = "function";
+                    chatTool["function"] = fn;
+                    converted.Add(chatTool);
                 }
                 if (converted.Count > 0)
                 {
@@ -144,10 +144,10 @@ namespace ValdeVik.Client.Services.Forwarding
                         if (choice == null) chat["tool_choice"] = toolChoice; // "auto" / "none" / "required"
                         else
                         {
-                            Dictionary<string, object> cc = new Dictionary<string, object>();
-                            cc["type"] = "function";
-                            cc["function"] = new Dictionary<string, object> { { "name", AsStr(GetOrNull(choice, "name")) } };
-                            chat["tool_choice"] = cc;
+                            Dictionary<string, object> chatChoice = new Dictionary<string, object>();
+                            chatChoice["type"] = "function";
+                            chatChoice["function"] = new Dictionary<string, object> { { "name", AsStr(GetOrNull(choice, "name")) } };
+                            chat["tool_choice"] = chatChoice;
                         }
                     }
                     CopyIfPresent(request, chat, "parallel_tool_calls");
