@@ -475,8 +475,8 @@ namespace ValdeVik.Client.Services.Forwarding
         internal static List<object> AsList(object value)
         {
             if (value == null) return null;
-            List<object> named = value as List<object>;
-            if (named != null) return named;
+            List<object> list = value as List<object>;
+            if (list != null) return list;
             object[] arr = value as object[];
             // Arrays and ArrayLists are copied into a new list. Changes made to the returned list
             // do not reach the source.
