@@ -427,8 +427,8 @@ namespace ValdeVik.Client.Services.Forwarding
                 List<string> parts = new List<string>();
                 foreach (object item in list)
                 {
-                    string p = FlattenText(item);
-                    if (!string.IsNullOrEmpty(p)) parts.Add(p);
+                    string part = FlattenText(item);
+                    if (!string.IsNullOrEmpty(part)) parts.Add(part);
                 }
                 // Parts are joined with "\n" after dropping empty ones. For example, ["a", "",
                 // "b"] gives "a\nb". An empty list gives "".
