@@ -335,7 +335,7 @@ namespace ValdeVik.Client.Services.Forwarding
             response["id"] = responseId;
             response["object"] = "response";
             // created_at falls back to 0 when the upstream omits "created".
-            response["created_at"] = GetOrNull(chatResponse, "created") ?? (object)0;
+            response["created_at"] = GetOrNull(chatResponse, "created") ?? 0;
             response["status"] = incomplete ? "incomplete" : "completed";
             if (incomplete)
             {
