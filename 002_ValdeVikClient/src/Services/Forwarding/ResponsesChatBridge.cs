@@ -702,7 +702,7 @@ namespace ValdeVik.Client.Services.Forwarding
             private void DrainCompleteThink(StringBuilder output)
             {
                 string buffered = _thinkBuffer.ToString();
-                string openTag = "<think>"; const string closeTag = "</think>";
+                const string openTag = "<think>"; const string closeTag = "</think>";
                 // The open tag is removed only when still at the buffer start. After the first
                 // drain clears the buffer, later chunks carry no tag, so nothing more is stripped.
                 if (buffered.StartsWith(openTag, StringComparison.Ordinal)) buffered = buffered.Substring(openTag.Length);
