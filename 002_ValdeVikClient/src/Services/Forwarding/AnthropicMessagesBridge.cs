@@ -55,11 +55,11 @@ namespace ValdeVik.Client.Services.Forwarding
             object thinking;
             if (request.TryGetValue("thinking", out thinking) && thinking != null)
             {
-                var t = ResponsesChatBridge.AsDict(thinking);
+                var thinkingMap = ResponsesChatBridge.AsDict(thinking);
                 // Only type "enabled" turns thinking on. Any other thinking object passes false to
                 // the dialect helper.
-                bool type = t != null && string.Equals(ResponsesChatBridge.AsStr(ResponsesChatBridge.GetOrNull(t, "type")), "enabled", StringComparison.Ordinal);
-                ResponsesChatBridge.ApplyThinkingDialect(chat, routeModel, type, null);
+                bool enabled = thinkingMap != null && string.Equals(ResponsesChatBridge.AsStr(ResponsesChatBridge.GetOrNull(thinkingMap, "type")), "enabled", StringComparison.Ordinal);
+                ResponsesChatBridge.ApplyThinkingDialect(chat, routeModel, enabled, null);
             }
             object tools;
             if (request.TryGetValue("tools", out tools) && tools != null)
@@ -100,19 +100,19 @@ namespace ValdeVik.Client.Services.Forwarding
             if (role != "user" && role != "assistant") role = "user";
             object content = ResponsesChatBridge.GetOrNull(requestMessage, "content");
             var text = new StringBuilder();
-            var parts = content as string;
-            if (parts != null)
+            var plainText = content as string;
+            if (plainText != null)
             {
                 // When plain-string assistant content follows tool_use blocks from earlier
                 // messages, it is merged into that tool-call message instead of being added as a
                 // separate assistant message.
                 if (role == "assistant" && pendingCalls.Count > 0)
                 {
-                    FlushToolCalls(messages, pendingCalls, pendingReasoning, parts);
+                    FlushToolCalls(messages, pendingCalls, pendingReasoning, plainText);
                     return;
                 }
                 FlushToolCalls(messages, pendingCalls, pendingReasoning, null);
-                if (parts.Length > 0) messages.Add(ChatMessage(role, parts));
+                if (plainText.Length > 0) messages.Add(ChatMessage(role, plainText));
                 return;
             }
             var list = ResponsesChatBridge.AsList(content) ?? new List<object>();
@@ -283,7 +283,7 @@ namespace ValdeVik.Client.Services.Forwarding
                     { "type", "tool_use" },
                     { "id", ResponsesChatBridge.AsStr(ResponsesChatBridge.GetOrNull(toolCall, "id")) ?? ("toolu_" + messageId) },
                     { "name", ResponsesChatBridge.AsStr(ResponsesChatBridge.GetOrNull(function, "name")) ?? string.Empty },
-                    { "input", ParseJsonObjectOrNull(ResponsesChatBridge.AsStr(ResponsesChatBridge.GetOrNull(function, "arguments"))) }
+                    { "input", ParseJsonObjectOrEmpty(ResponsesChatBridge.AsStr(ResponsesChatBridge.GetOrNull(function, "arguments"))) }
                 });
             }
 
@@ -322,7 +322,7 @@ namespace ValdeVik.Client.Services.Forwarding
             return chatId.StartsWith("msg_", StringComparison.Ordinal) ? chatId : "msg_" + chatId;
         }
 
-        private static Dictionary<string, object> ParseJsonObjectOrNull(string json)
+        private static Dictionary<string, object> ParseJsonObjectOrEmpty(string json)
         {
             if (string.IsNullOrEmpty(json)) return new Dictionary<string, object>();
             try
@@ -355,7 +355,6 @@ namespace ValdeVik.Client.Services.Forwarding
             private string _finishReason;
             private bool _thinkingAdded, _thinkingDone;
             private int _thinkingIndex = -1;
-            private readonly StringBuilder _thinkingText = new StringBuilder();
             private bool _textAdded, _textDone;
             private int _textIndex = -1;
 
@@ -530,7 +529,7 @@ namespace ValdeVik.Client.Services.Forwarding
                 {
                     int hold = Math.Min(buffered.Length, "</think>".Length - 1);
                     while (hold > 0 && !"</think>".StartsWith(buffered.Substring(buffered.Length - hold), StringComparison.Ordinal)) hold--;
-                    if (buffered.Length > hold) { string ready = buffered.Substring(0, buffered.Length - hold); _thinkingText.Append(ready); PushThinkingDelta(ready, output); _thinkBuffer.Remove(0, _thinkBuffer.Length - hold); }
+                    if (buffered.Length > hold) { string ready = buffered.Substring(0, buffered.Length - hold); PushThinkingDelta(ready, output); _thinkBuffer.Remove(0, _thinkBuffer.Length - hold); }
                     return;
                 }
                 string inner = buffered.Substring(0, close);
@@ -539,7 +538,7 @@ namespace ValdeVik.Client.Services.Forwarding
                 // "</think>" in the same delta opens the text block.
                 _thinkMode = 1;
                 _thinkBuffer.Clear();
-                if (inner.Length > 0) { _thinkingText.Append(inner); PushThinkingDelta(inner, output); }
+                if (inner.Length > 0) PushThinkingDelta(inner, output);
                 FinalizeThinking(output);
                 if (remainder.Length > 0) PushTextDelta(remainder, output);
             }
@@ -565,7 +564,7 @@ namespace ValdeVik.Client.Services.Forwarding
                 _thinkMode = 1;
                 _thinkBuffer.Clear();
                 if (inner.StartsWith("<think>", StringComparison.Ordinal)) inner = inner.Substring("<think>".Length);
-                if (inner.Length > 0) { _thinkingText.Append(inner); PushThinkingDelta(inner, output); }
+                if (inner.Length > 0) PushThinkingDelta(inner, output);
                 FinalizeThinking(output);
             }
 
@@ -614,7 +613,6 @@ namespace ValdeVik.Client.Services.Forwarding
                     block["thinking"] = string.Empty;
                     PushSse(output, "content_block_start", BlockEvent("content_block_start", _thinkingIndex, "content_block", block));
                 }
-                _thinkingText.Append(delta);
                 var payload = new Dictionary<string, object>();
                 payload["type"] = "thinking_delta";
                 payload["thinking"] = delta;

@@ -56,9 +56,9 @@ namespace ValdeVik.Client.Services.Forwarding
             {
                 case 400: case 404: case 415: case 422:
                     if (string.IsNullOrEmpty(body)) return false;
-                    string b = body.ToLowerInvariant();
-                    return b.Contains("chat/completions") || b.Contains("not available on this endpoint")
-                        || b.Contains("responses api not supported") || (b.Contains("responses") && b.Contains("not support"));
+                    string lowerBody = body.ToLowerInvariant();
+                    return lowerBody.Contains("chat/completions") || lowerBody.Contains("not available on this endpoint")
+                        || lowerBody.Contains("responses api not supported") || (lowerBody.Contains("responses") && lowerBody.Contains("not support"));
             }
             return false;
         }
@@ -68,8 +68,7 @@ namespace ValdeVik.Client.Services.Forwarding
             if (request == null) return null;
             // This returns a new Chat request. The request passed in is only read.
             Dictionary<string, object> chat = new Dictionary<string, object>();
-            string model = routeModel;
-            chat["model"] = model;
+            chat["model"] = routeModel;
             List<object> messages = new List<object>();
             List<Dictionary<string, object>> pendingCalls = new List<Dictionary<string, object>>();
             List<string> pendingReasoning = new List<string>();
@@ -112,7 +111,7 @@ namespace ValdeVik.Client.Services.Forwarding
             if (request.TryGetValue("max_output_tokens", out maxOutput) && maxOutput != null) chat["max_tokens"] = maxOutput;
             // This is called after the model is set. The dialect is chosen from routeModel, not
             // from the request's own model, which is never copied.
-            ApplyReasoningOptions(chat, request, model);
+            ApplyReasoningOptions(chat, request, routeModel);
             object tools;
             if (request.TryGetValue("tools", out tools) && tools != null)
             {
@@ -128,10 +127,10 @@ namespace ValdeVik.Client.Services.Forwarding
                     CopyIfPresent(tool, fn, "name");
                     CopyIfPresent(tool, fn, "description");
                     CopyIfPresent(tool, fn, "parameters");
-                    Dictionary<string, object> wrap = new Dictionary<string, object>();
-                    wrap["type"] = "function";
-                    wrap["function"] = fn;
-                    converted.Add(wrap);
+                    Dictionary<string, object> chatTool = new Dictionary<string, object>();
+                    chatTool["type"] = "function";
+                    chatTool["function"] = fn;
+                    converted.Add(chatTool);
                 }
                 if (converted.Count > 0)
                 {
@@ -145,10 +144,10 @@ namespace ValdeVik.Client.Services.Forwarding
                         if (choice == null) chat["tool_choice"] = toolChoice; // "auto" / "none" / "required"
                         else
                         {
-                            Dictionary<string, object> cc = new Dictionary<string, object>();
-                            cc["type"] = "function";
-                            cc["function"] = new Dictionary<string, object> { { "name", AsStr(GetOrNull(choice, "name")) } };
-                            chat["tool_choice"] = cc;
+                            Dictionary<string, object> chatChoice = new Dictionary<string, object>();
+                            chatChoice["type"] = "function";
+                            chatChoice["function"] = new Dictionary<string, object> { { "name", AsStr(GetOrNull(choice, "name")) } };
+                            chat["tool_choice"] = chatChoice;
                         }
                     }
                     CopyIfPresent(request, chat, "parallel_tool_calls");
@@ -272,27 +271,27 @@ namespace ValdeVik.Client.Services.Forwarding
         // reasoning_effort(low/medium/high,其他取值按 high)。
         internal static void ApplyThinkingDialect(Dictionary<string, object> chat, string model, bool enabled, string effort)
         {
-            string k = (model ?? string.Empty).ToLowerInvariant();
+            string lowerModel = (model ?? string.Empty).ToLowerInvariant();
             // Matching is by substring of the lowercased model name, checked in this order. A name
             // containing both "glm" and "qwen" takes the thinking-object dialect.
-            if (k.Contains("glm") || k.Contains("zhipu") || k.Contains("z.ai") || k.Contains("kimi") || k.Contains("moonshot") || k.Contains("mimo"))
+            if (lowerModel.Contains("glm") || lowerModel.Contains("zhipu") || lowerModel.Contains("z.ai") || lowerModel.Contains("kimi") || lowerModel.Contains("moonshot") || lowerModel.Contains("mimo"))
             {
-                Dictionary<string, object> t = new Dictionary<string, object>();
-                t["type"] = enabled ? "enabled" : "disabled";
-                chat["thinking"] = t;
+                Dictionary<string, object> thinking = new Dictionary<string, object>();
+                thinking["type"] = enabled ? "enabled" : "disabled";
+                chat["thinking"] = thinking;
             }
-            else if (k.Contains("qwen") || k.Contains("dashscope") || k.Contains("bailian"))
+            else if (lowerModel.Contains("qwen") || lowerModel.Contains("dashscope") || lowerModel.Contains("bailian"))
             {
                 chat["enable_thinking"] = enabled;
             }
-            else if (k.Contains("minimax"))
+            else if (lowerModel.Contains("minimax"))
             {
                 chat["reasoning_split"] = enabled;
             }
             else if (enabled)
             {
-                string e = (effort ?? string.Empty).Trim().ToLowerInvariant();
-                chat["reasoning_effort"] = (e == "low" || e == "medium" || e == "high") ? e : "high";
+                string level = (effort ?? string.Empty).Trim().ToLowerInvariant();
+                chat["reasoning_effort"] = (level == "low" || level == "medium" || level == "high") ? level : "high";
             }
         }
 
@@ -336,7 +335,7 @@ namespace ValdeVik.Client.Services.Forwarding
             response["id"] = responseId;
             response["object"] = "response";
             // created_at falls back to 0 when the upstream omits "created".
-            response["created_at"] = GetOrNull(chatResponse, "created") ?? (object)0;
+            response["created_at"] = GetOrNull(chatResponse, "created") ?? 0;
             response["status"] = incomplete ? "incomplete" : "completed";
             if (incomplete)
             {
@@ -428,8 +427,8 @@ namespace ValdeVik.Client.Services.Forwarding
                 List<string> parts = new List<string>();
                 foreach (object item in list)
                 {
-                    string p = FlattenText(item);
-                    if (!string.IsNullOrEmpty(p)) parts.Add(p);
+                    string part = FlattenText(item);
+                    if (!string.IsNullOrEmpty(part)) parts.Add(part);
                 }
                 // Parts are joined with "\n" after dropping empty ones. For example, ["a", "",
                 // "b"] gives "a\nb". An empty list gives "".
@@ -476,8 +475,8 @@ namespace ValdeVik.Client.Services.Forwarding
         internal static List<object> AsList(object value)
         {
             if (value == null) return null;
-            List<object> named = value as List<object>;
-            if (named != null) return named;
+            List<object> list = value as List<object>;
+            if (list != null) return list;
             object[] arr = value as object[];
             // Arrays and ArrayLists are copied into a new list. Changes made to the returned list
             // do not reach the source.
@@ -703,7 +702,7 @@ namespace ValdeVik.Client.Services.Forwarding
             private void DrainCompleteThink(StringBuilder output)
             {
                 string buffered = _thinkBuffer.ToString();
-                string openTag = "<think>"; const string closeTag = "</think>";
+                const string openTag = "<think>"; const string closeTag = "</think>";
                 // The open tag is removed only when still at the buffer start. After the first
                 // drain clears the buffer, later chunks carry no tag, so nothing more is stripped.
                 if (buffered.StartsWith(openTag, StringComparison.Ordinal)) buffered = buffered.Substring(openTag.Length);
