@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
@@ -10,19 +9,10 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
-using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
-using System.Windows.Threading;
-using System.Windows.Resources;
-using Microsoft.Win32;
 using System.Text.RegularExpressions;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using ValdeVik.Client;
-using ValdeVik.Client.Services;
 
 namespace ValdeVik.Client.Services
 {
