@@ -3,7 +3,6 @@ using System.IO;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Threading;
 using ValdeVik.Client.Services;
 using ValdeVik.Client.Services.AgentIntegration;
 using ValdeVik.Client.Views;

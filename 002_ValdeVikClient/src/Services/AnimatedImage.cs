@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
-using System.Net.Http;
-using System.Runtime.InteropServices;
 using System.Windows.Media.Imaging;
 
 namespace ValdeVik.Client.Services

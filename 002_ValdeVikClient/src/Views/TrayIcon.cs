@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Reflection;
-using System.Windows;
 using System.Windows.Forms;
 using System.Windows.Resources;
 
