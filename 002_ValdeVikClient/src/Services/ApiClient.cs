@@ -54,7 +54,7 @@ namespace ValdeVik.Client.Services
         /// <summary>创建 HttpClient（禁代理、开启 GZip/Deflate 解压）并设置 15s 超时</summary>
         private static HttpClient CreateClient()
         {
-            HttpClient client = new HttpClient(new HttpClientHandler
+            return new HttpClient(new HttpClientHandler
             {
                 UseProxy = false,
                 AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate,
@@ -63,7 +63,6 @@ namespace ValdeVik.Client.Services
             {
                 Timeout = TimeSpan.FromSeconds(TimeoutSeconds),
             };
-            return client;
         }
 
         /// <summary>POST JSON 到契约接口，匿名、不带设备指纹</summary>
