@@ -89,11 +89,11 @@ namespace ValdeVik.Client.Services
                     byte[] plain = Encoding.UTF8.GetBytes(innerJson);
                     // CurrentUser scope means only the same Windows account can decrypt the file;
                     // another account fails at Unprotect and Load deletes the file.
-                    byte[] sealed_ = ProtectedData.Protect(plain, Entropy, DataProtectionScope.CurrentUser);
+                    byte[] cipher = ProtectedData.Protect(plain, Entropy, DataProtectionScope.CurrentUser);
                     var root = new Dictionary<string, object>
                     {
                         { "version", CurrentVersion },
-                        { "protected", Convert.ToBase64String(sealed_) }
+                        { "protected", Convert.ToBase64String(cipher) }
                     };
                     string json = serializer.Serialize(root);
                     File.WriteAllText(FilePath, json, new UTF8Encoding(false));
@@ -125,13 +125,13 @@ namespace ValdeVik.Client.Services
                         ClearLocked();
                         return null;
                     }
-                    string sealed_ = TextValue(root, "protected");
-                    if (string.IsNullOrEmpty(sealed_))
+                    string cipherBase64 = TextValue(root, "protected");
+                    if (string.IsNullOrEmpty(cipherBase64))
                     {
                         ClearLocked();
                         return null;
                     }
-                    byte[] cipher = Convert.FromBase64String(sealed_);
+                    byte[] cipher = Convert.FromBase64String(cipherBase64);
                     byte[] plain = ProtectedData.Unprotect(cipher, Entropy, DataProtectionScope.CurrentUser);
                     string innerJson = Encoding.UTF8.GetString(plain);
                     var inner = serializer.Deserialize<Dictionary<string, object>>(innerJson);
