@@ -40,11 +40,11 @@ namespace ValdeVik.Client.Services
             lock (Sync)
             {
                 var data = LoadLocked();
-                var ns = SectionOf(data, section);
-                if (ns == null)
+                var entries = SectionOf(data, section);
+                if (entries == null)
                     return null;
                 object raw;
-                if (!ns.TryGetValue(key, out raw))
+                if (!entries.TryGetValue(key, out raw))
                     return null;
                 string value = raw as string;
                 if (value == null)
@@ -66,16 +66,16 @@ namespace ValdeVik.Client.Services
                 try
                 {
                     var data = LoadLocked();
-                    var ns = new Dictionary<string, object>(StringComparer.Ordinal);
+                    var entries = new Dictionary<string, object>(StringComparer.Ordinal);
                     foreach (var pair in values)
                     {
                         if (string.IsNullOrEmpty(pair.Key))
                             continue;
-                        ns[pair.Key] = pair.Value ?? string.Empty;
+                        entries[pair.Key] = pair.Value ?? string.Empty;
                     }
                     // Other sections in the file are kept, since the root object was just loaded
                     // from it.
-                    data[section] = ns;
+                    data[section] = entries;
                     SaveLocked(data);
                 }
                 catch { }
@@ -147,8 +147,8 @@ namespace ValdeVik.Client.Services
                 foreach (var name in LegacyFileNames)
                 {
                     var path = Path.Combine(AppPaths.Root, name);
-                    var kv = ReadKeyValueFile(path);
-                    if (kv == null)
+                    var pairs = ReadKeyValueFile(path);
+                    if (pairs == null)
                         continue;
 
                     // Only the two names in LegacyFileNames reach this point, so any name that is
@@ -156,10 +156,10 @@ namespace ValdeVik.Client.Services
                     var section = name == "desktop-shortcut.flag"
                         ? DesktopShortcutSection
                         : DefenderExclusionSection;
-                    var ns = new Dictionary<string, object>(StringComparer.Ordinal);
-                    foreach (var pair in kv)
-                        ns[pair.Key] = pair.Value;
-                    root[section] = ns;
+                    var entries = new Dictionary<string, object>(StringComparer.Ordinal);
+                    foreach (var pair in pairs)
+                        entries[pair.Key] = pair.Value;
+                    root[section] = entries;
                     imported.Add(path);
                 }
 
