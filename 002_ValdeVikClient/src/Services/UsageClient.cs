@@ -27,16 +27,16 @@ namespace ValdeVik.Client.Services {
             double frac = rough / pow;
             double niceFrac = frac < 1.5 ? 1 : frac < 3 ? 2 : frac < 7 ? 5 : 10;
             double step = niceFrac * pow;
-            int n = Intervals(max, step);
+            int intervals = Intervals(max, step);
             // Doubling keeps the step on a readable value such as 10, 20 or 40 while capping the
             // axis at MaxIntervals lines.
-            while (n > MaxIntervals) {
+            while (intervals > MaxIntervals) {
                 step *= 2;
-                n = Intervals(max, step);
+                intervals = Intervals(max, step);
             }
             // Top is always at least one step above zero, so it never divides into an empty scale.
-            if (n < 1) { n = 1; }
-            return new UsageAxisScale { Step = step, Top = n * step, Intervals = n };
+            if (intervals < 1) { intervals = 1; }
+            return new UsageAxisScale { Step = step, Top = intervals * step, Intervals = intervals };
         }
 
         /// <summary>
@@ -53,8 +53,8 @@ namespace ValdeVik.Client.Services {
         /// </summary>
         public static int StepDecimals(double step) {
             if (!(step > 0)) { return 0; }
-            int d = -(int)Math.Floor(Math.Log10(step) + Epsilon);
-            return Math.Max(0, Math.Min(4, d));
+            int decimals = -(int)Math.Floor(Math.Log10(step) + Epsilon);
+            return Math.Max(0, Math.Min(4, decimals));
         }
 
         public static string FormatTick(double value, double step) {
