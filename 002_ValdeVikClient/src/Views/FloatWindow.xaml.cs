@@ -81,8 +81,8 @@ namespace ValdeVik.Client.Views
 
         internal static Point TargetPosition(Size size)
         {
-            Rect wa = SystemParameters.WorkArea;
-            return new Point(wa.Right - size.Width - EdgeOffset, wa.Top + EdgeOffset);
+            Rect workArea = SystemParameters.WorkArea;
+            return new Point(workArea.Right - size.Width - EdgeOffset, workArea.Top + EdgeOffset);
         }
 
         internal static Point ClampToScreen(Point topLeft, Size size)
