@@ -82,12 +82,12 @@ namespace ValdeVik.Client.Services
 
         private static bool ReadBool(System.Collections.Generic.Dictionary<string, object> source, string key)
         {
-            object v = ApiResponse.Value(source, key);
+            object raw = ApiResponse.Value(source, key);
             // Accepts a JSON bool, the string "true" in any case, or "1"; anything else, including
             // null, is false.
-            if (v is bool) return (bool)v;
-            return String.Equals(Convert.ToString(v), "true", StringComparison.OrdinalIgnoreCase)
-                || String.Equals(Convert.ToString(v), "1", StringComparison.Ordinal);
+            if (raw is bool) return (bool)raw;
+            return String.Equals(Convert.ToString(raw), "true", StringComparison.OrdinalIgnoreCase)
+                || String.Equals(Convert.ToString(raw), "1", StringComparison.Ordinal);
         }
     }
 }
