@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using ValdeVik.Client.Services;
 
 namespace ValdeVik.Client.Services.AgentIntegration
 {
