@@ -409,12 +409,12 @@ namespace ValdeVik.Client.Services.AgentIntegration
                     { "supportedEfforts", ordered }
                 };
 
-                string firstFromModel = entry.DefaultReasoning;
+                string defaultEffort = entry.DefaultReasoning;
                 // A default that is missing or not among the model's options falls back to the
                 // weakest ranked effort.
-                if (string.IsNullOrEmpty(firstFromModel) || Array.IndexOf(entry.ReasoningOptions, firstFromModel) < 0)
-                    firstFromModel = Convert.ToString(ordered[0]);
-                reasoning["defaultEffort"] = firstFromModel;
+                if (string.IsNullOrEmpty(defaultEffort) || Array.IndexOf(entry.ReasoningOptions, defaultEffort) < 0)
+                    defaultEffort = Convert.ToString(ordered[0]);
+                reasoning["defaultEffort"] = defaultEffort;
                 reasoning["canDisableThinking"] = entry.AllowReasoningOff;
 
                 record["reasoning"] = reasoning;
