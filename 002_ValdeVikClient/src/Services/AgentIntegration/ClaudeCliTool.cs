@@ -134,20 +134,20 @@ namespace ValdeVik.Client.Services.AgentIntegration
             // 用户在卡片上选的上下文长度（150K/500K/1M）：1M 以 [1m] 后缀标在模型名上，
             // 其它能识别的长度同样作为后缀，并写入 CLAUDE_CODE_MAX_CONTEXT_TOKENS。
             long bracketTokens = ParseContextTokens(chosen.SelectedContext);
-            string lookup = null;
+            string contextSuffix = null;
             if (isOneM)
             {
-                lookup = "1m";
+                contextSuffix = "1m";
             }
             else if (bracketTokens > 0L)
             {
-                lookup = chosen.SelectedContext.Trim();
+                contextSuffix = chosen.SelectedContext.Trim();
             }
             foreach (string key in ModelKeys)
             {
                 // Every slot gets the same model, e.g. "m" with 500K becomes "m[500K]" and with 1M
                 // becomes "m[1m]".
-                env[key] = lookup == null ? chosen.Id : chosen.Id + "[" + lookup + "]";
+                env[key] = contextSuffix == null ? chosen.Id : chosen.Id + "[" + contextSuffix + "]";
             }
             if (!isOneM && bracketTokens > 0L)
             {
