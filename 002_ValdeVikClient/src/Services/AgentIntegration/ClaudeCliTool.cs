@@ -129,11 +129,11 @@ namespace ValdeVik.Client.Services.AgentIntegration
             env[AuthTokenKey] = AgentIntegrationCoordinator.ForwardToken;
 
             // The comparison is case-sensitive and exact: "1m" or " 1M" is not treated as one
-            // million here, though ParseContextTokens still reads them.
+            // million here, though ParseContextLabelTokens still reads them.
             bool isOneM = "1M".Equals(chosen.SelectedContext, StringComparison.Ordinal);
             // 用户在卡片上选的上下文长度（150K/500K/1M）：1M 以 [1m] 后缀标在模型名上，
             // 其它能识别的长度同样作为后缀，并写入 CLAUDE_CODE_MAX_CONTEXT_TOKENS。
-            long bracketTokens = ParseContextTokens(chosen.SelectedContext);
+            long bracketTokens = AgentIntegrationCoordinator.ParseContextLabelTokens(chosen.SelectedContext);
             string contextSuffix = null;
             if (isOneM)
             {
@@ -340,25 +340,6 @@ namespace ValdeVik.Client.Services.AgentIntegration
             };
             keys.AddRange(ModelKeys);
             return keys.ToArray();
-        }
-
-        /// <summary>标签里能读出的上下文长度（未识别返回 0）：500K / 150K / 1M / 1000000 这类形态。</summary>
-        private static long ParseContextTokens(string label)
-        {
-            if (string.IsNullOrEmpty(label)) return 0;
-            string text = label.Trim();
-            if (text.EndsWith("M", StringComparison.OrdinalIgnoreCase))
-            {
-                long millions;
-                return long.TryParse(text.Substring(0, text.Length - 1), out millions) && millions > 0 ? millions * 1000000L : 0;
-            }
-            if (text.EndsWith("K", StringComparison.OrdinalIgnoreCase))
-            {
-                long thousands;
-                return long.TryParse(text.Substring(0, text.Length - 1), out thousands) && thousands > 0 ? thousands * 1000L : 0;
-            }
-            long tokens;
-            return long.TryParse(text, out tokens) && tokens > 0 ? tokens : 0;
         }
 
         private static Dictionary<string, string> CaptureBackup(Dictionary<string, object> env)
