@@ -61,9 +61,9 @@ namespace ValdeVik.Client.Services.AgentIntegration
             }
             var settings = new Dictionary<string, object>
             {
-                ["apiHost"] = "http://127.0.0.1:9317",
+                ["apiHost"] = AgentIntegrationCoordinator.ForwardOrigin,
                 ["apiPath"] = "/v1/chat/completions",
-                ["apiKey"] = ProviderId,
+                ["apiKey"] = AgentIntegrationCoordinator.ForwardToken,
                 ["models"] = models
             };
             var provider = new Dictionary<string, object>

@@ -39,8 +39,8 @@ namespace ValdeVik.Client.Services.AgentIntegration
             var provider = new Dictionary<string, object>
             {
                 ["id"] = ProviderId,
-                ["baseUrl"] = "http://127.0.0.1:9317/v1",
-                ["apiKey"] = ProviderId,
+                ["baseUrl"] = AgentIntegrationCoordinator.ForwardBaseUrl,
+                ["apiKey"] = AgentIntegrationCoordinator.ForwardToken,
                 ["name"] = "Galtevan",
                 ["type"] = "openai"
             };
