@@ -24,7 +24,7 @@ namespace ValdeVik.Client.Services.AgentIntegration
             {
                 var root = ModelsJsonDocument.TryReadObjectRoot(ConfigFilePath());
                 var v2 = new OpencodeV2Flavour();
-                return root != null && FindValue(root, v2.ProviderMapKey) != null ? (JsonFlavour)v2 : new OpencodeFlavour();
+                return root != null && FindValue(root, v2.ProviderMapKey) != null ? v2 : new OpencodeFlavour();
             }
         }
 
