@@ -10,7 +10,7 @@ namespace ValdeVik.Client.Services.AgentIntegration
     {
         /// <summary>
         /// Two WorkBuddy variants share a tool type and differ by data folder; the intl one also
-        /// accepts the "WorkBuddy.exe" process name.
+        /// accepts the "WorkBuddy.exe" executable name.
         /// </summary>
         private static readonly IAgentTool[] Tools = new IAgentTool[]
         {
