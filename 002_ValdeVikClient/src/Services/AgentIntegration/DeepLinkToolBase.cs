@@ -115,10 +115,10 @@ namespace ValdeVik.Client.Services.AgentIntegration
             string dataDir = null;
             foreach (var name in appDataDirNames)
             {
-                var p = Path.Combine(roaming, name);
+                var candidate = Path.Combine(roaming, name);
                 // IO errors on one candidate folder are swallowed so the remaining names are still
                 // tried; the first existing folder wins.
-                try { if (Directory.Exists(p)) { dataDir = p; break; } } catch (Exception) { }
+                try { if (Directory.Exists(candidate)) { dataDir = candidate; break; } } catch (Exception) { }
             }
 
             string localApp = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
@@ -127,8 +127,8 @@ namespace ValdeVik.Client.Services.AgentIntegration
             {
                 foreach (var name in installDirNames)
                 {
-                    var p = Path.Combine(localApp, "Programs", name);
-                    try { if (Directory.Exists(p)) { installDir = p; break; } } catch (Exception) { }
+                    var candidate = Path.Combine(localApp, "Programs", name);
+                    try { if (Directory.Exists(candidate)) { installDir = candidate; break; } } catch (Exception) { }
                 }
             }
 
