@@ -538,15 +538,3 @@ internal sealed class CodexTool : IAgentTool
         public readonly HashSet<int> ForeignProviderLines = new HashSet<int>();
     }
 }
-
-internal static class TomlScanExtensions
-{
-    public static bool ContainsValue(this Dictionary<string, int> map, int lineIndex)
-    {
-        foreach (var kv in map)
-        {
-            if (kv.Value == lineIndex) return true;
-        }
-        return false;
-    }
-}
