@@ -292,7 +292,7 @@ internal sealed class CodexTool : IAgentTool
                         rebuilt.Add(discoveryBackup);
                     }
                 }
-                else if (headerStillEmptyOfKeys(rebuilt, "features", scan))
+                else if (HeaderStillEmptyOfKeys(rebuilt, "features", scan))
                 {
                     RemoveSection(rebuilt, "features");
                 }
@@ -483,7 +483,7 @@ internal sealed class CodexTool : IAgentTool
         lines.RemoveRange(start, end - start);
     }
 
-    private static bool headerStillEmptyOfKeys(List<string> lines, string name, TomlScan scan)
+    private static bool HeaderStillEmptyOfKeys(List<string> lines, string name, TomlScan scan)
     {
         if (scan.FeatureDiscoveryLine < 0) return false;
         int header = FindSectionHeaderLine(lines, name);
