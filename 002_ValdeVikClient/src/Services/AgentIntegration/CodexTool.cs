@@ -163,8 +163,8 @@ internal sealed class CodexTool : IAgentTool
             {
                 // The discovery key is placed directly after the first [features] header so it
                 // lands inside that table.
-                int featuresHeaderLine = FindSectionHeaderLine(rebuilt, "features") + 1;
-                rebuilt.Insert(featuresHeaderLine, "api_key_model_discovery = true");
+                int discoveryInsertAt = FindSectionHeaderLine(rebuilt, "features") + 1;
+                rebuilt.Insert(discoveryInsertAt, "api_key_model_discovery = true");
             }
             else
             {
