@@ -65,16 +65,16 @@ namespace ValdeVik.Client.Services.AgentIntegration
 
         internal static string CatalogPath()
         {
-            string pp = ProvidersPath();
+            string providersPath = ProvidersPath();
             try
             {
-                string dir = Path.GetDirectoryName(pp);
+                string dir = Path.GetDirectoryName(providersPath);
                 // models.json always sits next to providers.json, including when
                 // CLINE_PROVIDER_SETTINGS_PATH points elsewhere.
                 if (!string.IsNullOrEmpty(dir)) return Path.Combine(dir, "models.json");
             }
             catch (Exception) { }
-            return pp; // 极端兜底
+            return providersPath; // 极端兜底
         }
 
         // ---------- IAgentTool ----------
@@ -96,14 +96,14 @@ namespace ValdeVik.Client.Services.AgentIntegration
             };
             // The fixed locations are checked before spawning a where process. The first shim that
             // exists sets installDir.
-            foreach (string sh in shims)
+            foreach (string shim in shims)
             {
                 try
                 {
-                    if (File.Exists(sh))
+                    if (File.Exists(shim))
                     {
                         found = true;
-                        installDir = Path.GetDirectoryName(sh);
+                        installDir = Path.GetDirectoryName(shim);
                         break;
                     }
                 }
@@ -113,11 +113,11 @@ namespace ValdeVik.Client.Services.AgentIntegration
             // 2) 以上都没命中：回退到 where 命令
             if (!found)
             {
-                string p1 = FindOnPath("cline");
-                if (!string.IsNullOrEmpty(p1))
+                string resolved = FindOnPath("cline");
+                if (!string.IsNullOrEmpty(resolved))
                 {
                     found = true;
-                    installDir = Path.GetDirectoryName(p1);
+                    installDir = Path.GetDirectoryName(resolved);
                 }
             }
 
@@ -206,10 +206,10 @@ namespace ValdeVik.Client.Services.AgentIntegration
             {
                 // --- ① providers.json：写入 providers.openai-compatible ---
                 List<KeyValuePair<string, object>> pRoot;
-                string pErr;
-                if (!TryReadRoot(providersPath, out pRoot, out pErr))
+                string error;
+                if (!TryReadRoot(providersPath, out pRoot, out error))
                 {
-                    return AgentApplyResult.Failure(pErr);
+                    return AgentApplyResult.Failure(error);
                 }
                 Dictionary<string, object> pProviders = TakeOrCreateMap(pRoot, "providers");
 
@@ -252,17 +252,17 @@ namespace ValdeVik.Client.Services.AgentIntegration
                 // providers.json is written before models.json is read. A failure on the catalog
                 // therefore returns an error after providers.json has already changed, so the
                 // user's original entry is saved first.
-                if (!ModelsJsonDocument.TryWriteObjectRoot(providersPath, pRoot, out pErr))
+                if (!ModelsJsonDocument.TryWriteObjectRoot(providersPath, pRoot, out error))
                 {
-                    return AgentApplyResult.Failure(pErr);
+                    return AgentApplyResult.Failure(error);
                 }
                 if (backupDirty) IntegrationStateStore.SaveBackup(Key, workingBackups);
 
                 // --- ② models.json（catalog）：providers.openai-compatible.provider + 模型清单 ---
                 List<KeyValuePair<string, object>> mRoot;
-                if (!TryReadRoot(catalogPath, out mRoot, out pErr))
+                if (!TryReadRoot(catalogPath, out mRoot, out error))
                 {
-                    return AgentApplyResult.Failure(pErr);
+                    return AgentApplyResult.Failure(error);
                 }
                 Dictionary<string, object> mProviders = TakeOrCreateMap(mRoot, "providers");
 
@@ -281,9 +281,9 @@ namespace ValdeVik.Client.Services.AgentIntegration
 
                 // 缺少 version 时补上 version。
                 EnsureFreshSkeleton(mRoot, false);
-                if (!ModelsJsonDocument.TryWriteObjectRoot(catalogPath, mRoot, out pErr))
+                if (!ModelsJsonDocument.TryWriteObjectRoot(catalogPath, mRoot, out error))
                 {
-                    return AgentApplyResult.Failure(pErr);
+                    return AgentApplyResult.Failure(error);
                 }
 
                 // This point is reached only when both writes succeeded. An exception thrown
@@ -542,12 +542,12 @@ namespace ValdeVik.Client.Services.AgentIntegration
             {
                 if (string.Equals(pair.Key, mapKey, StringComparison.Ordinal))
                 {
-                    Dictionary<string, object> m = pair.Value as Dictionary<string, object>;
+                    Dictionary<string, object> existing = pair.Value as Dictionary<string, object>;
                     // This throws instead of replacing the value, so a providers key holding a
                     // non-object is never overwritten. Apply turns the exception into a Failure
                     // result.
-                    if (m == null) throw new InvalidOperationException("配置里的 " + mapKey + " 不是对象，无法安全写入（文件未被改动）。");
-                    return m;
+                    if (existing == null) throw new InvalidOperationException("配置里的 " + mapKey + " 不是对象，无法安全写入（文件未被改动）。");
+                    return existing;
                 }
             }
             Dictionary<string, object> created = new Dictionary<string, object>();
