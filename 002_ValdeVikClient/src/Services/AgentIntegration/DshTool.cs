@@ -188,7 +188,7 @@ namespace ValdeVik.Client.Services.AgentIntegration
             }
             bool backupDirty = false;
 
-            List<string> changed = new List<string>();
+            List<string> applied = new List<string>();
             try
             {
                 // Every profile's patch is written. A profile whose patch cannot be parsed is
@@ -213,8 +213,8 @@ namespace ValdeVik.Client.Services.AgentIntegration
             // block already replaced — cannot overwrite the original capture.
             finally { if (backupDirty) { IntegrationStateStore.SaveBackup(Key, backups); } }
             foreach (AgentModelEntry entry in entries)
-            { if (entry != null && !string.IsNullOrEmpty(entry.Id)) { changed.Add(entry.Id); } }
-            return AgentApplyResult.Success(changed);
+            { if (entry != null && !string.IsNullOrEmpty(entry.Id)) { applied.Add(entry.Id); } }
+            return AgentApplyResult.Success(applied);
         }
 
         // RemoveAll restores from the backup dictionary directly, so ownedIds is unused here.
