@@ -484,10 +484,7 @@ namespace ValdeVik.Client.Services.AgentIntegration
                         // backup) and no providers remain in it.
                         if (RestoreBackupText(backup, BackupKey(profile, "item", LlmItemId)) != null
                             || !ItemProvidersEmpty(lines, start, itemEnd)) { break; }
-                        // The item's end is recomputed after the provider lines were removed
-                        // above.
-                        int itemEndNow = ItemEnd(lines, start);
-                        lines.RemoveRange(start, itemEndNow - start);
+                        lines.RemoveRange(start, itemEnd - start);
                         break;
                     }
                 }
