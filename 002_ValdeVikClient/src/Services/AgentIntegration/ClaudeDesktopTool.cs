@@ -339,8 +339,7 @@ namespace ValdeVik.Client.Services.AgentIntegration
                 }
 
                 Dictionary<string, object> env;
-                var hasEnv = TryFindSettingsEnv(root, out env);
-                if (!hasEnv)
+                if (!TryFindSettingsEnv(root, out env))
                 {
                     // 只有需要写入且根本没有 env 键时才新建；非 object 的 env 保持原样
                     if (!disable || HasSettingsEnvKey(root))
