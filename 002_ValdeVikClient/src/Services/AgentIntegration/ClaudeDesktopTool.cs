@@ -32,8 +32,8 @@ namespace ValdeVik.Client.Services.AgentIntegration
         private static readonly KeyValuePair<string, string>[] TextValues = new KeyValuePair<string, string>[]
         {
             new KeyValuePair<string, string>("inferenceProvider", "gateway"),
-            new KeyValuePair<string, string>("inferenceGatewayBaseUrl", "http://127.0.0.1:9317/claude"),
-            new KeyValuePair<string, string>("inferenceGatewayApiKey", "tss-local"),
+            new KeyValuePair<string, string>("inferenceGatewayBaseUrl", AgentIntegrationCoordinator.ForwardClaudeBaseUrl),
+            new KeyValuePair<string, string>("inferenceGatewayApiKey", AgentIntegrationCoordinator.ForwardToken),
             // bearer，不是 x-api-key
             new KeyValuePair<string, string>("inferenceGatewayAuthScheme", "bearer"),
             new KeyValuePair<string, string>("inferenceCredentialKind", "static"),
@@ -58,8 +58,8 @@ namespace ValdeVik.Client.Services.AgentIntegration
         {
             // 只认我们写入的两种 9317 地址
             return baseUrl != null
-                && (string.Equals(baseUrl, "http://127.0.0.1:9317/claude", StringComparison.Ordinal)
-                    || string.Equals(baseUrl, "http://127.0.0.1:9317", StringComparison.Ordinal));
+                && (string.Equals(baseUrl, AgentIntegrationCoordinator.ForwardClaudeBaseUrl, StringComparison.Ordinal)
+                    || string.Equals(baseUrl, AgentIntegrationCoordinator.ForwardOrigin, StringComparison.Ordinal));
         }
 
         private static string ModelsJsonFor(string contextLabel)
