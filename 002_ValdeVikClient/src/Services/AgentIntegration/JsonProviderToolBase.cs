@@ -348,10 +348,10 @@ namespace ValdeVik.Client.Services.AgentIntegration
             {
                 return false;
             }
-            // Ordinal comparison against the exact string. Any change to the address or port here
-            // must also change ApplyOptions, or earlier entries will stop being recognised as ours
-            // and will be treated as user entries.
-            return string.Equals(url as string, "http://127.0.0.1:9317/v1", StringComparison.Ordinal);
+            // Ordinal comparison against the exact string. Any change to the address or port in
+            // ForwardBaseUrl makes earlier entries stop being recognised as ours, and they will be
+            // treated as user entries.
+            return string.Equals(url as string, AgentIntegrationCoordinator.ForwardBaseUrl, StringComparison.Ordinal);
         }
 
         private static Dictionary<string, object> BuildProviderBlock(IReadOnlyList<AgentModelEntry> entries, JsonFlavour flavour)
@@ -372,7 +372,7 @@ namespace ValdeVik.Client.Services.AgentIntegration
         {
             Dictionary<string, object> optionFields = new Dictionary<string, object>
             {
-                { flavour.BaseUrlKey, "http://127.0.0.1:9317/v1" },
+                { flavour.BaseUrlKey, AgentIntegrationCoordinator.ForwardBaseUrl },
                 { "apiKey", ProviderId },
             };
             if (flavour.NestedOptions)
