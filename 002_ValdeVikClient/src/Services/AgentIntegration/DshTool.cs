@@ -132,7 +132,7 @@ namespace ValdeVik.Client.Services.AgentIntegration
             }
 
             if (!detected) { return null; }
-            // The patch file is the only surface this tool ever writes, so it stands in for a config path.
+            // The web profile's patch file, the main surface this tool writes, stands in for a config path.
             return new AgentInstallInfo
             {
                 Key = Key,
