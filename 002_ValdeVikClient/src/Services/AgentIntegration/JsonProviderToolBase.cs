@@ -6,7 +6,7 @@ using System.Web.Script.Serialization;
 
 namespace ValdeVik.Client.Services.AgentIntegration
 {
-    // 「JSON 对象里挂一个 provider 条目」一族工具的公共骨架：opencode、opencode.v2 共用。
+    // 「JSON 对象里挂一个 provider 条目」一族工具的公共骨架：opencode（含 v2 方言）、pi、reasonix 共用。
     // 用自有标识 id（tss-local）加本地地址判定身份：revert 只删除自己名下的条目，绝不动用户的条目。
     // Apply / Revert 双向构造为精确逆运算；不依赖备份也能安全清理过往写入。
     //
