@@ -163,8 +163,8 @@ internal sealed class CodexTool : IAgentTool
             {
                 // The discovery key is placed directly after the first [features] header so it
                 // lands inside that table.
-                int featuresHeaderLine = FindSectionHeaderLine(rebuilt, "features") + 1;
-                rebuilt.Insert(featuresHeaderLine, "api_key_model_discovery = true");
+                int discoveryInsertAt = FindSectionHeaderLine(rebuilt, "features") + 1;
+                rebuilt.Insert(discoveryInsertAt, "api_key_model_discovery = true");
             }
             else
             {
@@ -292,7 +292,7 @@ internal sealed class CodexTool : IAgentTool
                         rebuilt.Add(discoveryBackup);
                     }
                 }
-                else if (headerStillEmptyOfKeys(rebuilt, "features", scan))
+                else if (HeaderStillEmptyOfKeys(rebuilt, "features", scan))
                 {
                     RemoveSection(rebuilt, "features");
                 }
@@ -483,7 +483,7 @@ internal sealed class CodexTool : IAgentTool
         lines.RemoveRange(start, end - start);
     }
 
-    private static bool headerStillEmptyOfKeys(List<string> lines, string name, TomlScan scan)
+    private static bool HeaderStillEmptyOfKeys(List<string> lines, string name, TomlScan scan)
     {
         if (scan.FeatureDiscoveryLine < 0) return false;
         int header = FindSectionHeaderLine(lines, name);
@@ -536,17 +536,5 @@ internal sealed class CodexTool : IAgentTool
         public int ProviderHeaderIndex = -1;
         public int ProviderEndExclusive = -1;
         public readonly HashSet<int> ForeignProviderLines = new HashSet<int>();
-    }
-}
-
-internal static class TomlScanExtensions
-{
-    public static bool ContainsValue(this Dictionary<string, int> map, int lineIndex)
-    {
-        foreach (var kv in map)
-        {
-            if (kv.Value == lineIndex) return true;
-        }
-        return false;
     }
 }

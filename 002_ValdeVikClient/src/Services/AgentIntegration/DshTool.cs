@@ -132,7 +132,7 @@ namespace ValdeVik.Client.Services.AgentIntegration
             }
 
             if (!detected) { return null; }
-            // The patch file is the only surface this tool ever writes, so it stands in for a config path.
+            // The web profile's patch file, the main surface this tool writes, stands in for a config path.
             return new AgentInstallInfo
             {
                 Key = Key,
@@ -188,7 +188,7 @@ namespace ValdeVik.Client.Services.AgentIntegration
             }
             bool backupDirty = false;
 
-            List<string> changed = new List<string>();
+            List<string> applied = new List<string>();
             try
             {
                 // Every profile's patch is written. A profile whose patch cannot be parsed is
@@ -213,8 +213,8 @@ namespace ValdeVik.Client.Services.AgentIntegration
             // block already replaced — cannot overwrite the original capture.
             finally { if (backupDirty) { IntegrationStateStore.SaveBackup(Key, backups); } }
             foreach (AgentModelEntry entry in entries)
-            { if (entry != null && !string.IsNullOrEmpty(entry.Id)) { changed.Add(entry.Id); } }
-            return AgentApplyResult.Success(changed);
+            { if (entry != null && !string.IsNullOrEmpty(entry.Id)) { applied.Add(entry.Id); } }
+            return AgentApplyResult.Success(applied);
         }
 
         // RemoveAll restores from the backup dictionary directly, so ownedIds is unused here.
@@ -484,10 +484,7 @@ namespace ValdeVik.Client.Services.AgentIntegration
                         // backup) and no providers remain in it.
                         if (RestoreBackupText(backup, BackupKey(profile, "item", LlmItemId)) != null
                             || !ItemProvidersEmpty(lines, start, itemEnd)) { break; }
-                        // The item's end is recomputed after the provider lines were removed
-                        // above.
-                        int itemEndNow = ItemEnd(lines, start);
-                        lines.RemoveRange(start, itemEndNow - start);
+                        lines.RemoveRange(start, itemEnd - start);
                         break;
                     }
                 }

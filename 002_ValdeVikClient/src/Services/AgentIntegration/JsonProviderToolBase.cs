@@ -6,7 +6,7 @@ using System.Web.Script.Serialization;
 
 namespace ValdeVik.Client.Services.AgentIntegration
 {
-    // 「JSON 对象里挂一个 provider 条目」一族工具的公共骨架：opencode、opencode.v2 共用。
+    // 「JSON 对象里挂一个 provider 条目」一族工具的公共骨架：opencode（含 v2 方言）、pi、reasonix 共用。
     // 用自有标识 id（tss-local）加本地地址判定身份：revert 只删除自己名下的条目，绝不动用户的条目。
     // Apply / Revert 双向构造为精确逆运算；不依赖备份也能安全清理过往写入。
     //
@@ -348,10 +348,10 @@ namespace ValdeVik.Client.Services.AgentIntegration
             {
                 return false;
             }
-            // Ordinal comparison against the exact string. Any change to the address or port here
-            // must also change ApplyOptions, or earlier entries will stop being recognised as ours
-            // and will be treated as user entries.
-            return string.Equals(url as string, "http://127.0.0.1:9317/v1", StringComparison.Ordinal);
+            // Ordinal comparison against the exact string. Any change to the address or port in
+            // ForwardBaseUrl makes earlier entries stop being recognised as ours, and they will be
+            // treated as user entries.
+            return string.Equals(url as string, AgentIntegrationCoordinator.ForwardBaseUrl, StringComparison.Ordinal);
         }
 
         private static Dictionary<string, object> BuildProviderBlock(IReadOnlyList<AgentModelEntry> entries, JsonFlavour flavour)
@@ -372,7 +372,7 @@ namespace ValdeVik.Client.Services.AgentIntegration
         {
             Dictionary<string, object> optionFields = new Dictionary<string, object>
             {
-                { flavour.BaseUrlKey, "http://127.0.0.1:9317/v1" },
+                { flavour.BaseUrlKey, AgentIntegrationCoordinator.ForwardBaseUrl },
                 { "apiKey", ProviderId },
             };
             if (flavour.NestedOptions)
