@@ -4,23 +4,13 @@ using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using ValdeVik.Client.Services;
-using WpfCursors = System.Windows.Input.Cursors;
 using WpfColor = System.Windows.Media.Color;
-using WpfColors = System.Windows.Media.Colors;
-using WpfBrush = System.Windows.Media.Brush;
-using WpfLinearGradientBrush = System.Windows.Media.LinearGradientBrush;
 using WpfPoint = System.Windows.Point;
 using WpfBrushes = System.Windows.Media.Brushes;
 using WpfUIElement = System.Windows.UIElement;
-using WinFormsCursors = System.Windows.Forms.Cursors;
-using WinFormsScreen = System.Windows.Forms.Screen;
-using WinFormsContextMenuStrip = System.Windows.Forms.ContextMenuStrip;
-using WinFormsNotifyIcon = System.Windows.Forms.NotifyIcon;
-using WinFormsToolStripMenuItem = System.Windows.Forms.ToolStripMenuItem;
 
 namespace ValdeVik.Client.Views
 {

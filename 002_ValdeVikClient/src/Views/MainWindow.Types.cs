@@ -1,17 +1,10 @@
-using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
-using System.Security.Cryptography;
-using System.Runtime.Serialization.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using System.Windows.Input;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
 using System.Windows.Shapes;
-using System.Windows.Threading;
-using ValdeVik.Client.Services;
 using ValdeVik.Client.Services.AgentIntegration;
 
 namespace ValdeVik.Client.Views
