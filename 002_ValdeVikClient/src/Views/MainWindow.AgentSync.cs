@@ -2,18 +2,16 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using System.Windows.Markup;
 using System.Windows.Media;
 using ValdeVik.Client.Services;
 using ValdeVik.Client.Services.AgentIntegration;
 using ValdeVik.Client.Services.Forwarding;
-using WpfButton = System.Windows.Controls.Button;
-using WpfWindow = System.Windows.Window;
 
 namespace ValdeVik.Client.Views
 {
-    public partial class MainWindow : WpfWindow, IComponentConnector
+    public partial class MainWindow : Window
     {
         /// <summary>开启状态下优先用专门文案；关闭时用原本的文案。</summary>
         private static string HintForState(AgentSwitchUi ui, bool on)
@@ -204,7 +202,7 @@ namespace ValdeVik.Client.Views
 
         private void AgentCard_Click(object sender, RoutedEventArgs e)
         {
-            var btn = sender as WpfButton;
+            var btn = sender as Button;
             if (btn == null) return;
 
             int idx;

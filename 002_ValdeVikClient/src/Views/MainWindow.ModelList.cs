@@ -4,13 +4,10 @@ using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Threading;
 using ValdeVik.Client.Services;
-using WpfColor = System.Windows.Media.Color;
-using WpfPoint = System.Windows.Point;
-using WpfBrushes = System.Windows.Media.Brushes;
-using WpfUIElement = System.Windows.UIElement;
 
 namespace ValdeVik.Client.Views
 {
@@ -39,7 +36,7 @@ namespace ValdeVik.Client.Views
         private readonly DispatcherTimer _balanceTimer = new DispatcherTimer();
         private readonly DispatcherTimer _usageTimer = new DispatcherTimer();
         private DateTime _balanceFetchedAt = DateTime.MinValue;
-        private readonly List<WpfUIElement> _topModelVisuals = new List<WpfUIElement>();
+        private readonly List<UIElement> _topModelVisuals = new List<UIElement>();
         private string _welcomeLinkUrl = "https://www.workbuddy.cn";
         private DateTime _welcomeAdFetchedAt = DateTime.MinValue;
         private DateTime _helpAdConfigFetchedAt = DateTime.MinValue;
@@ -54,7 +51,7 @@ namespace ValdeVik.Client.Views
         public MainWindow(string userName)
         {
             InitializeComponent();
-            _whiteBrush = WpfBrushes.White;
+            _whiteBrush = Brushes.White;
             _textBrush = (Brush)FindResource("TextBrush");
             _mutedBrush = (Brush)FindResource("MainMutedBrush");
             _quietBrush = (Brush)FindResource("MainQuietBrush");
@@ -63,7 +60,7 @@ namespace ValdeVik.Client.Views
             _tooltipSummaryLabelBrush = (Brush)FindResource("TooltipSummaryLabelBrush");
             _chartGridBrush = (Brush)FindResource("ChartGridBrush");
             _chartAxisBrush = (Brush)FindResource("ChartAxisBrush");
-            _dashGapBrush = WpfBrushes.White;
+            _dashGapBrush = Brushes.White;
             _topModelBarBrush = (Brush)FindResource("AccentBrush");
             _topModelNameBrush = (Brush)FindResource("UsageStatLabelBrush");
             _balanceModeActiveBrush = (Brush)FindResource("WhitesmokeAlpha16Brush");
@@ -160,9 +157,9 @@ namespace ValdeVik.Client.Views
             _series.Add(new ChartSeries { Key = "outputTokens", Name = "输出Token", Axis = "token", Dash = "3 1.5", Brush = LineBrush(OutputLineColor), Value = d => d.OutputTokens });
         }
 
-        private static System.Windows.Media.Brush LineBrush(string hex)
+        private static Brush LineBrush(string hex)
         {
-            return new SolidColorBrush((WpfColor)ColorConverter.ConvertFromString(hex));
+            return new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex));
         }
 
         /// <summary>按统计时段重建折线：Token 三条线 + 真被用过的各模型额度线。</summary>
@@ -224,7 +221,7 @@ namespace ValdeVik.Client.Views
         }
 
         /// <summary>模型折线/柱条可用的颜色（用于与折线图一一对应）。</summary>
-        private System.Windows.Media.Brush ModelBrush(string routeName)
+        private Brush ModelBrush(string routeName)
         {
             // Looks up the same brush the chart line uses so bars and lines match; a model with no
             // line falls back to the accent brush.
@@ -239,11 +236,11 @@ namespace ValdeVik.Client.Views
             return _topModelBarBrush;
         }
 
-        private static System.Windows.Media.Brush PaletteBrush(int index)
+        private static Brush PaletteBrush(int index)
         {
             // Colours wrap round the palette, so with N palette entries model i and model i+N
             // share a colour.
-            return new SolidColorBrush((WpfColor)ColorConverter.ConvertFromString(ModelPalette[index % ModelPalette.Length]));
+            return new SolidColorBrush((Color)ColorConverter.ConvertFromString(ModelPalette[index % ModelPalette.Length]));
         }
 
         #region 面板 / 页签
@@ -265,7 +262,7 @@ namespace ValdeVik.Client.Views
             {
                 // Deferred to Loaded priority so layout has given the newly visible panel real
                 // sizes before fitting and drawing.
-                Dispatcher.BeginInvoke(new Action(delegate { FitSummaryValues(); RenderChart(); }), System.Windows.Threading.DispatcherPriority.Loaded);
+                Dispatcher.BeginInvoke(new Action(delegate { FitSummaryValues(); RenderChart(); }), DispatcherPriority.Loaded);
             }
         }
 
@@ -429,7 +426,7 @@ namespace ValdeVik.Client.Views
             reasoningField.Margin = new Thickness(0, 4, 0, 0);
             contextPanel.Children.Add(reasoningField);
 
-            var toggle = new System.Windows.Controls.Primitives.ToggleButton
+            var toggle = new ToggleButton
             {
                 Style = (Style)FindResource("SwitchToggle"),
                 IsChecked = model.On,
@@ -589,7 +586,7 @@ namespace ValdeVik.Client.Views
             }
             var tip = new ToolTip { Content = panel, Style = (Style)FindResource("ModelTooltipStyle") };
             // 自定义放置器把气泡收进主窗体内侧，避免被裁掉。
-            tip.Placement = System.Windows.Controls.Primitives.PlacementMode.Custom;
+            tip.Placement = PlacementMode.Custom;
             // Placement is computed against the target's window on every open, so it tracks the
             // window's current size.
             tip.CustomPopupPlacementCallback = (popupSize, targetSize, offset) => PlaceTooltipInsideWindow(tip, popupSize, targetSize);
@@ -597,8 +594,8 @@ namespace ValdeVik.Client.Views
         }
 
         /// <summary>工具提示一律贴住主窗口内侧显示：默认放在目标下方，水平、竖直方向都收进主窗口里。</summary>
-        private static System.Windows.Controls.Primitives.CustomPopupPlacement[] PlaceTooltipInsideWindow(
-            ToolTip tip, System.Windows.Size popupSize, System.Windows.Size targetSize)
+        private static CustomPopupPlacement[] PlaceTooltipInsideWindow(
+            ToolTip tip, Size popupSize, Size targetSize)
         {
             var target = tip.PlacementTarget as FrameworkElement;
             var window = target == null ? null : Window.GetWindow(target);
@@ -608,12 +605,12 @@ namespace ValdeVik.Client.Views
             {
                 return new[]
                 {
-                    new System.Windows.Controls.Primitives.CustomPopupPlacement(
-                        new WpfPoint(0, targetSize.Height),
-                        System.Windows.Controls.Primitives.PopupPrimaryAxis.Horizontal)
+                    new CustomPopupPlacement(
+                        new Point(0, targetSize.Height),
+                        PopupPrimaryAxis.Horizontal)
                 };
             }
-            var origin = target.TranslatePoint(new WpfPoint(0, 0), window);
+            var origin = target.TranslatePoint(new Point(0, 0), window);
             var wantX = origin.X;
             // Default spot is 4 px under the target's left edge, in window coordinates.
             var wantY = origin.Y + targetSize.Height + 4;
@@ -626,9 +623,9 @@ namespace ValdeVik.Client.Views
             return new[]
             {
                 // 放置点是相对 target 左上角的偏移，所以要转回 target 局部坐标系里的差值。
-                new System.Windows.Controls.Primitives.CustomPopupPlacement(
-                    new WpfPoint(inX - origin.X, inY - origin.Y),
-                    System.Windows.Controls.Primitives.PopupPrimaryAxis.Horizontal)
+                new CustomPopupPlacement(
+                    new Point(inX - origin.X, inY - origin.Y),
+                    PopupPrimaryAxis.Horizontal)
             };
         }
 

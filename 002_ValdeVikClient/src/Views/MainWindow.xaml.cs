@@ -14,7 +14,7 @@ namespace ValdeVik.Client.Views
     public partial class MainWindow
     {
         // 主页面的业务：壳子只负责窗口与生命周期，登录 / 模型 / 使用明细都在这里。
-        private System.Threading.Tasks.Task _agentDetection;
+        private Task _agentDetection;
         private bool _suppressAgentEvents;
 
         private const long DefaultContextTokens = 300000;
@@ -550,7 +550,7 @@ namespace ValdeVik.Client.Views
             {
                 Text = "✕", FontSize = 10, FontWeight = FontWeights.Bold,
                 Foreground = (Brush)FindResource("DangerBrush"),
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Right, VerticalAlignment = System.Windows.VerticalAlignment.Top,
+                HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top,
                 Margin = new Thickness(0, -1, -1, 0),
                 Visibility = Visibility.Collapsed,
                 ToolTip = "未检测到该软件",
