@@ -37,10 +37,10 @@ namespace ValdeVik.Client.Views
         private readonly DispatcherTimer _usageTimer = new DispatcherTimer();
         private DateTime _balanceFetchedAt = DateTime.MinValue;
         private readonly List<UIElement> _topModelVisuals = new List<UIElement>();
-        private string _welcomeLinkUrl = "https://www.workbuddy.cn";
+        private string _welcomeLinkUrl = DefaultWelcomeLinkUrl;
         private DateTime _welcomeAdFetchedAt = DateTime.MinValue;
         private DateTime _helpAdConfigFetchedAt = DateTime.MinValue;
-        private string _balancePointsText = "—";
+        private string _balancePointsText = BalancePlaceholder;
         private bool _floatEnabled = true;
 
         /// <summary>
@@ -69,10 +69,10 @@ namespace ValdeVik.Client.Views
             // An empty or null user name falls back to a fixed display name rather than leaving
             // the welcome text blank.
             WelcomeUser.Text = string.IsNullOrEmpty(userName) ? "张三" : userName;
-            SetBalanceText("—");
+            SetBalanceText(BalancePlaceholder);
             AppVersion.Text = "v" + ClientVersion();
 
-            _toastTimer.Interval = TimeSpan.FromMilliseconds(2300);
+            _toastTimer.Interval = TimeSpan.FromMilliseconds(ToastDurationMs);
             _toastTimer.Tick += OnToastTick;
 
             BuildChartSeries();
@@ -91,7 +91,7 @@ namespace ValdeVik.Client.Views
             // Balance polls every 30 seconds; the first fetch is forced from Loaded, and
             // activation may refresh again through RefreshBalanceOnActivation. The same tick
             // fetches the forwarder's API key again until it has arrived.
-            _balanceTimer.Interval = TimeSpan.FromSeconds(30);
+            _balanceTimer.Interval = TimeSpan.FromSeconds(BalanceRefreshSeconds);
             _balanceTimer.Tick += (s, e) =>
             {
                 RefreshBalance(false);
@@ -103,7 +103,7 @@ namespace ValdeVik.Client.Views
             _balanceTimer.Start();
 
             // 用量数据较重、变化不如余额频繁，3 分钟静默刷新一次。
-            _usageTimer.Interval = TimeSpan.FromSeconds(180);
+            _usageTimer.Interval = TimeSpan.FromSeconds(UsagePollSeconds);
             _usageTimer.Tick += (s, e) =>
             {
                 RefreshUsageAsync(false);
