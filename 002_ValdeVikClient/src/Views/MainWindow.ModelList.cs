@@ -142,8 +142,8 @@ namespace ValdeVik.Client.Views
 
         private static string ClientVersion()
         {
-            var parts = typeof(MainWindow).Assembly.GetName().Version;
-            return parts == null ? "1.0.0" : string.Format(CultureInfo.InvariantCulture, "{0}.{1}.{2}", parts.Major, parts.Minor, parts.Build);
+            var version = typeof(MainWindow).Assembly.GetName().Version;
+            return version == null ? "1.0.0" : string.Format(CultureInfo.InvariantCulture, "{0}.{1}.{2}", version.Major, version.Minor, version.Build);
         }
 
         /// <summary>
@@ -214,9 +214,9 @@ namespace ValdeVik.Client.Views
             {
                 // Copied into a loop-local so each lambda captures its own route name instead of
                 // sharing the loop variable.
-                var captured2 = ordered[i];
+                var routeName = ordered[i];
                 // Days where a model has no entry plot as 0 rather than breaking the line.
-                _series.Add(new ChartSeries { Key = "model:" + captured2, Name = captured2, Axis = "quota", Brush = PaletteBrush(i), Value = r => r.ModelQuota.ContainsKey(captured2) ? r.ModelQuota[captured2] : 0L });
+                _series.Add(new ChartSeries { Key = "model:" + routeName, Name = routeName, Axis = "quota", Brush = PaletteBrush(i), Value = r => r.ModelQuota.ContainsKey(routeName) ? r.ModelQuota[routeName] : 0L });
             }
         }
 
