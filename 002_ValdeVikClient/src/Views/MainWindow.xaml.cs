@@ -463,12 +463,12 @@ namespace ValdeVik.Client.Views
                 if (string.IsNullOrEmpty(model.PresetId)) continue;
                 // Null Thinking or ReasoningOptions lists are passed as empty arrays, so
                 // NormalizeStoredPreference always receives non-null option lists.
-                var th = model.Thinking ?? new string[0];
-                var ro = model.ReasoningOptions ?? new string[0];
+                var thinking = model.Thinking ?? new string[0];
+                var reasoningOptions = model.ReasoningOptions ?? new string[0];
                 // The saved and draft preference sets are both normalized, so discarding the draft
                 // cannot bring back a stale value.
-                NormalizeStoredPreference(slot.SavedPreferences, model.PresetId, model.Contexts, th, ro, model.SupportsReasoning);
-                NormalizeStoredPreference(slot.DraftPreferences, model.PresetId, model.Contexts, th, ro, model.SupportsReasoning);
+                NormalizeStoredPreference(slot.SavedPreferences, model.PresetId, model.Contexts, thinking, reasoningOptions, model.SupportsReasoning);
+                NormalizeStoredPreference(slot.DraftPreferences, model.PresetId, model.Contexts, thinking, reasoningOptions, model.SupportsReasoning);
             }
         }
 
