@@ -668,8 +668,7 @@ namespace ValdeVik.Client.Views
         /// <summary>WorkBuddy 槽位不提供上下文 / 思考等级的选择，卡片上只读展示模型的上限。</summary>
         private bool UsesModelPickers()
         {
-            var slot = _activeSlot;
-            return !IsWorkBuddySlot(slot);
+            return !IsWorkBuddySlot(_activeSlot);
         }
 
         private static bool IsWorkBuddySlot(ModelSelectionSlot slot)
