@@ -134,7 +134,6 @@ namespace ValdeVik.Client.Views
         private Run _balanceTipAmount;
         private const string BalanceTooltipLabelText = "约等值于模型官方API额度：";
 
-        private bool _updateChecking;
         private TrayIcon _tray;
         private FloatWindow _float;
         private bool _realCloseAllowed;
