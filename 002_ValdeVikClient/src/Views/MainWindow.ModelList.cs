@@ -4,23 +4,10 @@ using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Input;
+using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Threading;
 using ValdeVik.Client.Services;
-using WpfCursors = System.Windows.Input.Cursors;
-using WpfColor = System.Windows.Media.Color;
-using WpfColors = System.Windows.Media.Colors;
-using WpfBrush = System.Windows.Media.Brush;
-using WpfLinearGradientBrush = System.Windows.Media.LinearGradientBrush;
-using WpfPoint = System.Windows.Point;
-using WpfBrushes = System.Windows.Media.Brushes;
-using WpfUIElement = System.Windows.UIElement;
-using WinFormsCursors = System.Windows.Forms.Cursors;
-using WinFormsScreen = System.Windows.Forms.Screen;
-using WinFormsContextMenuStrip = System.Windows.Forms.ContextMenuStrip;
-using WinFormsNotifyIcon = System.Windows.Forms.NotifyIcon;
-using WinFormsToolStripMenuItem = System.Windows.Forms.ToolStripMenuItem;
 
 namespace ValdeVik.Client.Views
 {
@@ -49,11 +36,11 @@ namespace ValdeVik.Client.Views
         private readonly DispatcherTimer _balanceTimer = new DispatcherTimer();
         private readonly DispatcherTimer _usageTimer = new DispatcherTimer();
         private DateTime _balanceFetchedAt = DateTime.MinValue;
-        private readonly List<WpfUIElement> _topModelVisuals = new List<WpfUIElement>();
-        private string _welcomeLinkUrl = "https://www.workbuddy.cn";
+        private readonly List<UIElement> _topModelVisuals = new List<UIElement>();
+        private string _welcomeLinkUrl = DefaultWelcomeLinkUrl;
         private DateTime _welcomeAdFetchedAt = DateTime.MinValue;
         private DateTime _helpAdConfigFetchedAt = DateTime.MinValue;
-        private string _balancePointsText = "—";
+        private string _balancePointsText = BalancePlaceholder;
         private bool _floatEnabled = true;
 
         /// <summary>
@@ -64,7 +51,7 @@ namespace ValdeVik.Client.Views
         public MainWindow(string userName)
         {
             InitializeComponent();
-            _whiteBrush = WpfBrushes.White;
+            _whiteBrush = Brushes.White;
             _textBrush = (Brush)FindResource("TextBrush");
             _mutedBrush = (Brush)FindResource("MainMutedBrush");
             _quietBrush = (Brush)FindResource("MainQuietBrush");
@@ -73,7 +60,7 @@ namespace ValdeVik.Client.Views
             _tooltipSummaryLabelBrush = (Brush)FindResource("TooltipSummaryLabelBrush");
             _chartGridBrush = (Brush)FindResource("ChartGridBrush");
             _chartAxisBrush = (Brush)FindResource("ChartAxisBrush");
-            _dashGapBrush = WpfBrushes.White;
+            _dashGapBrush = Brushes.White;
             _topModelBarBrush = (Brush)FindResource("AccentBrush");
             _topModelNameBrush = (Brush)FindResource("UsageStatLabelBrush");
             _balanceModeActiveBrush = (Brush)FindResource("WhitesmokeAlpha16Brush");
@@ -82,10 +69,10 @@ namespace ValdeVik.Client.Views
             // An empty or null user name falls back to a fixed display name rather than leaving
             // the welcome text blank.
             WelcomeUser.Text = string.IsNullOrEmpty(userName) ? "张三" : userName;
-            SetBalanceText("—");
+            SetBalanceText(BalancePlaceholder);
             AppVersion.Text = "v" + ClientVersion();
 
-            _toastTimer.Interval = TimeSpan.FromMilliseconds(2300);
+            _toastTimer.Interval = TimeSpan.FromMilliseconds(ToastDurationMs);
             _toastTimer.Tick += OnToastTick;
 
             BuildChartSeries();
@@ -104,7 +91,7 @@ namespace ValdeVik.Client.Views
             // Balance polls every 30 seconds; the first fetch is forced from Loaded, and
             // activation may refresh again through RefreshBalanceOnActivation. The same tick
             // fetches the forwarder's API key again until it has arrived.
-            _balanceTimer.Interval = TimeSpan.FromSeconds(30);
+            _balanceTimer.Interval = TimeSpan.FromSeconds(BalanceRefreshSeconds);
             _balanceTimer.Tick += (s, e) =>
             {
                 RefreshBalance(false);
@@ -116,7 +103,7 @@ namespace ValdeVik.Client.Views
             _balanceTimer.Start();
 
             // 用量数据较重、变化不如余额频繁，3 分钟静默刷新一次。
-            _usageTimer.Interval = TimeSpan.FromSeconds(180);
+            _usageTimer.Interval = TimeSpan.FromSeconds(UsagePollSeconds);
             _usageTimer.Tick += (s, e) =>
             {
                 RefreshUsageAsync(false);
@@ -155,8 +142,8 @@ namespace ValdeVik.Client.Views
 
         private static string ClientVersion()
         {
-            var parts = typeof(MainWindow).Assembly.GetName().Version;
-            return parts == null ? "1.0.0" : string.Format(CultureInfo.InvariantCulture, "{0}.{1}.{2}", parts.Major, parts.Minor, parts.Build);
+            var version = typeof(MainWindow).Assembly.GetName().Version;
+            return version == null ? "1.0.0" : string.Format(CultureInfo.InvariantCulture, "{0}.{1}.{2}", version.Major, version.Minor, version.Build);
         }
 
         /// <summary>
@@ -170,9 +157,9 @@ namespace ValdeVik.Client.Views
             _series.Add(new ChartSeries { Key = "outputTokens", Name = "输出Token", Axis = "token", Dash = "3 1.5", Brush = LineBrush(OutputLineColor), Value = d => d.OutputTokens });
         }
 
-        private static System.Windows.Media.Brush LineBrush(string hex)
+        private static Brush LineBrush(string hex)
         {
-            return new SolidColorBrush((WpfColor)ColorConverter.ConvertFromString(hex));
+            return new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex));
         }
 
         /// <summary>按统计时段重建折线：Token 三条线 + 真被用过的各模型额度线。</summary>
@@ -227,14 +214,14 @@ namespace ValdeVik.Client.Views
             {
                 // Copied into a loop-local so each lambda captures its own route name instead of
                 // sharing the loop variable.
-                var captured2 = ordered[i];
+                var routeName = ordered[i];
                 // Days where a model has no entry plot as 0 rather than breaking the line.
-                _series.Add(new ChartSeries { Key = "model:" + captured2, Name = captured2, Axis = "quota", Brush = PaletteBrush(i), Value = r => r.ModelQuota.ContainsKey(captured2) ? r.ModelQuota[captured2] : 0L });
+                _series.Add(new ChartSeries { Key = "model:" + routeName, Name = routeName, Axis = "quota", Brush = PaletteBrush(i), Value = r => r.ModelQuota.ContainsKey(routeName) ? r.ModelQuota[routeName] : 0L });
             }
         }
 
         /// <summary>模型折线/柱条可用的颜色（用于与折线图一一对应）。</summary>
-        private System.Windows.Media.Brush ModelBrush(string routeName)
+        private Brush ModelBrush(string routeName)
         {
             // Looks up the same brush the chart line uses so bars and lines match; a model with no
             // line falls back to the accent brush.
@@ -249,11 +236,11 @@ namespace ValdeVik.Client.Views
             return _topModelBarBrush;
         }
 
-        private static System.Windows.Media.Brush PaletteBrush(int index)
+        private static Brush PaletteBrush(int index)
         {
             // Colours wrap round the palette, so with N palette entries model i and model i+N
             // share a colour.
-            return new SolidColorBrush((WpfColor)ColorConverter.ConvertFromString(ModelPalette[index % ModelPalette.Length]));
+            return new SolidColorBrush((Color)ColorConverter.ConvertFromString(ModelPalette[index % ModelPalette.Length]));
         }
 
         #region 面板 / 页签
@@ -275,7 +262,7 @@ namespace ValdeVik.Client.Views
             {
                 // Deferred to Loaded priority so layout has given the newly visible panel real
                 // sizes before fitting and drawing.
-                Dispatcher.BeginInvoke(new Action(delegate { FitSummaryValues(); RenderChart(); }), System.Windows.Threading.DispatcherPriority.Loaded);
+                Dispatcher.BeginInvoke(new Action(delegate { FitSummaryValues(); RenderChart(); }), DispatcherPriority.Loaded);
             }
         }
 
@@ -439,7 +426,7 @@ namespace ValdeVik.Client.Views
             reasoningField.Margin = new Thickness(0, 4, 0, 0);
             contextPanel.Children.Add(reasoningField);
 
-            var toggle = new System.Windows.Controls.Primitives.ToggleButton
+            var toggle = new ToggleButton
             {
                 Style = (Style)FindResource("SwitchToggle"),
                 IsChecked = model.On,
@@ -599,7 +586,7 @@ namespace ValdeVik.Client.Views
             }
             var tip = new ToolTip { Content = panel, Style = (Style)FindResource("ModelTooltipStyle") };
             // 自定义放置器把气泡收进主窗体内侧，避免被裁掉。
-            tip.Placement = System.Windows.Controls.Primitives.PlacementMode.Custom;
+            tip.Placement = PlacementMode.Custom;
             // Placement is computed against the target's window on every open, so it tracks the
             // window's current size.
             tip.CustomPopupPlacementCallback = (popupSize, targetSize, offset) => PlaceTooltipInsideWindow(tip, popupSize, targetSize);
@@ -607,8 +594,8 @@ namespace ValdeVik.Client.Views
         }
 
         /// <summary>工具提示一律贴住主窗口内侧显示：默认放在目标下方，水平、竖直方向都收进主窗口里。</summary>
-        private static System.Windows.Controls.Primitives.CustomPopupPlacement[] PlaceTooltipInsideWindow(
-            ToolTip tip, System.Windows.Size popupSize, System.Windows.Size targetSize)
+        private static CustomPopupPlacement[] PlaceTooltipInsideWindow(
+            ToolTip tip, Size popupSize, Size targetSize)
         {
             var target = tip.PlacementTarget as FrameworkElement;
             var window = target == null ? null : Window.GetWindow(target);
@@ -618,12 +605,12 @@ namespace ValdeVik.Client.Views
             {
                 return new[]
                 {
-                    new System.Windows.Controls.Primitives.CustomPopupPlacement(
-                        new WpfPoint(0, targetSize.Height),
-                        System.Windows.Controls.Primitives.PopupPrimaryAxis.Horizontal)
+                    new CustomPopupPlacement(
+                        new Point(0, targetSize.Height),
+                        PopupPrimaryAxis.Horizontal)
                 };
             }
-            var origin = target.TranslatePoint(new WpfPoint(0, 0), window);
+            var origin = target.TranslatePoint(new Point(0, 0), window);
             var wantX = origin.X;
             // Default spot is 4 px under the target's left edge, in window coordinates.
             var wantY = origin.Y + targetSize.Height + 4;
@@ -636,9 +623,9 @@ namespace ValdeVik.Client.Views
             return new[]
             {
                 // 放置点是相对 target 左上角的偏移，所以要转回 target 局部坐标系里的差值。
-                new System.Windows.Controls.Primitives.CustomPopupPlacement(
-                    new WpfPoint(inX - origin.X, inY - origin.Y),
-                    System.Windows.Controls.Primitives.PopupPrimaryAxis.Horizontal)
+                new CustomPopupPlacement(
+                    new Point(inX - origin.X, inY - origin.Y),
+                    PopupPrimaryAxis.Horizontal)
             };
         }
 
@@ -681,8 +668,7 @@ namespace ValdeVik.Client.Views
         /// <summary>WorkBuddy 槽位不提供上下文 / 思考等级的选择，卡片上只读展示模型的上限。</summary>
         private bool UsesModelPickers()
         {
-            var slot = _activeSlot;
-            return !IsWorkBuddySlot(slot);
+            return !IsWorkBuddySlot(_activeSlot);
         }
 
         private static bool IsWorkBuddySlot(ModelSelectionSlot slot)

@@ -14,7 +14,7 @@ namespace ValdeVik.Client.Views
     public partial class MainWindow
     {
         // 主页面的业务：壳子只负责窗口与生命周期，登录 / 模型 / 使用明细都在这里。
-        private System.Threading.Tasks.Task _agentDetection;
+        private Task _agentDetection;
         private bool _suppressAgentEvents;
 
         private const long DefaultContextTokens = 300000;
@@ -134,7 +134,6 @@ namespace ValdeVik.Client.Views
         private Run _balanceTipAmount;
         private const string BalanceTooltipLabelText = "约等值于模型官方API额度：";
 
-        private bool _updateChecking;
         private TrayIcon _tray;
         private FloatWindow _float;
         private bool _realCloseAllowed;
@@ -463,12 +462,12 @@ namespace ValdeVik.Client.Views
                 if (string.IsNullOrEmpty(model.PresetId)) continue;
                 // Null Thinking or ReasoningOptions lists are passed as empty arrays, so
                 // NormalizeStoredPreference always receives non-null option lists.
-                var th = model.Thinking ?? new string[0];
-                var ro = model.ReasoningOptions ?? new string[0];
+                var thinking = model.Thinking ?? new string[0];
+                var reasoningOptions = model.ReasoningOptions ?? new string[0];
                 // The saved and draft preference sets are both normalized, so discarding the draft
                 // cannot bring back a stale value.
-                NormalizeStoredPreference(slot.SavedPreferences, model.PresetId, model.Contexts, th, ro, model.SupportsReasoning);
-                NormalizeStoredPreference(slot.DraftPreferences, model.PresetId, model.Contexts, th, ro, model.SupportsReasoning);
+                NormalizeStoredPreference(slot.SavedPreferences, model.PresetId, model.Contexts, thinking, reasoningOptions, model.SupportsReasoning);
+                NormalizeStoredPreference(slot.DraftPreferences, model.PresetId, model.Contexts, thinking, reasoningOptions, model.SupportsReasoning);
             }
         }
 
@@ -550,7 +549,7 @@ namespace ValdeVik.Client.Views
             {
                 Text = "✕", FontSize = 10, FontWeight = FontWeights.Bold,
                 Foreground = (Brush)FindResource("DangerBrush"),
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Right, VerticalAlignment = System.Windows.VerticalAlignment.Top,
+                HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top,
                 Margin = new Thickness(0, -1, -1, 0),
                 Visibility = Visibility.Collapsed,
                 ToolTip = "未检测到该软件",
