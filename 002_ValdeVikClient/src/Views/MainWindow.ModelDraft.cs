@@ -988,7 +988,7 @@ namespace ValdeVik.Client.Views
                 FontWeight = FontWeights.SemiBold,
                 VerticalAlignment = VerticalAlignment.Top,
                 Margin = new Thickness(0, 5.9, 0, 0),
-                LineHeight = ChartLeft,
+                LineHeight = 21,
                 LineStackingStrategy = LineStackingStrategy.BlockLineHeight,
             };
             Grid.SetColumn(amount, 2);
