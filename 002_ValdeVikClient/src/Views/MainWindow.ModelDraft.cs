@@ -253,8 +253,8 @@ namespace ValdeVik.Client.Views
         {
             CloseActiveModal();
             CommitModelDraft();
-            AgentSwitchUi uiSw = CurrentSwitch();
-            RefreshAgentIntegrationsAsync(uiSw);
+            AgentSwitchUi agentSwitch = CurrentSwitch();
+            RefreshAgentIntegrationsAsync(agentSwitch);
             CompletePendingLeave();
         }
 
