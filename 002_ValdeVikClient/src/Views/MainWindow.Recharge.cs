@@ -232,7 +232,7 @@ public partial class MainWindow : Window, IComponentConnector {
         }
         // A lighter read-only poll runs every third tick, guarded by its own flag so slow
         // responses don't stack up.
-        if (_orderTicks % 3 == 0 && !_orderPolling) {
+        if (_orderTicks % RechargePollSeconds == 0 && !_orderPolling) {
           _orderPolling = true;
           try {
             await PollCurrentOrderAsync();
@@ -363,7 +363,7 @@ public partial class MainWindow : Window, IComponentConnector {
       _rechargeLoading = true;
       SetRechargeMoreText("正在加载…");
       try {
-        var path = "/api/v1/recharges?limit=" + RechargeBatchSize.ToString(CultureInfo.InvariantCulture) + "&status=credited,paid_pending_credit,failed";
+        var path = "/api/v1/recharges?limit=" + RechargeBatchSize.ToString(CultureInfo.InvariantCulture) + "&status=" + RechargeRecordStatuses;
         if (!string.IsNullOrEmpty(_rechargeCursor)) {
           path += "&cursor=" + Uri.EscapeDataString(_rechargeCursor);
         }
