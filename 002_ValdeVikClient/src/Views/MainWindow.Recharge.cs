@@ -536,7 +536,7 @@ public partial class MainWindow : Window, IComponentConnector {
       }
       if (string.IsNullOrEmpty(order.AmountCNY)) {
         // When the server omits the money text it is built from fen, e.g. 1990 fen gives "19.90".
-        order.AmountCNY = ((decimal)order.AmountCNYFen / 100m).ToString("0.00", CultureInfo.InvariantCulture);
+        order.AmountCNY = (order.AmountCNYFen / 100m).ToString("0.00", CultureInfo.InvariantCulture);
       }
       if (order.ExpiresAtUtc == DateTime.MinValue) {
         // With no expiry from the server, the countdown assumes 15 minutes from parse time; this
