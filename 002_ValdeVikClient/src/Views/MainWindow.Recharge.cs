@@ -294,13 +294,13 @@ public partial class MainWindow : Window, IComponentConnector {
       StopRechargeTimer();
       // Paid but not yet credited (for example paid_pending_credit) counts as still arriving, so
       // the balance is refreshed again after a delay.
-      var gifted = order.Status != OrderCredited;
+      var pendingCredit = order.Status != OrderCredited;
       var credit = FormatCredit(order.TotalPoints);
-      OkCopy.Text = gifted ? credit + "正在到账，稍后会自动更新余额。" : credit + "已到账。";
+      OkCopy.Text = pendingCredit ? credit + "正在到账，稍后会自动更新余额。" : credit + "已到账。";
       ShowRechargeStep("ok");
       Notify(ToastKind.Success, "充值成功，" + credit + "已到账");
       RefreshBalance(false);
-      if (gifted) {
+      if (pendingCredit) {
         DelayedBalanceRefresh();
       }
     }
