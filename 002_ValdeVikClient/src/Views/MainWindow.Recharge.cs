@@ -5,13 +5,12 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
-using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Threading;
 using ValdeVik.Client.Services;
 
 namespace ValdeVik.Client.Views {
-public partial class MainWindow : Window, IComponentConnector {
+public partial class MainWindow : Window {
 
     private void ApplyPlanCardText(PlanCardRefs refs, RechargePlan plan) {
       if (refs == null || plan == null || refs.Total == null) {
