@@ -54,7 +54,7 @@ namespace ValdeVik.Client.Views
           VerticalAlignment = VerticalAlignment.Center,
         };
         string captured = option;
-        radio.Checked += (object s, RoutedEventArgs e) => { if (group == "context") SetModelOption(model, group, captured); else SetModelOption(model, group, captured); };
+        radio.Checked += (object s, RoutedEventArgs e) => { SetModelOption(model, group, captured); };
         segment.Children.Add(radio);
       }
       Border frame = new Border
