@@ -86,7 +86,7 @@ namespace ValdeVik.Client.Views
       if (!BtnModelRefresh.IsEnabled) return;
       // The 10-second cooldown disables the button. The IsEnabled check above drops clicks made
       // during that time.
-      StartButtonCooldown(BtnModelRefresh, BtnModelRefreshText, 10, "s", null);
+      StartButtonCooldown(BtnModelRefresh, BtnModelRefreshText, RefreshCooldownSeconds, "s", null);
       await LoadModelCatalogAsync(announce: true);
     }
 
@@ -362,7 +362,7 @@ namespace ValdeVik.Client.Views
     private async void UsageRefresh_Click(object sender, RoutedEventArgs e)
     {
       if (!BtnUsageRefresh.IsEnabled) return;
-      StartButtonCooldown(BtnUsageRefresh, BtnUsageRefreshText, 10, string.Empty, BtnUsageRefreshIcon);
+      StartButtonCooldown(BtnUsageRefresh, BtnUsageRefreshText, UsageRefreshCooldownSeconds, string.Empty, BtnUsageRefreshIcon);
       await RefreshUsageAsync(userInitiated: true);
     }
 
