@@ -385,8 +385,8 @@ namespace ValdeVik.Client.Views
       double step = 306.6 / n;
       // Tokens and spend use separate 4-interval axes. Grid lines follow the token axis, while
       // bars scale to the spend axis.
-      UsageAxisScale tokenAxis = UsageAxis.Nice(TokenMax(), 4);
-      UsageAxisScale quotaAxis = UsageAxis.Nice(ModelQuotaMax(), 4);
+      UsageAxisScale tokenAxis = UsageAxis.Nice(TokenMax(), ChartAxisSegments);
+      UsageAxisScale quotaAxis = UsageAxis.Nice(ModelQuotaMax(), ChartAxisSegments);
 
       for (int level = 0; level <= tokenAxis.Intervals; level++)
       {
@@ -482,7 +482,7 @@ namespace ValdeVik.Client.Views
         int byPoints = b.Points.CompareTo(a.Points);
         return byPoints != 0 ? byPoints : string.CompareOrdinal(a.ModelName, b.ModelName);
       });
-      if (rows.Count > 5) rows.RemoveRange(5, rows.Count - 5);
+      if (rows.Count > TopModelLimit) rows.RemoveRange(TopModelLimit, rows.Count - TopModelLimit);
       return rows;
     }
 
@@ -511,7 +511,7 @@ namespace ValdeVik.Client.Views
 
       // The axis is built from the largest entry, rows[0], because of the sort. With 3 intervals,
       // interior lines are drawn at levels 1 and 2 only.
-      UsageAxisScale axis = UsageAxis.Nice(rows[0].Points, 3);
+      UsageAxisScale axis = UsageAxis.Nice(rows[0].Points, TopModelAxisSegments);
       double width = TopModelsGridLines.ActualWidth;
       for (int i = 0; i < rows.Count; i++)
         AddTopModelRow(rows[i], i, axis);
@@ -548,7 +548,7 @@ namespace ValdeVik.Client.Views
       Grid.SetRow(name, index);
       Grid.SetColumn(name, 0);
 
-      Grid track = new Grid { Height = 8, VerticalAlignment = VerticalAlignment.Center };
+      Grid track = new Grid { Height = TopModelBarHeight, VerticalAlignment = VerticalAlignment.Center };
       track.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(percent, GridUnitType.Star) });
       track.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1 - percent, GridUnitType.Star) });
       Border fill = new Border { CornerRadius = new CornerRadius(2), Background = ModelBrush(row.ModelName) };
@@ -602,7 +602,7 @@ namespace ValdeVik.Client.Views
         {
           Data = geometry,
           Stroke = _dashGapBrush,
-          StrokeThickness = 2,
+          StrokeThickness = ChartLineThickness,
           StrokeStartLineCap = PenLineCap.Round,
           StrokeEndLineCap = PenLineCap.Round,
           StrokeLineJoin = PenLineJoin.Round,
@@ -612,7 +612,7 @@ namespace ValdeVik.Client.Views
       {
         Data = geometry,
         Stroke = series.Brush,
-        StrokeThickness = 2,
+        StrokeThickness = ChartLineThickness,
         StrokeStartLineCap = PenLineCap.Round,
         StrokeEndLineCap = PenLineCap.Round,
         StrokeLineJoin = PenLineJoin.Round,
@@ -669,7 +669,7 @@ namespace ValdeVik.Client.Views
       return max;
     }
 
-    private double TokenAxisTop() { return UsageAxis.Nice(TokenMax(), 4).Top; }
+    private double TokenAxisTop() { return UsageAxis.Nice(TokenMax(), ChartAxisSegments).Top; }
 
     private static double ClampBetween(double value, double a, double b)
     {
