@@ -277,7 +277,7 @@ namespace ValdeVik.Client.Views
     {
       // 500000 is the fallback rate when no positive rate has been received yet. TopModelRows uses
       // the same fallback.
-      long per = _quotaPerPoint > 0 ? _quotaPerPoint : 500000L;
+      long per = _quotaPerPoint > 0 ? _quotaPerPoint : UsageClient.DefaultQuotaPerPoint;
       return PointsMoney.FormatYuan((double)quota / per);
     }
 
@@ -470,7 +470,7 @@ namespace ValdeVik.Client.Views
             totals[entry.Key] = current + entry.Value;
           }
         }
-      long quotaPerPoint = _quotaPerPoint > 0 ? _quotaPerPoint : 500000L;
+      long quotaPerPoint = _quotaPerPoint > 0 ? _quotaPerPoint : UsageClient.DefaultQuotaPerPoint;
       List<TopModelRow> rows = new List<TopModelRow>(totals.Count);
       foreach (KeyValuePair<string, long> entry in totals)
         if (entry.Value > 0)
