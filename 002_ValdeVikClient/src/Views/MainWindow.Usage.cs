@@ -17,7 +17,7 @@ namespace ValdeVik.Client.Views
     /// <summary>Tighter read-only field: grey label + value, no spinner buttons.</summary>
     private StackPanel BuildReadonlyField(string title, string value)
     {
-      StackPanel row = new StackPanel
+      return new StackPanel
       {
         Orientation = Orientation.Horizontal,
         Children =
@@ -26,7 +26,6 @@ namespace ValdeVik.Client.Views
           new TextBlock { Text = value, FontSize = 11, Foreground = _textBrush, LineHeight = 14, LineStackingStrategy = LineStackingStrategy.BlockLineHeight, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(6, 0, 0, 0) },
         },
       };
-      return row;
     }
 
     /// <summary>Compact label + segmented chip group on one line.</summary>
