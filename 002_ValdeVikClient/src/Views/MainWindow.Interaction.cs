@@ -64,15 +64,14 @@ namespace ValdeVik.Client.Views
                 // axisTop lands 80 units above ChartBottom.
                 double ratio = Math.Min(1d, Math.Max(0d, value / axisTop));
                 double y = (ChartBottom - ratio * 160d) * scaleY;
-                double size = 9d;
-                dots[i].Width = size;
-                dots[i].Height = size;
+                dots[i].Width = HoverDotSize;
+                dots[i].Height = HoverDotSize;
                 dots[i].StrokeThickness = HoverDotRingThickness;
                 dots[i].Fill = series.Brush;
                 // The dot is offset by half its size so that its center, not its top-left corner,
                 // sits on the hovered point.
-                Canvas.SetLeft(dots[i], centerX * scaleX - size / 2d);
-                Canvas.SetTop(dots[i], y - size / 2d);
+                Canvas.SetLeft(dots[i], centerX * scaleX - HoverDotSize / 2d);
+                Canvas.SetTop(dots[i], y - HoverDotSize / 2d);
                 dots[i].Visibility = Visibility.Visible;
             }
         }
