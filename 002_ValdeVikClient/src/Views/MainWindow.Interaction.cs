@@ -244,7 +244,7 @@ namespace ValdeVik.Client.Views
             // The tooltip's bottom sits 5 units above the pointer, but never lower than
             // TooltipBottomGap above the plot's bottom edge. The top is then found by subtracting
             // the measured height.
-            double bottom = position.Y - 5d;
+            double bottom = position.Y - TooltipGapAboveCursor;
             bottom = Math.Min(bottom, ChartPlot.ActualHeight - TooltipBottomGap);
 
             Canvas.SetLeft(ChartTooltip, left);
