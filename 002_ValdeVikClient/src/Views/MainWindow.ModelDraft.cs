@@ -791,7 +791,7 @@ namespace ValdeVik.Client.Views
             {
                 try
                 {
-                    await ApiClient.PostAsync(path, new Dictionary<string, object>(), (string)null, AccountSession.AccessToken);
+                    await ApiClient.PostAsync(path, new Dictionary<string, object>(), null, AccountSession.AccessToken);
                 }
                 catch (Exception)
                 {
