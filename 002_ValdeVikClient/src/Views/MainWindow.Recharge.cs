@@ -49,11 +49,11 @@ public partial class MainWindow : Window {
       RechargeSubtitle.Text = _balanceShowMoney
         ? "充值余额与赠送余额均永久有效、不限时使用！"
         : "充值积分与赠送积分均永久有效、不限时使用！";
-      foreach (var card in _planCards) {
+      foreach (var refs in _planCards) {
         // Each card's plan is read from its Tag; cards with no plan are skipped.
-        var plan = card == null || card.Card == null ? null : card.Card.Tag as RechargePlan;
+        var plan = refs == null || refs.Card == null ? null : refs.Card.Tag as RechargePlan;
         if (plan != null) {
-          ApplyPlanCardText(card, plan);
+          ApplyPlanCardText(refs, plan);
         }
       }
       if (_currentOrder != null) {
