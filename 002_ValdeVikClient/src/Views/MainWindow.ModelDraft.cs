@@ -1,15 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using System.Net.Http;
-using System.Security.Cryptography;
 using ValdeVik.Client.Services;
-using WinForms = System.Windows.Forms;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Input;
-using System.Windows.Media;
 
 namespace ValdeVik.Client.Views
 {
@@ -253,8 +247,8 @@ namespace ValdeVik.Client.Views
         {
             CloseActiveModal();
             CommitModelDraft();
-            AgentSwitchUi uiSw = CurrentSwitch();
-            RefreshAgentIntegrationsAsync(uiSw);
+            AgentSwitchUi agentSwitch = CurrentSwitch();
+            RefreshAgentIntegrationsAsync(agentSwitch);
             CompletePendingLeave();
         }
 
@@ -797,7 +791,7 @@ namespace ValdeVik.Client.Views
             {
                 try
                 {
-                    await ApiClient.PostAsync(path, new Dictionary<string, object>(), (string)null, AccountSession.AccessToken);
+                    await ApiClient.PostAsync(path, new Dictionary<string, object>(), null, AccountSession.AccessToken);
                 }
                 catch (Exception)
                 {
@@ -988,7 +982,7 @@ namespace ValdeVik.Client.Views
                 FontWeight = FontWeights.SemiBold,
                 VerticalAlignment = VerticalAlignment.Top,
                 Margin = new Thickness(0, 5.9, 0, 0),
-                LineHeight = ChartLeft,
+                LineHeight = 21,
                 LineStackingStrategy = LineStackingStrategy.BlockLineHeight,
             };
             Grid.SetColumn(amount, 2);

@@ -5,13 +5,12 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
-using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Threading;
 using ValdeVik.Client.Services;
 
 namespace ValdeVik.Client.Views {
-public partial class MainWindow : Window, IComponentConnector {
+public partial class MainWindow : Window {
 
     private void ApplyPlanCardText(PlanCardRefs refs, RechargePlan plan) {
       if (refs == null || plan == null || refs.Total == null) {
@@ -50,11 +49,11 @@ public partial class MainWindow : Window, IComponentConnector {
       RechargeSubtitle.Text = _balanceShowMoney
         ? "充值余额与赠送余额均永久有效、不限时使用！"
         : "充值积分与赠送积分均永久有效、不限时使用！";
-      foreach (var card in _planCards) {
+      foreach (var refs in _planCards) {
         // Each card's plan is read from its Tag; cards with no plan are skipped.
-        var plan = card == null || card.Card == null ? null : card.Card.Tag as RechargePlan;
+        var plan = refs == null || refs.Card == null ? null : refs.Card.Tag as RechargePlan;
         if (plan != null) {
-          ApplyPlanCardText(card, plan);
+          ApplyPlanCardText(refs, plan);
         }
       }
       if (_currentOrder != null) {
@@ -232,7 +231,7 @@ public partial class MainWindow : Window, IComponentConnector {
         }
         // A lighter read-only poll runs every third tick, guarded by its own flag so slow
         // responses don't stack up.
-        if (_orderTicks % 3 == 0 && !_orderPolling) {
+        if (_orderTicks % RechargePollSeconds == 0 && !_orderPolling) {
           _orderPolling = true;
           try {
             await PollCurrentOrderAsync();
@@ -294,13 +293,13 @@ public partial class MainWindow : Window, IComponentConnector {
       StopRechargeTimer();
       // Paid but not yet credited (for example paid_pending_credit) counts as still arriving, so
       // the balance is refreshed again after a delay.
-      var gifted = order.Status != OrderCredited;
+      var pendingCredit = order.Status != OrderCredited;
       var credit = FormatCredit(order.TotalPoints);
-      OkCopy.Text = gifted ? credit + "正在到账，稍后会自动更新余额。" : credit + "已到账。";
+      OkCopy.Text = pendingCredit ? credit + "正在到账，稍后会自动更新余额。" : credit + "已到账。";
       ShowRechargeStep("ok");
       Notify(ToastKind.Success, "充值成功，" + credit + "已到账");
       RefreshBalance(false);
-      if (gifted) {
+      if (pendingCredit) {
         DelayedBalanceRefresh();
       }
     }
@@ -363,7 +362,7 @@ public partial class MainWindow : Window, IComponentConnector {
       _rechargeLoading = true;
       SetRechargeMoreText("正在加载…");
       try {
-        var path = "/api/v1/recharges?limit=" + RechargeBatchSize.ToString(CultureInfo.InvariantCulture) + "&status=credited,paid_pending_credit,failed";
+        var path = "/api/v1/recharges?limit=" + RechargeBatchSize.ToString(CultureInfo.InvariantCulture) + "&status=" + RechargeRecordStatuses;
         if (!string.IsNullOrEmpty(_rechargeCursor)) {
           path += "&cursor=" + Uri.EscapeDataString(_rechargeCursor);
         }
@@ -536,7 +535,7 @@ public partial class MainWindow : Window, IComponentConnector {
       }
       if (string.IsNullOrEmpty(order.AmountCNY)) {
         // When the server omits the money text it is built from fen, e.g. 1990 fen gives "19.90".
-        order.AmountCNY = ((decimal)order.AmountCNYFen / 100m).ToString("0.00", CultureInfo.InvariantCulture);
+        order.AmountCNY = (order.AmountCNYFen / 100m).ToString("0.00", CultureInfo.InvariantCulture);
       }
       if (order.ExpiresAtUtc == DateTime.MinValue) {
         // With no expiry from the server, the countdown assumes 15 minutes from parse time; this

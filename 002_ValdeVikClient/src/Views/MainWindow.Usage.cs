@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
-using System.Web.Script.Serialization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -17,7 +16,7 @@ namespace ValdeVik.Client.Views
     /// <summary>Tighter read-only field: grey label + value, no spinner buttons.</summary>
     private StackPanel BuildReadonlyField(string title, string value)
     {
-      StackPanel row = new StackPanel
+      return new StackPanel
       {
         Orientation = Orientation.Horizontal,
         Children =
@@ -26,7 +25,6 @@ namespace ValdeVik.Client.Views
           new TextBlock { Text = value, FontSize = 11, Foreground = _textBrush, LineHeight = 14, LineStackingStrategy = LineStackingStrategy.BlockLineHeight, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(6, 0, 0, 0) },
         },
       };
-      return row;
     }
 
     /// <summary>Compact label + segmented chip group on one line.</summary>
@@ -54,7 +52,7 @@ namespace ValdeVik.Client.Views
           VerticalAlignment = VerticalAlignment.Center,
         };
         string captured = option;
-        radio.Checked += (object s, RoutedEventArgs e) => { if (group == "context") SetModelOption(model, group, captured); else SetModelOption(model, group, captured); };
+        radio.Checked += (object s, RoutedEventArgs e) => { SetModelOption(model, group, captured); };
         segment.Children.Add(radio);
       }
       Border frame = new Border
@@ -86,7 +84,7 @@ namespace ValdeVik.Client.Views
       if (!BtnModelRefresh.IsEnabled) return;
       // The 10-second cooldown disables the button. The IsEnabled check above drops clicks made
       // during that time.
-      StartButtonCooldown(BtnModelRefresh, BtnModelRefreshText, 10, "s", null);
+      StartButtonCooldown(BtnModelRefresh, BtnModelRefreshText, RefreshCooldownSeconds, "s", null);
       await LoadModelCatalogAsync(announce: true);
     }
 
@@ -277,7 +275,7 @@ namespace ValdeVik.Client.Views
     {
       // 500000 is the fallback rate when no positive rate has been received yet. TopModelRows uses
       // the same fallback.
-      long per = _quotaPerPoint > 0 ? _quotaPerPoint : 500000L;
+      long per = _quotaPerPoint > 0 ? _quotaPerPoint : UsageClient.DefaultQuotaPerPoint;
       return PointsMoney.FormatYuan((double)quota / per);
     }
 
@@ -362,7 +360,7 @@ namespace ValdeVik.Client.Views
     private async void UsageRefresh_Click(object sender, RoutedEventArgs e)
     {
       if (!BtnUsageRefresh.IsEnabled) return;
-      StartButtonCooldown(BtnUsageRefresh, BtnUsageRefreshText, 10, string.Empty, BtnUsageRefreshIcon);
+      StartButtonCooldown(BtnUsageRefresh, BtnUsageRefreshText, UsageRefreshCooldownSeconds, string.Empty, BtnUsageRefreshIcon);
       await RefreshUsageAsync(userInitiated: true);
     }
 
@@ -385,8 +383,8 @@ namespace ValdeVik.Client.Views
       double step = 306.6 / n;
       // Tokens and spend use separate 4-interval axes. Grid lines follow the token axis, while
       // bars scale to the spend axis.
-      UsageAxisScale tokenAxis = UsageAxis.Nice(TokenMax(), 4);
-      UsageAxisScale quotaAxis = UsageAxis.Nice(ModelQuotaMax(), 4);
+      UsageAxisScale tokenAxis = UsageAxis.Nice(TokenMax(), ChartAxisSegments);
+      UsageAxisScale quotaAxis = UsageAxis.Nice(ModelQuotaMax(), ChartAxisSegments);
 
       for (int level = 0; level <= tokenAxis.Intervals; level++)
       {
@@ -470,7 +468,7 @@ namespace ValdeVik.Client.Views
             totals[entry.Key] = current + entry.Value;
           }
         }
-      long quotaPerPoint = _quotaPerPoint > 0 ? _quotaPerPoint : 500000L;
+      long quotaPerPoint = _quotaPerPoint > 0 ? _quotaPerPoint : UsageClient.DefaultQuotaPerPoint;
       List<TopModelRow> rows = new List<TopModelRow>(totals.Count);
       foreach (KeyValuePair<string, long> entry in totals)
         if (entry.Value > 0)
@@ -482,7 +480,7 @@ namespace ValdeVik.Client.Views
         int byPoints = b.Points.CompareTo(a.Points);
         return byPoints != 0 ? byPoints : string.CompareOrdinal(a.ModelName, b.ModelName);
       });
-      if (rows.Count > 5) rows.RemoveRange(5, rows.Count - 5);
+      if (rows.Count > TopModelLimit) rows.RemoveRange(TopModelLimit, rows.Count - TopModelLimit);
       return rows;
     }
 
@@ -511,7 +509,7 @@ namespace ValdeVik.Client.Views
 
       // The axis is built from the largest entry, rows[0], because of the sort. With 3 intervals,
       // interior lines are drawn at levels 1 and 2 only.
-      UsageAxisScale axis = UsageAxis.Nice(rows[0].Points, 3);
+      UsageAxisScale axis = UsageAxis.Nice(rows[0].Points, TopModelAxisSegments);
       double width = TopModelsGridLines.ActualWidth;
       for (int i = 0; i < rows.Count; i++)
         AddTopModelRow(rows[i], i, axis);
@@ -548,7 +546,7 @@ namespace ValdeVik.Client.Views
       Grid.SetRow(name, index);
       Grid.SetColumn(name, 0);
 
-      Grid track = new Grid { Height = 8, VerticalAlignment = VerticalAlignment.Center };
+      Grid track = new Grid { Height = TopModelBarHeight, VerticalAlignment = VerticalAlignment.Center };
       track.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(percent, GridUnitType.Star) });
       track.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1 - percent, GridUnitType.Star) });
       Border fill = new Border { CornerRadius = new CornerRadius(2), Background = ModelBrush(row.ModelName) };
@@ -602,7 +600,7 @@ namespace ValdeVik.Client.Views
         {
           Data = geometry,
           Stroke = _dashGapBrush,
-          StrokeThickness = 2,
+          StrokeThickness = ChartLineThickness,
           StrokeStartLineCap = PenLineCap.Round,
           StrokeEndLineCap = PenLineCap.Round,
           StrokeLineJoin = PenLineJoin.Round,
@@ -612,7 +610,7 @@ namespace ValdeVik.Client.Views
       {
         Data = geometry,
         Stroke = series.Brush,
-        StrokeThickness = 2,
+        StrokeThickness = ChartLineThickness,
         StrokeStartLineCap = PenLineCap.Round,
         StrokeEndLineCap = PenLineCap.Round,
         StrokeLineJoin = PenLineJoin.Round,
@@ -669,7 +667,7 @@ namespace ValdeVik.Client.Views
       return max;
     }
 
-    private double TokenAxisTop() { return UsageAxis.Nice(TokenMax(), 4).Top; }
+    private double TokenAxisTop() { return UsageAxis.Nice(TokenMax(), ChartAxisSegments).Top; }
 
     private static double ClampBetween(double value, double a, double b)
     {
