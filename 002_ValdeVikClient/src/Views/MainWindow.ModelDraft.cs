@@ -58,7 +58,7 @@ namespace ValdeVik.Client.Views
                 model.Context = PickDefaultContext(model.Contexts, model.MaxContextTokens);
                 model.Level = DefaultReasoningLabel(model);
                 Services.AgentIntegration.ModelPreference pref;
-                if (!string.IsNullOrEmpty(model.PresetId) && _modelPreferences.TryGetValue(model.PresetId, out pref) && pref != null)
+                if (!string.IsNullOrEmpty(model.PresetId) && ModelPreferences.TryGetValue(model.PresetId, out pref) && pref != null)
                 {
                     if (!string.IsNullOrEmpty(pref.Context))
                     {
@@ -99,7 +99,7 @@ namespace ValdeVik.Client.Views
 
         private void MarkModelDraftDirty()
         {
-            _modelDraftDirty = !DraftEqualsBaseline();
+            ModelDraftDirty = !DraftEqualsBaseline();
         }
 
         private bool DraftEqualsBaseline()
@@ -112,21 +112,21 @@ namespace ValdeVik.Client.Views
                 {
                     return false;
                 }
-                return PreferencesEqual(_modelPreferences, _savedModelPreferences);
+                return PreferencesEqual(ModelPreferences, SavedModelPreferences);
             }
 
-            if (_uncheckedPresets.Count != _savedUncheckedPresets.Count)
+            if (UncheckedPresets.Count != SavedUncheckedPresets.Count)
             {
                 return false;
             }
-            foreach (string id in _uncheckedPresets)
+            foreach (string id in UncheckedPresets)
             {
-                if (!_savedUncheckedPresets.Contains(id))
+                if (!SavedUncheckedPresets.Contains(id))
                 {
                     return false;
                 }
             }
-            return PreferencesEqual(_modelPreferences, _savedModelPreferences);
+            return PreferencesEqual(ModelPreferences, SavedModelPreferences);
         }
 
         private static bool PreferencesEqual(
@@ -230,7 +230,7 @@ namespace ValdeVik.Client.Views
             {
                 return;
             }
-            if (!_modelDraftDirty)
+            if (!ModelDraftDirty)
             {
                 leave();
                 return;
@@ -289,11 +289,11 @@ namespace ValdeVik.Client.Views
             }
             if (isChecked)
             {
-                _uncheckedPresets.Remove(model.PresetId);
+                UncheckedPresets.Remove(model.PresetId);
             }
             else
             {
-                _uncheckedPresets.Add(model.PresetId);
+                UncheckedPresets.Add(model.PresetId);
             }
             MarkModelDraftDirty();
         }
@@ -350,11 +350,11 @@ namespace ValdeVik.Client.Views
             };
             if (string.IsNullOrEmpty(pref.Context) && string.IsNullOrEmpty(pref.Reasoning))
             {
-                _modelPreferences.Remove(model.PresetId);
+                ModelPreferences.Remove(model.PresetId);
             }
             else
             {
-                _modelPreferences[model.PresetId] = pref;
+                ModelPreferences[model.PresetId] = pref;
             }
             MarkModelDraftDirty();
         }
@@ -394,7 +394,7 @@ namespace ValdeVik.Client.Views
             {
                 return true;
             }
-            return !_uncheckedPresets.Contains(presetId);
+            return !UncheckedPresets.Contains(presetId);
         }
 
         private static bool ReadCompleteFlag(Dictionary<string, object> data)
@@ -650,8 +650,8 @@ namespace ValdeVik.Client.Views
             // Both the saved and the draft preference maps are pruned against the freshly parsed
             // options, so a value the server no longer offers disappears from both sides and does
             // not leave the draft looking dirty.
-            NormalizeStoredPreference(_savedModelPreferences, presetId, contexts, thinking, reasoning, supportsReasoning);
-            return NormalizeStoredPreference(_modelPreferences, presetId, contexts, thinking, reasoning, supportsReasoning);
+            NormalizeStoredPreference(SavedModelPreferences, presetId, contexts, thinking, reasoning, supportsReasoning);
+            return NormalizeStoredPreference(ModelPreferences, presetId, contexts, thinking, reasoning, supportsReasoning);
         }
 
         /// <summary>

@@ -249,7 +249,7 @@ namespace ValdeVik.Client.Views
         {
             // Collapsing the panel with unsaved model edits is deferred: the toggle is re-checked,
             // the user resolves the draft, and the callback retries the collapse.
-            if (!expanded && FunctionPanel.Visibility == Visibility.Visible && _modelDraftDirty)
+            if (!expanded && FunctionPanel.Visibility == Visibility.Visible && ModelDraftDirty)
             {
                 PanelToggle.IsChecked = true;
                 ResolveModelDraftBeforeLeave(() => SetPanelExpanded(false));
@@ -284,7 +284,7 @@ namespace ValdeVik.Client.Views
         {
             // Leaving the models tab with a dirty draft snaps the selection back to TabModels; the
             // tab only changes once the draft is resolved, via the callback.
-            if (tab != TabModels && ModelsDashboard != null && ModelsDashboard.Visibility == Visibility.Visible && _modelDraftDirty)
+            if (tab != TabModels && ModelsDashboard != null && ModelsDashboard.Visibility == Visibility.Visible && ModelDraftDirty)
             {
                 TabModels.IsChecked = true;
                 ResolveModelDraftBeforeLeave(() =>

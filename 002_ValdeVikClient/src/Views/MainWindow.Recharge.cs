@@ -602,31 +602,31 @@ public partial class MainWindow : Window {
     /// These properties pass through to the active slot, so switching _activeSlot switches the
     /// whole draft and saved state together.
     /// </summary>
-    private HashSet<string> _uncheckedPresets {
+    private HashSet<string> UncheckedPresets {
       get {
         return _activeSlot.DraftUnchecked;
       }
     }
 
-    private Dictionary<string, Services.AgentIntegration.ModelPreference> _modelPreferences {
+    private Dictionary<string, Services.AgentIntegration.ModelPreference> ModelPreferences {
       get {
         return _activeSlot.DraftPreferences;
       }
     }
 
-    private HashSet<string> _savedUncheckedPresets {
+    private HashSet<string> SavedUncheckedPresets {
       get {
         return _activeSlot.SavedUnchecked;
       }
     }
 
-    private Dictionary<string, Services.AgentIntegration.ModelPreference> _savedModelPreferences {
+    private Dictionary<string, Services.AgentIntegration.ModelPreference> SavedModelPreferences {
       get {
         return _activeSlot.SavedPreferences;
       }
     }
 
-    private bool _modelDraftDirty {
+    private bool ModelDraftDirty {
       get {
         return _activeSlot.Dirty;
       }

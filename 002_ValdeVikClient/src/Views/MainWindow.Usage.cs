@@ -70,7 +70,7 @@ namespace ValdeVik.Client.Views
 
     private async void ModelSave_Click(object sender, RoutedEventArgs e)
     {
-      if (_modelDraftDirty)
+      if (ModelDraftDirty)
         CommitModelDraft();
 
       AgentSwitchUi agentSwitch = CurrentSwitch();
