@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 
 namespace ValdeVik.Client.Services
@@ -37,7 +38,7 @@ namespace ValdeVik.Client.Services
             ApiResponse resp = await ApiClient.GetAsync("/api/v1/app-ad", accessToken).ConfigureAwait(false);
             // Unreachable, non-2xx and missing data all return null; callers treat null as no ad.
             if (!resp.Ok) return null;
-            System.Collections.Generic.Dictionary<string, object> data = resp.Data;
+            Dictionary<string, object> data = resp.Data;
             if (data == null) return null;
             return new AppAd
             {
@@ -80,7 +81,7 @@ namespace ValdeVik.Client.Services
             HelpImage.ClearSlotCache("help-ad");
         }
 
-        private static bool ReadBool(System.Collections.Generic.Dictionary<string, object> source, string key)
+        private static bool ReadBool(Dictionary<string, object> source, string key)
         {
             object raw = ApiResponse.Value(source, key);
             // Accepts a JSON bool, the string "true" in any case, or "1"; anything else, including

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
@@ -188,7 +189,7 @@ namespace ValdeVik.Client.Services
         {
             DateTime value;
             if (!string.IsNullOrEmpty(raw) && DateTime.TryParse(raw, null,
-                System.Globalization.DateTimeStyles.RoundtripKind, out value))
+                DateTimeStyles.RoundtripKind, out value))
             {
                 if (value.Kind != DateTimeKind.Utc)
                     return value.ToUniversalTime();

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using ValdeVik.Client.Services;
+using ValdeVik.Client.Services.AgentIntegration;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -12,13 +14,13 @@ namespace ValdeVik.Client.Views
         private void AdoptSavedSelection(
             string softwareKey,
             HashSet<string> savedUnchecked,
-            Dictionary<string, Services.AgentIntegration.ModelPreference> savedPreferences,
+            Dictionary<string, ModelPreference> savedPreferences,
             string savedSelected)
         {
             ModelSelectionSlot slot = Slot(softwareKey);
             // 仅刷新磁盘快照；只要存在未提交草稿，界面草稿保持不变（切出再切回不会丢失）。
             slot.SavedUnchecked = savedUnchecked ?? new HashSet<string>(StringComparer.Ordinal);
-            slot.SavedPreferences = savedPreferences ?? new Dictionary<string, Services.AgentIntegration.ModelPreference>(StringComparer.Ordinal);
+            slot.SavedPreferences = savedPreferences ?? new Dictionary<string, ModelPreference>(StringComparer.Ordinal);
             slot.SavedSelected = savedSelected;
             // When there is an uncommitted draft it is kept as it was, and only the saved baseline
             // moves. The dirty check then compares against the new baseline.
@@ -57,7 +59,7 @@ namespace ValdeVik.Client.Views
                 }
                 model.Context = PickDefaultContext(model.Contexts, model.MaxContextTokens);
                 model.Level = DefaultReasoningLabel(model);
-                Services.AgentIntegration.ModelPreference pref;
+                ModelPreference pref;
                 if (!string.IsNullOrEmpty(model.PresetId) && ModelPreferences.TryGetValue(model.PresetId, out pref) && pref != null)
                 {
                     if (!string.IsNullOrEmpty(pref.Context))
@@ -130,21 +132,21 @@ namespace ValdeVik.Client.Views
         }
 
         private static bool PreferencesEqual(
-            Dictionary<string, Services.AgentIntegration.ModelPreference> current,
-            Dictionary<string, Services.AgentIntegration.ModelPreference> saved)
+            Dictionary<string, ModelPreference> current,
+            Dictionary<string, ModelPreference> saved)
         {
             if (current.Count != saved.Count)
             {
                 return false;
             }
-            foreach (KeyValuePair<string, Services.AgentIntegration.ModelPreference> pair in current)
+            foreach (KeyValuePair<string, ModelPreference> pair in current)
             {
-                Services.AgentIntegration.ModelPreference other;
+                ModelPreference other;
                 if (!saved.TryGetValue(pair.Key, out other) || other == null)
                 {
                     return false;
                 }
-                Services.AgentIntegration.ModelPreference value = pair.Value;
+                ModelPreference value = pair.Value;
                 if (!string.Equals(value == null ? null : value.Context, other.Context, StringComparison.Ordinal))
                 {
                     return false;
@@ -157,19 +159,19 @@ namespace ValdeVik.Client.Views
             return true;
         }
 
-        private static Dictionary<string, Services.AgentIntegration.ModelPreference> ClonePreferences(
-            Dictionary<string, Services.AgentIntegration.ModelPreference> source)
+        private static Dictionary<string, ModelPreference> ClonePreferences(
+            Dictionary<string, ModelPreference> source)
         {
-            var clone = new Dictionary<string, Services.AgentIntegration.ModelPreference>(StringComparer.Ordinal);
+            var clone = new Dictionary<string, ModelPreference>(StringComparer.Ordinal);
             if (source == null)
             {
                 return clone;
             }
-            foreach (KeyValuePair<string, Services.AgentIntegration.ModelPreference> pair in source)
+            foreach (KeyValuePair<string, ModelPreference> pair in source)
             {
                 if (pair.Value != null)
                 {
-                    clone[pair.Key] = new Services.AgentIntegration.ModelPreference
+                    clone[pair.Key] = new ModelPreference
                     {
                         Context = pair.Value.Context,
                         Reasoning = pair.Value.Reasoning,
@@ -192,11 +194,11 @@ namespace ValdeVik.Client.Views
             if (slot.SingleSelect)
             {
                 string selected = ResolveSingleSelection(slot.DraftSelected);
-                Services.AgentIntegration.ModelSelectionStore.SaveSelected(slot.Key, selected);
+                ModelSelectionStore.SaveSelected(slot.Key, selected);
                 slot.SavedSelected = selected;
                 slot.DraftSelected = selected;
             }
-            Services.AgentIntegration.ModelSelectionStore.SaveAll(
+            ModelSelectionStore.SaveAll(
                 slot.Key,
                 slot.DraftUnchecked,
                 slot.DraftPreferences);
@@ -341,7 +343,7 @@ namespace ValdeVik.Client.Views
             // Only values that differ from the model's defaults are stored; a field equal to its
             // default is kept as null, so returning both options to default removes the entry and
             // can make the draft equal to the baseline again.
-            Services.AgentIntegration.ModelPreference pref = new Services.AgentIntegration.ModelPreference
+            ModelPreference pref = new ModelPreference
             {
                 Context = model.Context == PickDefaultContext(model.Contexts, model.MaxContextTokens)
                     ? null : model.Context,
@@ -456,7 +458,7 @@ namespace ValdeVik.Client.Views
             string defaultContext = PickDefaultContext(contexts, maxContext);
             string defaultReasoning = supportsReasoning && reasoningOptions.Length > 0
                 ? ReasoningLabel(DefaultReasoningValue(reasoningOptions, preferredReasoning)) : "关";
-            Services.AgentIntegration.ModelPreference pref = GetValidPreference(
+            ModelPreference pref = GetValidPreference(
                 presetId, contexts, thinking.ToArray(), reasoningOptions, supportsReasoning);
             return new ModelInfo
             {
@@ -633,10 +635,10 @@ namespace ValdeVik.Client.Views
             {
                 return (tokens / 1000) + "K";
             }
-            return tokens.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            return tokens.ToString(CultureInfo.InvariantCulture);
         }
 
-        private Services.AgentIntegration.ModelPreference GetValidPreference(
+        private ModelPreference GetValidPreference(
             string presetId,
             string[] contexts,
             string[] thinking,
@@ -659,15 +661,15 @@ namespace ValdeVik.Client.Views
         /// model no longer supports, or "off" where "关" is not offered is cleared, and an entry
         /// left with neither field is removed from the source map.
         /// </summary>
-        private static Services.AgentIntegration.ModelPreference NormalizeStoredPreference(
-            Dictionary<string, Services.AgentIntegration.ModelPreference> source,
+        private static ModelPreference NormalizeStoredPreference(
+            Dictionary<string, ModelPreference> source,
             string presetId,
             string[] contexts,
             string[] thinking,
             string[] reasoning,
             bool supportsReasoning)
         {
-            Services.AgentIntegration.ModelPreference pref;
+            ModelPreference pref;
             if (source == null || !source.TryGetValue(presetId, out pref) || pref == null)
             {
                 return null;
@@ -737,8 +739,8 @@ namespace ValdeVik.Client.Views
                 return 0;
             }
             long result;
-            return long.TryParse(value.ToString(), System.Globalization.NumberStyles.Integer,
-                System.Globalization.CultureInfo.InvariantCulture, out result) ? result : 0;
+            return long.TryParse(value.ToString(), NumberStyles.Integer,
+                CultureInfo.InvariantCulture, out result) ? result : 0;
         }
 
         private void RechargeOpen_Click(object sender, RoutedEventArgs e)
@@ -914,7 +916,7 @@ namespace ValdeVik.Client.Views
             }
             if (string.IsNullOrEmpty(plan.AmountCNY))
             {
-                plan.AmountCNY = ((decimal)plan.AmountCNYFen / 100).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
+                plan.AmountCNY = ((decimal)plan.AmountCNYFen / 100).ToString("0.00", CultureInfo.InvariantCulture);
             }
             return plan;
         }

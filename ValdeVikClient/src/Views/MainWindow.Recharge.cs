@@ -8,6 +8,7 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Threading;
 using ValdeVik.Client.Services;
+using ValdeVik.Client.Services.AgentIntegration;
 
 namespace ValdeVik.Client.Views {
 public partial class MainWindow : Window {
@@ -608,7 +609,7 @@ public partial class MainWindow : Window {
       }
     }
 
-    private Dictionary<string, Services.AgentIntegration.ModelPreference> ModelPreferences {
+    private Dictionary<string, ModelPreference> ModelPreferences {
       get {
         return _activeSlot.DraftPreferences;
       }
@@ -620,7 +621,7 @@ public partial class MainWindow : Window {
       }
     }
 
-    private Dictionary<string, Services.AgentIntegration.ModelPreference> SavedModelPreferences {
+    private Dictionary<string, ModelPreference> SavedModelPreferences {
       get {
         return _activeSlot.SavedPreferences;
       }

@@ -2,8 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using ValdeVik.Client.Services;
@@ -118,7 +120,7 @@ namespace ValdeVik.Client.Views
       return records;
     }
 
-    private async System.Threading.Tasks.Task RefreshUsageAsync(bool userInitiated)
+    private async Task RefreshUsageAsync(bool userInitiated)
     {
       if (_usageLoading)
         return;
@@ -627,7 +629,7 @@ namespace ValdeVik.Client.Views
       foreach (string part in parts)
       {
         double value;
-        if (double.TryParse(part, System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out value) && value > 0)
+        if (double.TryParse(part, NumberStyles.Float, CultureInfo.InvariantCulture, out value) && value > 0)
           result.Add(value);
       }
       // If nothing positive could be parsed, the fallback 2 1.5 pattern is used, so a dashed
@@ -700,7 +702,7 @@ namespace ValdeVik.Client.Views
       return sb.ToString();
     }
 
-    private void ChartPlot_MouseMove(object sender, System.Windows.Input.MouseEventArgs e)
+    private void ChartPlot_MouseMove(object sender, MouseEventArgs e)
     {
       if (_records == null || _records.Count == 0) return;
       double actualWidth = ChartPlot.ActualWidth;
@@ -718,7 +720,7 @@ namespace ValdeVik.Client.Views
       ShowTooltip(index, pos);
     }
 
-    private void ChartPlot_MouseLeave(object sender, System.Windows.Input.MouseEventArgs e)
+    private void ChartPlot_MouseLeave(object sender, MouseEventArgs e)
     {
       ClearChartHover();
     }

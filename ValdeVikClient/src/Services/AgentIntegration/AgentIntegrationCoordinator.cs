@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Threading.Tasks;
 
 namespace ValdeVik.Client.Services.AgentIntegration
 {
@@ -71,9 +73,9 @@ namespace ValdeVik.Client.Services.AgentIntegration
             decimal rate;
             // Parsed with the invariant culture so that "1.5" is read the same under locales that
             // use a comma, e.g. "1.5x" gives "x1.50 credits".
-            if (!decimal.TryParse(text, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out rate)) return null;
+            if (!decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out rate)) return null;
             if (rate <= 0) return null;
-            return "x" + rate.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) + " credits";
+            return "x" + rate.ToString("0.00", CultureInfo.InvariantCulture) + " credits";
         }
 
         /// <summary>
@@ -279,7 +281,7 @@ namespace ValdeVik.Client.Services.AgentIntegration
         /// </summary>
         public static void BeginStartupPurge()
         {
-            StartupPurgeTask = System.Threading.Tasks.Task.Run(() =>
+            StartupPurgeTask = Task.Run(() =>
             {
                 try
                 {
@@ -361,6 +363,6 @@ namespace ValdeVik.Client.Services.AgentIntegration
         /// <summary>
         /// 由 <see cref="BeginStartupPurge"/> 启动的后台清理任务；未启动时为已完成的任务。
         /// </summary>
-        public static System.Threading.Tasks.Task StartupPurgeTask { get; private set; } = System.Threading.Tasks.Task.CompletedTask;
+        public static Task StartupPurgeTask { get; private set; } = Task.CompletedTask;
     }
 }
